@@ -1,0 +1,11 @@
+namespace ElbeBex.UI;
+
+/// <summary>
+/// Yes is value zero, the default for an unset Answer.
+/// </summary>
+public enum Answer
+{
+    Yes,
+    No,
+    Cancel
+}

@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Media.Imaging;
+using ElbeBex.Core;
+using ElbeBex.Io;
+using ElbeBex.Processing;
+
+namespace ElbeBex.UI
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>Aplica o estado da barra de ferramentas.</summary>
+        internal static void ApplyToolbarState(ScrollViewer sv, Button b, bool recolhida)
+        {
+            sv.HorizontalScrollBarVisibility = recolhida ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
+            b.Content = recolhida ? "▾" : "▴";
+        }
+
+        /// <summary>Reprocessa todas as páginas brutas com as configurações atuais, substituindo as páginas existentes.</summary>
+        private async Task ReprocessAllAsync(CancellationToken ct)
+        {
+            // Existing pages are disposed and cleared before anything is rebuilt, so a
+            // cancellation partway through leaves only the pages reprocessed so far.
+            foreach (var p in _pages) p.Dispose();
+            _pages.Clear(); RefreshThumbs(-1);
+            // The settings are captured once so every page in this run uses the same values.
+            var eff = _settings;
+            var prog = Progress();
+            for (int i = 0; i < _raw.Count; i++)
+            {
+                ct.ThrowIfCancellationRequested();
+                int idx = i;
+                Log($"Reprocessando {i + 1} de {_raw.Count}...", false);
+                // _pages.Count + 1 is read at call time, so numbering continues after pages
+                // already appended; one raw page may yield several pages.
+                var made = await Task.Run(() => BookProcessor.ProcessRawPage(_raw[idx], eff, _pages.Count + 1, null, prog), ct);
+                foreach (var p in made) AppendPage(p);
+            }
+            // With no raw pages this selects -1.
+            SelectPage(_pages.Count - 1);
+            Log($"Reprocessado: {_pages.Count} página(s).", false);
+        }
+
+        /// <summary>
+        /// Shows at most 30 entries; with 31 or more, "..." is appended after the thirtieth.
+        /// </summary>
+        internal static string FormatPageList(List<int> l) => string.Join(", ", l.Take(30)) + (l.Count > 30 ? "..." : "");
+
+        internal static string FormatNumberList(List<int> l) => string.Join(", ", l.Take(30)) + (l.Count > 30 ? "..." : "");
+    }
+}

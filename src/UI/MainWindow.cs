@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using SysPath = System.IO.Path;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using ElbeBex.Library;
+using ElbeBex.Processing;
+
+namespace ElbeBex.UI
+{
+    public partial class MainWindow : Window
+    {
+        private readonly List<string> _startupFiles;
+        private readonly Settings _settings = Settings.Load();
+        private readonly List<RawItem> _raw = new();
+        private readonly List<ProcessedPage> _pages = new();
+        private readonly ObservableCollection<PageItem> _items = new();
+        private CancellationTokenSource? _cts;
+        private bool _monitoring;
+        private bool _dirty, _loadingUi;
+        private readonly List<string> _history = new();
+        private string _activeSide = "";
+        private Book? _book;
+        private const int UndoLimit = 20;
+        /// <summary>
+        /// Each undo entry is a group of page/state pairs, so one step can restore several pages at
+        /// once.
+        /// </summary>
+        private readonly Stack<List<(ProcessedPage, ProcessedPage.PageState)>> _undo = new();
+        private readonly Stack<List<(ProcessedPage, ProcessedPage.PageState)>> _redo = new();
+        private readonly CropCanvas preview = new();
+        private readonly SemaphoreSlim _syncGate = new(1, 1);
+        private bool _closingConfirmed;
+
+        private int SelectedIndex => thumbs.SelectedItem is PageItem p ? p.Index : -1;
+
+        public MainWindow() : this(new List<string>()) { }
+
+        public MainWindow(List<string> startupFiles)
+        {
+            _startupFiles = startupFiles;
+            InitializeComponent();
+            Title = AppInfo.Title;
+            lblVersion.Text = "v" + AppInfo.Version;
+            ApplyToolbarCollapse(toolbarScroll, btnToolbarToggle, _settings.ToolbarCollapsed);
+            ApplyToolbarCollapse(editScroll, btnEditToggle, _settings.EditBarCollapsed);
+            btnToolbarToggle.Click += (_, _) =>
+            {
+                _settings.ToolbarCollapsed = !_settings.ToolbarCollapsed;
+                ApplyToolbarCollapse(toolbarScroll, btnToolbarToggle, _settings.ToolbarCollapsed);
+                _settings.Save();
+            };
+            btnEditToggle.Click += (_, _) =>
+            {
+                _settings.EditBarCollapsed = !_settings.EditBarCollapsed;
+                ApplyToolbarCollapse(editScroll, btnEditToggle, _settings.EditBarCollapsed);
+                _settings.Save();
+            };
+            lblVersion.PointerPressed += async (_ , _) => { await VerificarAtualizacaoAsync(true); };
+            btnUpdate.Click += async (_, _) => { await VerificarAtualizacaoAsync(true); };
+            previewHost.Content = preview;
+            thumbs.ItemsSource = _items;
+
+            SettingsToUi();
+            Wire();
+            UpdateEditButtons();
+
+            // SyncUserName wins when non-empty; otherwise SyncUser is used, and the same value is
+            // stamped on processed pages as the scanner.
+            BookStore.CurrentUser = _settings.SyncUserName.Length > 0 ? _settings.SyncUserName : _settings.SyncUser;
+            ProcessedPage.CurrentScanner = BookStore.CurrentUser;
+
+            Opened += async (_, _) =>
+            {
+                if (_settings.UpdateAutoCheck)
+                {
+                    // The update check runs after a 2.5 s delay off the UI thread and is
+                    // marshalled back through the dispatcher, so window opening and startup
+                    // imports are not held up by it.
+                    _ = Task.Run(async () =>
+                    {
+                        await Task.Delay(2500);
+                        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => VerificarAtualizacaoAsync(false));
+                    });
+                }
+                Log(AppInfo.Title + " iniciado.");
+                // Files passed at launch are imported only once the window is open, so the log and
+                // dialogs have a visible owner.
+                if (_startupFiles.Count > 0)
+                    await ImportFilesAsync(_startupFiles);
+            };
+            Closing += async (_, e) =>
+            {
+                // Closing is cancelled first because the dialog is awaited; after the answer,
+                // _closingConfirmed lets the second Close() pass through this branch without
+                // asking again. Cancel keeps the window open and leaves the flag unset.
+                if (_book != null && _dirty && _pages.Count > 0 && !_closingConfirmed)
+                {
+                    e.Cancel = true;
+                    var r = await Dialogs.YesNoCancel(this, "Livro aberto",
+                        "Gravar as alterações em " + _book.Title + " antes de sair?", "Sim", "Não");
+                    if (r == Answer.Cancel) return;
+                    if (r == Answer.Yes)
+                    {
+                        // A failed save still closes the window after showing the error, so
+                        // unsaved pages are lost once the message is dismissed.
+                        try { BookStore.SavePages(_book, _pages); }
+                        catch (Exception ex) { await Dialogs.Info(this, "Erro ao gravar", ex.Message, true); }
+                    }
+                    // Set before Close() so the re-entered Closing handler skips the prompt and
+                    // only stores the UI into settings.
+                    _closingConfirmed = true;
+                    UiToSettings();
+                    Close();
+                    return;
+                }
+                UiToSettings();
+            };
+        }
+
+        private void SettingsToUi()
+        {
+            // While _loadingUi is true, change handlers can tell these writes apart from user
+            // edits; it is cleared before UpdateProcessingControls so that call runs as normal.
+            _loadingUi = true;
+            var s = _settings;
+            // An empty watch folder falls back to Documents\ScanSnap Home under the user profile,
+            // but only if that folder exists; otherwise it stays empty.
+            if (string.IsNullOrWhiteSpace(s.WatchFolder))
+            {
+                string scanSnap = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents", "ScanSnap Home");
+                if (Directory.Exists(scanSnap)) s.WatchFolder = scanSnap;
+            }
+            txtWatch.Text = s.WatchFolder;
+            chkWatchSub.IsChecked = s.WatchSubfolders;
+            chkImportExisting.IsChecked = s.ImportExistingFiles;
+            chkContinuous.IsChecked = s.ContinuousWatch;
+            // Enum settings map straight to combo indexes, so item order in each combo must match
+            // the enum's declaration order.
+            cbBatch.SelectedIndex = (int)s.OnBatchDone;
+            chkDeleteWatched.IsChecked = s.DeleteWatchedFileAfterImport;
+            chkSideBRev.IsChecked = s.SideBReversed;
+            cbBatchSplit.SelectedIndex = (int)s.BatchSplit;
+            chkBatchSub.IsChecked = s.BatchIncludeSubfolders;
+            chkBatchProcess.IsChecked = s.BatchProcessOnLoad;
+            chkBatchAutoSave.IsChecked = s.BatchAutoSave;
+            cbBatchFormat.SelectedIndex = (int)s.BatchSaveFormat;
+            chkBypass.IsChecked = s.BypassProcessing;
+            cbPageMode.SelectedIndex = (int)s.PageMode;
+            chkAutoCrop.IsChecked = s.AutoCrop;
+            chkPerspective.IsChecked = s.PerspectiveCorrection;
+            chkDeskew.IsChecked = s.Deskew;
+            chkTrim.IsChecked = s.TrimBorders;
+            chkLight.IsChecked = s.NormalizeLighting;
+            chkGutter.IsChecked = s.RemoveGutterShadow;
+            // Stored values are clamped into each control's range before assignment, e.g. a
+            // TrimMaxPercent of 60 shows as 45 and a JpegQuality of 10 shows as 30. The clamp only
+            // changes what the control shows, not the stored setting.
+            nudTrimMax.Value = (decimal)Math.Clamp(s.TrimMaxPercent, 0, 45);
+            nudMargin.Value = (decimal)Math.Clamp(s.MarginPx, 0, 100);
+            nudMinArea.Value = (decimal)Math.Clamp(s.MinPageAreaPercent, 1, 50);
+            cbColor.SelectedIndex = (int)s.ColorMode;
+            nudBlank.Value = (decimal)Math.Clamp(s.BlankThresholdPercent, 0.05, 5);
+            nudQuality.Value = (decimal)Math.Clamp(s.JpegQuality, 30, 100);
+            txtOut.Text = s.OutputFolder;
+            txtPrefix.Text = s.FilePrefix;
+            chkAskWhere.IsChecked = s.AskWhereToSave;
+            _loadingUi = false;
+            UpdateProcessingControls();
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using System.IO;
+using Avalonia.Media.Imaging;
+using ElbeBex.Processing;
+
+namespace ElbeBex.UI;
+
+/// <summary>Miniatura de uma página pós-processada (com etiqueta indicativa).</summary>
+public sealed class PageItem
+{
+    public ProcessedPage Page { get; }
+    public Bitmap? Thumb { get; }
+    public string Label { get; }
+
+    public PageItem(ProcessedPage p, string label)
+    {
+        Page = p;
+        Label = label;
+        // Pages without encoded thumbnail bytes keep Thumb null.
+        if (p.Thumb != null)
+        {
+            // The stream is disposed once the bitmap is decoded from it.
+            using var ms = new MemoryStream(p.Thumb);
+            Thumb = new Bitmap(ms);
+        }
+    }
+}
