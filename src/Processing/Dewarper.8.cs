@@ -78,11 +78,11 @@ public static partial class Dewarper
     private sealed class NeighbourGap
     {
         public Line Line;
-        public dt Group;
+        public List<Line> J;
 
         internal double GapAt(int i)
         {
-            return System.Math.Abs(Group.J[i].YMid - Line.YMid);
+            return System.Math.Abs(J[i].YMid - Line.YMid);
         }
     }
 

@@ -521,9 +521,3 @@ public sealed class AtivacaoEvvoTro
 		return json?["mensagem"]?.GetValue<string>() ?? "Computador desativado. A chave pode ser usada em outro.";
 	}
 }
-
-public sealed class ErroAtivacao : Exception
-{
-	public ErroAtivacao(string codigo, string mensagem) : base(mensagem) { Codigo = codigo; }
-	public string Codigo { get; }
-}

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media.Imaging;
-using ElbeBex.Core;
-using ElbeBex.Io;
 using ElbeBex.Processing;
 
 namespace ElbeBex.UI

@@ -13,7 +13,7 @@ using ElbeBex.Services;
 
 namespace ElbeBex.UI;
 
-public partial class MainWindow : Window
+public partial class MainWindow : Avalonia.Controls.Window
 {
     // ===== Reprocessamento =====
 

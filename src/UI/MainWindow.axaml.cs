@@ -3,11 +3,6 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using ElbeBex.Camera;
-using ElbeBex.Imaging;
-using ElbeBex.Infrastructure;
-using ElbeBex.Ocr;
-using ElbeBex.Tesseract;
 
 namespace ElbeBex.UI;
 
