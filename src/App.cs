@@ -24,8 +24,8 @@ public class App : Application
             {
                 // A missing licence opens the window without a message; any other failed state
                 // shows the server's reason.
-                var lic = new UI.LicenseWindow(loginInicial: true,
-                    mensagemInicial: verif.Situacao != Services.Situacao.SemLicenca ? verif.Mensagem : null);
+                var lic = new UI.LicenseWindow(obrigatorio: true,
+                    aviso: verif.Situacao != Services.Situacao.SemLicenca ? verif.Mensagem : null);
                 // The main window is created only after the licence window closes with a licence;
                 // closing it otherwise shuts the application down.
                 lic.Closed += (_, _) =>

@@ -180,7 +180,7 @@ public static class BookStore
     /// baixadas de novo, e as que não fazem mais parte do livro são apagadas da pasta.
     /// </summary>
     public static async Task<Book> ImportFromRemoteAsync(Services.RemoteBook rb, List<Services.RemotePage> pages,
-        Func<string, CancellationToken, Task<byte[]>> download, IProgress<(int done, int total)>? progress, CancellationToken ct)
+        Func<string, CancellationToken, Task<byte[]>> download, IProgress<(int done, int total)>? progress, CancellationToken ct = default)
     {
         var b = ListAll().FirstOrDefault(x => x.Id == rb.Uuid) ?? new Book { Id = rb.Uuid, CreatedAt = rb.UpdatedAt ?? DateTime.Now };
         b.Type = rb.Type; b.Number = rb.Number; b.Sheets = rb.Sheets; b.Year = rb.Year;

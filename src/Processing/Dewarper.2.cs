@@ -121,6 +121,30 @@ public static partial class Dewarper
 
         double sig = 2 * hc;
 
+        // linha de base de uma cadeia: em cada coluna da grelha, recta ponderada (gaussiana de
+        // largura sig) pelos pés das letras; pés longe da mediana local (descendentes, marcas) ficam de fora
+        void FitLine(TLine t)
+        {
+            var feet = t.C.Where(c => Math.Abs(c.Bottom - Median(t.C.Where(d => Math.Abs(d.Cx - c.Cx) <= sig)
+                .Select(d => (double)d.Bottom).ToArray())) <= LinePlateau * hc).ToList();
+            t.X0 = t.C.Min(c => c.X); t.X1 = t.C.Max(c => c.X + c.W);
+            t.B = Enumerable.Repeat(double.NaN, nG).ToArray();
+            for (int j = 0; j < nG && feet.Count > 0; j++)
+            {
+                double x = j * GS;
+                if (x < feet.Min(c => c.Cx) || x > feet.Max(c => c.Cx)) continue;
+                double sw = 0, sx = 0, sy = 0, sxx = 0, sxy = 0;
+                foreach (var c in feet)
+                {
+                    double dx = c.Cx - x, w = Math.Exp(-0.5 * dx * dx / (sig * sig));
+                    sw += w; sx += w * dx; sy += w * c.Bottom; sxx += w * dx * dx; sxy += w * dx * c.Bottom;
+                }
+                double den = sw * sxx - sx * sx;
+                t.B[j] = den > 1e-9 ? (sy * sxx - sx * sxy) / den : sy / sw;
+            }
+            t.Long = t.X1 - t.X0 >= 6 * hc;
+        }
+
         // 5. marcas soltas nos extremos das cadeias saem antes de ajustar cada linha
         foreach (var t in lines) t.C = DropEndMarks(t.C, hc);
         foreach (var t in lines) FitLine(t);
@@ -172,7 +196,7 @@ public static partial class Dewarper
             if (t.Long) t.T = Enumerable.Range(v1, v2 - v1 + 1).Average(j => t.B[j]);
         }
 
-        var graded = lines.Where(t => t.Covered >= 3).OrderBy(t => t.T).ToList();
+        var graded = lines.Where(t => t.Long).OrderBy(t => t.T).ToList();
         graded = Monotone(graded, v1, v2, hc);
         if (graded.Count < 3) throw new Skip("poucas linhas de texto longas para medir a ondulação");
 
@@ -595,6 +619,9 @@ public static partial class Dewarper
             }
         }
 
+        // desvio horizontal da fila y: desfaz o cisalhamento da inclinação das linhas quando as
+        // margens (passo 16) não repuseram as filas
+        double ShiftX(double x, int y) => xRef == 0 ? Sy[y] : 0;
         // 17. mapa horizontal por pixel e remapeamento da grelha vertical para a imagem inteira
         var fi = new float[H * W];
         for (int y = 0; y < H; y++)

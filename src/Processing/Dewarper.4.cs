@@ -298,7 +298,7 @@ public static partial class Dewarper
         for (int it = 0; it < 4; it++)
         {
             ct.ThrowIfCancellationRequested();
-            var rows = TrackLines(TextMask(cur, thin: false), H, W, 110, 5);
+            var rows = TrackLines(TextMask(cur, isGray: false), H, W, 110, 5);
             // Too few tracked rows on the first pass means the curvature cannot be measured, so
             // the page is skipped.
             if (it == 0 && rows.Count < 3) { my.Dispose(); throw new Skip("pouco texto na página para medir a ondulação"); }
@@ -327,7 +327,7 @@ public static partial class Dewarper
     static (Mat mapX, Mat mapY, Mat img) Stage2(Mat im, Mat mapY, Mat cur)
     {
         int H = im.Rows, W = im.Cols;
-        var mk = TextMask(cur, thin: false);
+        var mk = TextMask(cur, isGray: false);
         int rgt = (int)(W * 0.93);
         // Blank the rightmost 7% of each row so marks in the outer margin do not widen line
         // extents.

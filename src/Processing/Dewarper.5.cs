@@ -73,6 +73,43 @@ public static partial class Dewarper
             }
         }
 
+        // segue a linha do pico coluna a coluna a partir de col; a previsão é a parábola dos pontos
+        // já achados ou, com prior, o desenho da linha do consenso mais próxima. NaN onde falta tinta
+        double[] Solid1Full(int peak, int col, List<double[]>? prior)
+        {
+            var ys = Enumerable.Repeat(double.NaN, xs.Count).ToArray();
+            var samp = new List<int>(512);
+            foreach (int dir in new[] { 1, -1 })
+            {
+                var px = new List<double>(); var py = new List<double>();
+                double cur = peak; int kc = col;
+                if (dir < 0 && !double.IsNaN(ys[col])) { px.Add(xs[col]); py.Add(ys[col]); cur = ys[col]; }
+                for (int k = dir > 0 ? col : col - 1; k >= 0 && k < xs.Count; k += dir)
+                {
+                    var pr = prior?.Where(p => !double.IsNaN(p[k]) && !double.IsNaN(p[kc])).MinBy(p => Math.Abs(p[kc] - cur));
+                    int nq = Math.Min(8, px.Count);
+                    var fit = nq >= 2 ? PolyFit(px.Skip(px.Count - nq).ToArray(), py.Skip(py.Count - nq).ToArray(), nq >= 5 ? 2 : 1) : null;
+                    double pred = pr != null ? cur + pr[k] - pr[kc] : fit != null ? fit.Val(xs[k]) : cur;
+                    int r0 = Math.Max(0, (int)Math.Round(pred) - 14), r1 = Math.Min(H, (int)Math.Round(pred) + 15);
+                    int c0 = Math.Max(0, xs[k] - ExtHalf), c1 = Math.Min(W, xs[k] + ExtHalf);
+                    samp.Clear();
+                    for (int r = r0; r < r1; r++) for (int c = c0; c < c1; c++) if (m[r * W + c] != 0) samp.Add(r);
+                    // pouca tinta, ou salto para a linha vizinha: a coluna fica sem amostra
+                    if (samp.Count < 25) continue;
+                    double y = MedianInt(samp);
+                    if (Math.Abs(y - pred) > 6) continue;
+                    ys[k] = y; cur = y; kc = k; px.Add(xs[k]); py.Add(y);
+                }
+            }
+            return ys;
+        }
+        // caminho de referência: cada pico parte da coluna da sua faixa de sementes
+        double[] Solid1(int peak)
+        {
+            double xc = t1.Contains(peak) ? x0 : semCentro;
+            return Solid1Full(peak, Enumerable.Range(0, xs.Count).MinBy(k => Math.Abs(xs[k] - xc)), null);
+        }
+
         var linhas = new List<Line>();
         var tmpStripe = new double[W];
         // ── caminho direto: parábolas por pico a partir da coluna mais próxima da margem ──
@@ -601,4 +638,11 @@ public static partial class Dewarper
         int cropY2 = Math.Clamp((int)wid[wid.Length - 1], cropY + 1, H);
         return (outImg, EmpIzq, EmpDer, n, new OpenCvSharp.Rect(cropX, cropY, cropX2 - cropX, cropY2 - cropY));
     }
+
+    /// <summary>Traço com amostras, todas dentro da altura da imagem.</summary>
+    private static bool InRange(double[] ys, int H)
+        => ys.Any(v => !double.IsNaN(v)) && ys.All(v => double.IsNaN(v) || (v >= 0 && v <= H - 1));
+
+    private static int FirstTrue(bool[] a) => Array.IndexOf(a, true);
+    private static int LastTrue(bool[] a) => Array.LastIndexOf(a, true);
 }

@@ -101,7 +101,7 @@ public static partial class Dewarper
             if (lc.Count < 8) continue;
             var meds = new List<double>();
             for (int x0 = 0; x0 < W; x0 += 200)
-            { var cx = lc.Where(c => c.X <= x0 + 30 && c.X + c.W >= x0 + 170).Select(c => (double)(c.X + c.W / 2)).ToArray(); if (cx.Length >= 3) meds.Add(Median(cx)); }
+            { var cx = lc.Where(c => c.Cx >= x0 && c.Cx < x0 + 200).Select(c => (double)c.Bottom).ToArray(); if (cx.Length >= 3) meds.Add(Median(cx)); }
             if (meds.Count < 4) continue;
             linev.Add(meds.Max() - meds.Min());
             var (cx0c, cxc) = Extent(lc, hc);

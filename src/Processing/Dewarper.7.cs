@@ -257,7 +257,7 @@ public static partial class Dewarper
         return r0 < r1 ? (r0, r1) : (0, 0);
     }
 
-    static double[] Gauss1d(double[] x, double sigma, bool nearest)
+    static double[] Gauss1d(double[] x, double sigma = 4, bool nearest = false)
     {
         int n = x.Length; if (n == 0) return x;
         // Kernel radius is four sigma rounded, so sigma 2.5 gives 21 taps.
@@ -493,6 +493,8 @@ public static partial class Dewarper
         public List<Comp> C = new();
         public double[] B = Array.Empty<double>(), Dy = Array.Empty<double>();
         public int Covered => B.Count(v => !double.IsNaN(v));
+        /// <summary>Linha fora da graduação (sem Dy): o seu T vem do desvio medido nas outras.</summary>
+        public bool Declared => Dy.Length == 0;
     }
 
     sealed class Line

@@ -367,10 +367,10 @@ namespace ElbeBex.Processing
             maxDist *= Math.Max(0.5, sc);
             int jref = 0; double bd = double.MaxValue;
             for (int j = 0; j < m; j++) { double dd = Math.Abs(xs[j] - refX); if (dd < bd) { bd = dd; jref = j; } }
-            var T = L.Select(ln => ln.T).ToArray();
+            var T = L.Select(ln => ln.YMid).ToArray();
             // alturas relativas à coluna de referência
             var Y0 = L.Select(ln => ln.Ys.Select(y => y - ln.Ys[jref]).ToArray()).ToArray();
-            var OK = L.Select(ln => ln.on).ToArray();
+            var OK = L.Select(ln => ln.Ok).ToArray();
             var outS = new double[nL][];
             for (int i = 0; i < nL; i++)
             {

@@ -619,7 +619,7 @@ public static partial class Dewarper
         MapStats(mapX, mapY, body, v, TextMask(c.Out, false));
         v.Safe = v.ScaleXMin >= 0.85 && v.ScaleXMax <= 1.15
             && v.ScaleYMin >= 0.50 && v.ScaleYMax <= 1.70 && v.Shift <= 0.08 * RefWidth;
-        v.Passed = v.Safe && v.LineDeviation <= MaxLineDeviation
+        v.Passed = v.Passed && v.Safe && v.LineDeviation <= MaxLineDeviation
             && v.EdgeDifference <= MaxEdgeDifference
             && v.ScaleYMin >= 0.6 && v.ScaleYMax <= 1.3;
         return c;

@@ -61,6 +61,12 @@ public static class Digitize
         public bool OcrAvailable;
     }
 
+    /// <summary>Block.Kind: texto e manuscrito são digitados, assinatura/carimbo/imagem colados, Outro (fios) traçado.</summary>
+    public static class BlockKind
+    {
+        public const int Texto = 0, Manuscrito = 1, Assinatura = 2, Carimbo = 3, Imagem = 4, Outro = 5;
+    }
+
     public sealed class Block
     {
         public int Kind;
@@ -454,7 +460,7 @@ public static class Digitize
             }
         }
 
-        using var tom = new Mat();
+        var tom = new Mat();
         // The bitmap goes through PNG encoding so OpenCV receives a plain BGR or grey Mat with the
         // alpha dropped.
         using (var d = SKImage.FromBitmap(pagina).Encode(SKEncodedImageFormat.Png, 100))
@@ -762,7 +768,7 @@ public static class Digitize
             }
         }
 
-        using var tom = new Mat();
+        var tom = new Mat();
         using (var d = SKImage.FromBitmap(pagina).Encode(SKEncodedImageFormat.Png, 100))
         using (var dec = Cv2.ImDecode(d.ToArray(), o.Grayscale ? ImreadModes.Grayscale : ImreadModes.Color))
             dec.CopyTo(tom);

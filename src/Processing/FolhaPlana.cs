@@ -175,7 +175,7 @@ public static class FolhaPlana
         // 4) planificação; só é aceita quando convergiu ou passou na conferência
         var d = Dewarper.Flatten(ready, true, (p, s) => P(5 + p * 85 / 100, s), ct);
         bool dewarpWins = d.Applied && d.MapX is not null
-                          && (d.Status == Dewarper.FlattenStatus.Converged
+                          && (d.Status == Dewarper.Outcome.Ok
                               || (d.Safe && d.LineDeviation <= 6
                                   && d.EdgeDifference <= d.BeforeEdge + 2
                                   && d.ScaleYMin >= 0.6 && d.ScaleYMax <= 1.3));
@@ -391,7 +391,7 @@ public static class FolhaPlana
                 continue;
 
             var fg = new Mat();
-            Cv2.Compare(labels, new Scalar(best), fg, CmpType.EQ);
+            Cv2.Compare(labels, new Scalar(best), fg, CmpTypes.EQ);
             using var bg = new Mat();
             Cv2.BitwiseNot(fg, bg);
             // o fundo ligado aos cantos é marcado; o resto (folha e buracos dentro dela) vira folha
@@ -401,7 +401,7 @@ public static class FolhaPlana
                 if (bg.At<byte>(seed.Y, seed.X) == 255)
                     Cv2.FloodFill(bg, ffMask, seed, new Scalar(128));
             }
-            Cv2.Compare(bg, new Scalar(128), fg, CmpType.NE);
+            Cv2.Compare(bg, new Scalar(128), fg, CmpTypes.NE);
             using var ko = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(9, 9));
             Cv2.MorphologyEx(fg, fg, MorphTypes.Open, ko);
             return fg;

@@ -4,9 +4,9 @@ namespace ElbeBex.Processing;
 
 public sealed class RawItem : IDisposable
 {
-    public required string Path { get; init; }
-    public required int PageIndex { get; init; }
-    public required Mat? Mat { get; init; }
+    public string Path { get; init; } = "";
+    public int PageIndex { get; init; }
+    public Mat? Mat { get; init; }
 
     /// <summary>
     /// A stored Mat is cloned, so the caller owns and disposes the result without affecting this
@@ -48,6 +48,15 @@ public sealed class ProcessedPage : IDisposable
 
     public ProcessedPage(Mat image, int sourceIndex, string note)
     { SourceIndex = sourceIndex; Note = note; SetImage(image); }
+
+    /// <summary>Guarda os bytes tal como vieram, sem recompressão; só a miniatura sai da imagem decodificada.</summary>
+    public ProcessedPage(byte[] encoded, bool isPng, int sourceIndex, string note)
+    {
+        SourceIndex = sourceIndex; Note = note; _data = encoded; _png = isPng;
+        using var image = GetImage();
+        Channels = image.Channels(); Width = image.Width; Height = image.Height;
+        BuildThumb(image);
+    }
 
     public Mat GetImage() => Cv2.ImDecode(_data, ImreadModes.Unchanged);
 

@@ -10,6 +10,10 @@ public sealed class FolderWatchScanSource : IScanSource, IDisposable
 {
     public string Name => "Pasta do ScanSnap Home";
 
+    // Vale para todas as passadas do monitoramento contínuo (a mesma fonte): o que chega enquanto
+    // o lote anterior é tratado ainda entra na passada seguinte.
+    private HashSet<string>? _seen;
+
     public Task<List<OpenCvSharp.Mat>> AcquireAsync(
         Settings settings, IProgress<string> log, CancellationToken ct)
         => Task.Run(() => RunAsync(settings, log, ct), ct);
@@ -51,22 +55,26 @@ public sealed class FolderWatchScanSource : IScanSource, IDisposable
 
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var existing = Snapshot();
-        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        bool first = _seen == null;
+        var seen = _seen ??= new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        seen.IntersectWith(existing); // um arquivo apagado pode voltar com o mesmo nome
         var collected = new List<string>();
-        // When importing existing files the run returns at once without starting the watcher;
-        // otherwise every file already present is marked seen and never imported.
-        if (settings.ImportExistingFiles && existing.Length != 0)
+        // On the first pass, when importing existing files the run returns at once without starting
+        // the watcher; otherwise every file already present is marked seen and never imported.
+        if (first && settings.ImportExistingFiles && existing.Length != 0)
         {
             collected.AddRange(existing);
+            seen.UnionWith(existing);
             log.Report($"Importando {existing.Length} arquivo(s) que já estavam na pasta.");
             return LoadFiles(collected, settings, log);
         }
-        foreach (var f in existing)
-            seen.Add(f);
+        if (first)
+            foreach (var f in existing)
+                seen.Add(f);
 
         log.Report($"Monitorando {folder}" + (settings.WatchSubfolders ? " (e subpastas)" : " (só a raiz — subpastas desligadas!)") +
                    " — digitalize no ScanSnap Home...");
-        if (existing.Length > 0)
+        if (first && existing.Length > 0)
             log.Report($"{existing.Length} arquivo(s) já existente(s) serão ignorados " +
                        $"(varredura inicial em {sw.ElapsedMilliseconds} ms).");
 

@@ -327,7 +327,7 @@ public sealed class AtivacaoEvvoTro
 			Gravar(guardado.Chave, guardado.Licenca, agora);
 		}
 
-		return R(Situacao.Ok, lic, offline ? $"Sem conexão com o servidor de ativação — funcionando pela licença guardada até {lic.RenovarAte.ToLocalTime():dd/MM/yyyy}." : "", offline);
+		return R(Situacao.Valida, lic, offline ? $"Sem conexão com o servidor de ativação — funcionando pela licença guardada até {lic.RenovarAte.ToLocalTime():dd/MM/yyyy}." : "", offline);
 	}
 
 	static ResultadoVerificacao R(Situacao s, LicencaEvvoTro? l, string m, bool offline) =>

@@ -189,7 +189,7 @@ public sealed class SyncClient
     /// </summary>
     public async Task<(int Sent, int Total)> SyncBookAsync(Book b,
         IProgress<string>? log, IProgress<(int done, int total)>? progress,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Garante o projeto na web (obrigatório: liga o livro a ele).
         var proj = _s.ProjectByCns(b.Cns) ?? throw new InvalidOperationException(
@@ -318,7 +318,7 @@ public sealed class SyncClient
     // ========================= DOWNLOAD (painel → app) =========================
 
     /// <summary>Livros que a web conhece para um projeto — só leitura.</summary>
-    public async Task<List<RemoteBook>> ListRemoteBooksAsync(string cns, CancellationToken ct)
+    public async Task<List<RemoteBook>> ListRemoteBooksAsync(string cns, CancellationToken ct = default)
     {
         using var req = Req(HttpMethod.Get, "sync/livros?cns=" + Uri.EscapeDataString(cns.Trim()));
         using var resp = await Http.SendAsync(req, ct);
@@ -331,7 +331,7 @@ public sealed class SyncClient
 
     /// <summary>Um livro remoto + a lista de páginas (arquivo/hash/lado/nota).</summary>
     public async Task<(RemoteBook Book, List<RemotePage> Pages)> GetRemoteBookAsync(
-        string cns, string uuid, CancellationToken ct)
+        string cns, string uuid, CancellationToken ct = default)
     {
         using var req = Req(HttpMethod.Get,
             "sync/livro?cns=" + Uri.EscapeDataString(cns.Trim()) + "&uuid=" + Uri.EscapeDataString(uuid));
@@ -372,7 +372,7 @@ public sealed class SyncClient
     }
 
     /// <summary>Exclui o livro remoto no painel web.</summary>
-    public async Task DeleteBookAsync(string cns, string bookId, CancellationToken ct)
+    public async Task DeleteBookAsync(string cns, string bookId, CancellationToken ct = default)
     {
         // A blank CNS returns silently with no request, unlike SyncProjectAsync, which throws.
         if (string.IsNullOrWhiteSpace(cns)) return;

@@ -102,7 +102,7 @@ public sealed class DewarpPagesWindow : Avalonia.Controls.Window
         // Every apply button stays disabled until the first result arrives in ProcessAsync.
         btnThis.IsEnabled = btnSel.IsEnabled = btnAll.IsEnabled = false;
         var btnCancel = F.Btn("Cancelar", "outline neutral", 110);
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
+        var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8,
             HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
         actions.Children.Add(btnThis);
         actions.Children.Add(btnSel);

@@ -13,9 +13,9 @@ namespace ElbeBex.UI;
 public static class Dialogs
 {
     /// <summary>Aviso simples com OK.</summary>
-    public static async Task Info(Window owner, string title, string message, bool error = false)
+    public static async Task Info(Window owner, string title, string message, bool isError = false)
     {
-        await Ask(owner, title, message, new[] { ("OK", Answer.Yes) }, error);
+        await Ask(owner, title, message, new[] { ("OK", Answer.Yes) }, isError);
     }
 
     public static async Task<bool> Confirm(Window owner, string title, string message, string yes = "Sim", string no = "Não")

@@ -96,7 +96,7 @@ public sealed class EnhanceWindow : Avalonia.Controls.Window
         // before using Options; ApplyToAll is read only here, at confirmation.
         ok.Click += (_, _) => { Confirmed = true; ApplyToAll = chkAll.IsChecked == true; Close(); };
         cancel.Click += (_, _) => Close();
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Spacing = 8, Margin = new Thickness(0, 12, 0, 0) };
+        var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Spacing = 8, Margin = new Thickness(0, 12, 0, 0) };
         actions.Children.Add(cancel); actions.Children.Add(ok);
 
         // Fixed height keeps the action buttons visible below the scrollable controls regardless
@@ -137,7 +137,7 @@ public sealed class EnhanceWindow : Avalonia.Controls.Window
         };
         // Registered so the reset button can resync each slider from its getter.
         _sliders.Add((sl, get));
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6 };
         row.Children.Add(new TextBlock { Text = label, FontWeight = FontWeight.SemiBold, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MaxWidth = 230 });
         row.Children.Add(val);
         var col = new StackPanel { Margin = new Thickness(0, 0, 0, 6) };

@@ -13,7 +13,7 @@ namespace ElbeBex.UI
     public partial class MainWindow : Window
     {
         /// <summary>Aplica o estado da barra de ferramentas.</summary>
-        internal static void ApplyToolbarState(ScrollViewer sv, Button b, bool recolhida)
+        internal static void ApplyToolbarCollapse(ScrollViewer sv, Button b, bool recolhida)
         {
             sv.HorizontalScrollBarVisibility = recolhida ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
             b.Content = recolhida ? "▾" : "▴";
@@ -34,9 +34,8 @@ namespace ElbeBex.UI
                 ct.ThrowIfCancellationRequested();
                 int idx = i;
                 Log($"Reprocessando {i + 1} de {_raw.Count}...", false);
-                // _pages.Count + 1 is read at call time, so numbering continues after pages
-                // already appended; one raw page may yield several pages.
-                var made = await Task.Run(() => BookProcessor.ProcessRawPage(_raw[idx], eff, _pages.Count + 1, null, prog), ct);
+                // One raw page may yield several pages.
+                var made = await Task.Run(() => ReprocessSource(idx, eff, prog), ct);
                 foreach (var p in made) AppendPage(p);
             }
             // With no raw pages this selects -1.
@@ -47,8 +46,6 @@ namespace ElbeBex.UI
         /// <summary>
         /// Shows at most 30 entries; with 31 or more, "..." is appended after the thirtieth.
         /// </summary>
-        internal static string FormatPageList(List<int> l) => string.Join(", ", l.Take(30)) + (l.Count > 30 ? "..." : "");
-
-        internal static string FormatNumberList(List<int> l) => string.Join(", ", l.Take(30)) + (l.Count > 30 ? "..." : "");
+        internal static string Listed(List<int> l) => string.Join(", ", l.Take(30)) + (l.Count > 30 ? "..." : "");
     }
 }

@@ -7,6 +7,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ElbeBex.Processing;
+using ElbeBex.Output;
 using ElbeBex.Scanning;
 using ElbeBex.Services;
 using Point2f = OpenCvSharp.Point2f;
@@ -91,13 +92,14 @@ namespace ElbeBex.UI
             UpdateEditButtons();
         }
 
-        private void SetProgress(int done, int total)
+        private void SetProgress(int done, int total = 0)
         {
             // Parallel workers report from thread-pool threads, so the call is reposted onto the
-            // UI thread before any control is touched.
+            // UI thread before any control is touched, at the priority awaits resume with, so it
+            // lands before the code that runs once the workers are done.
             if (!Dispatcher.UIThread.CheckAccess())
             {
-                Dispatcher.UIThread.Post(() => SetProgress(done, total));
+                Dispatcher.UIThread.Post(() => SetProgress(done, total), DispatcherPriority.Normal);
                 return;
             }
             // A negative done or a non-positive total means the amount of work is unknown; this
@@ -123,11 +125,11 @@ namespace ElbeBex.UI
         private IProgress<string> Progress() => new Progress<string>(m => Log(m));
 
         /// <summary>Grava o log; pode ser chamado de qualquer thread.</summary>
-        private void Log(string msg, bool warn = false)
+        private void Log(string msg, bool error = false)
         {
             if (!Dispatcher.UIThread.CheckAccess())
             {
-                Dispatcher.UIThread.Post(() => Log(msg, warn));
+                Dispatcher.UIThread.Post(() => Log(msg, error), DispatcherPriority.Normal);
                 return;
             }
             _history.Add($"[{DateTime.Now:HH:mm:ss}] {msg}");
@@ -137,7 +139,7 @@ namespace ElbeBex.UI
             lblStatus.Text = msg;
             // Warnings are orange, messages while an operation runs are blue, and idle messages
             // are green.
-            lblStatusIcon.Foreground = new SolidColorBrush(Color.Parse(warn ? "#EA580C" : (_cts != null ? "#2563EB" : "#16A34A")));
+            lblStatusIcon.Foreground = new SolidColorBrush(Color.Parse(error ? "#EA580C" : (_cts != null ? "#2563EB" : "#16A34A")));
         }
 
         // ---------------------------------------------------------------- ScanSnap SV600
@@ -257,7 +259,7 @@ namespace ElbeBex.UI
                 $"EvvoTro BookScan {info.Publicada} está disponível (você está na {info.Atual}).\n\n" +
                 "A atualização abre o Terminal com o instalador oficial, que fecha o BookScan, atualiza e o reabre. " +
                 "Livros, configurações e a licença são mantidos.",
-                ("Atualizar agora", Answer.Yes), ("Depois", Answer.Cancel), ("Ignorar esta versão", Answer.No));
+                new[] { ("Atualizar agora", Answer.Yes), ("Depois", Answer.Cancel), ("Ignorar esta versão", Answer.No) });
             if (r == Answer.No)
             {
                 _settings.UpdateSkipVersion = info.Publicada;
@@ -379,7 +381,7 @@ namespace ElbeBex.UI
                     if (bypass && ImageLoader.LoadEncoded(path) is { } enc)
                     {
                         raws.Add(new RawItem { Path = path, PageIndex = 0 });
-                        list.Add(new ProcessedPage(enc.Jpeg, enc.Grayscale, -1, "original"));
+                        list.Add(new ProcessedPage(enc.data, enc.isPng, -1, "original"));
                     }
                     else if (Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
                     {
@@ -456,6 +458,60 @@ namespace ElbeBex.UI
             return total;
         }
 
+        // ---------------------------------------------------------------- PDF
+
+        private async Task OpenPdfAsync()
+        {
+            UiToSettings();
+            var mode = await Dialogs.Ask(this, "Abrir PDF",
+                "Como está organizado o material?\n\nLivro único: um PDF com as páginas já na ordem.\n" +
+                "Livro grande em dois PDFs: o app abre primeiro o PDF dos anversos (A), depois o dos versos (B), e monta a sequência A1, B1, A2, B2...",
+                new[] { ("Livro único", Answer.Yes), ("Dois PDFs (A e B)", Answer.No), ("Cancelar", Answer.Cancel) });
+            if (mode == Answer.Cancel) return;
+            if (mode == Answer.Yes)
+            {
+                var arquivos = await Dialogs.PickFiles(this, "Abrir PDF — cada página vira uma imagem");
+                if (arquivos.Count == 0) return;
+                await RunBusy(async ct =>
+                {
+                    var total = await LoadFilesAsync(arquivos, process: !_settings.BypassProcessing, ct);
+                    Log(total == 0 ? "Nenhuma página válida no PDF." : $"{total} página(s) importadas do PDF; {_pages.Count} na lista.", total == 0);
+                });
+                return;
+            }
+
+            // Os PDFs podem ter paginação diferente: cada um vira imagens em sequência e depois
+            // são intercalados pareando pelo índice.
+            var pdfA = (await Dialogs.PickFiles(this, "PDF A — anversos (frente das folhas)")).FirstOrDefault();
+            if (pdfA == null) return;
+            var pdfB = (await Dialogs.PickFiles(this, "PDF B — versos (costas das folhas)")).FirstOrDefault();
+            if (pdfB == null) return;
+            if (string.Equals(pdfA, pdfB, StringComparison.OrdinalIgnoreCase))
+            {
+                await Dialogs.Info(this, "Abrir PDF", "Escolha dois arquivos diferentes para o lado A e o lado B.", true);
+                return;
+            }
+            var reverso = _settings.SideBReversed;
+            await RunBusy(async ct =>
+            {
+                var antes = _pages.Count;
+                // O lado ativo marca as páginas de cada PDF; A entra inteiro antes de B.
+                _activeSide = "A";
+                var na = await LoadFilesAsync([pdfA], process: !_settings.BypassProcessing, ct);
+                _activeSide = "B";
+                var nb = await LoadFilesAsync([pdfB], process: !_settings.BypassProcessing, ct);
+                _activeSide = "";
+                if (na == 0 || nb == 0)
+                {
+                    Log("Um dos PDFs não trouxe páginas — nada foi intercalado.", true);
+                    return;
+                }
+                Log($"PDF A: {na} página(s); PDF B: {nb} página(s). Intercalando...");
+                await InterleaveSidesAsync(silencioso: true);
+                Log($"Livro montado: {na} anverso(s) e {nb} verso(s) intercalados{(reverso ? " (lado B invertido)" : "")}; {_pages.Count - antes} página(s) adicionadas.");
+            });
+        }
+
         /// <summary>Carrega todas as imagens de uma pasta (imagens e PDF) e aplica o processamento.</summary>
         private async Task OpenFolderAsync()
         {
@@ -494,21 +550,19 @@ namespace ElbeBex.UI
             {
                 var settings = _settings;
                 var progressLog = Progress();
-                // Raw entries are reprocessed from their stored Mat. An entry loaded from a path
-                // may have no Mat, since Mat is dereferenced here without a check.
+                // Raw entries are reprocessed from their stored Mat, or reloaded from their file.
                 var result = new List<ProcessedPage>?[_raw.Count];
                 int done = 0;
                 var po = new ParallelOptions { CancellationToken = ct, MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount - 1) };
                 await Parallel.ForEachAsync(Enumerable.Range(0, _raw.Count), po, async (i, _) =>
                 {
-                    var item = _raw[i];
-                    result[i] = ScanPipeline.Process(item.Mat!, -1, settings, progressLog);
+                    result[i] = ReprocessSource(i, settings, progressLog);
                     SetProgress(Interlocked.Increment(ref done), _raw.Count);
                     await Task.CompletedTask;
                 });
                 // Existing pages, including manual edits, are replaced only after every image has
                 // been processed successfully; a cancel leaves the list untouched.
-                _pages.Clear();
+                ClearPagesKeepUndo();
                 foreach (var r in result)
                     if (r != null)
                         foreach (var p in r) AppendPage(p);
@@ -534,13 +588,7 @@ namespace ElbeBex.UI
             // assigned further down before Work is called.
             async Task Work(CancellationToken ct)
             {
-                await Task.Run(() =>
-                {
-                    if (format == OutputFormat.Pdf)
-                        OutputWriter.WritePdf(snapshot, folder, baseName, _settings.DigitalSignatureFormat, progressSave);
-                    else
-                        OutputWriter.WriteJpegs(snapshot, folder, baseName, _settings.JpegQuality, progressSave);
-                }, ct);
+                await Task.Run(() => OutputWriter.Save(snapshot, _settings, folder, baseName, format, progressSave, ct), ct);
                 if (ask) Log($"{_pages.Count} página(s) salvas em {folder}.");
             }
 

@@ -1,8 +1,10 @@
 using System;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -12,6 +14,37 @@ namespace ElbeBex.UI;
 
 public partial class MainWindow : Window
 {
+    // Controls named in BuildLayout that the code uses; InitializeComponent fills each from the name scope.
+    private Button btnUpdate = null!, btnSaveJpg = null!, btnSavePdf = null!, btnLibrary = null!, btnSaveBook = null!, btnCloseBook = null!,
+        btnScan = null!, btnImport = null!, btnOpenFolder = null!, btnOpenPdf = null!, btnReprocess = null!, btnCancel = null!, btnClear = null!,
+        btnSync = null!, btnLicense = null!, btnToolbarToggle = null!, btnWatch = null!, btnWatchTest = null!, btnSideA = null!, btnSideB = null!,
+        btnSideOff = null!, btnInterleave = null!, btnBatchStart = null!, btnOut = null!, btnUndo = null!, btnRedo = null!, btnCrop = null!,
+        btnCropStraight = null!, btnCropApply = null!, btnCropApplySel = null!, btnCropCancel = null!, btnSplitV = null!, btnSplitH = null!,
+        btnRotL = null!, btnRotR = null!, btnUp = null!, btnDown = null!, btnDuplicate = null!, btnDelete = null!, btnDigitize = null!,
+        btnEnhance = null!, btnDewarp = null!, btnTrimContent = null!, btnBlank = null!, btnZoomOut = null!, btnZoomIn = null!, btnZoomFit = null!,
+        btnZoom100 = null!, btnEditToggle = null!;
+    private TextBlock lblVersion = null!, lblBook = null!, lblSides = null!, lblZoom = null!, lblPageInfo = null!, lblCount = null!,
+        lblStatusIcon = null!, lblStatus = null!, lblPercent = null!;
+    private CheckBox chkWatchSub = null!, chkImportExisting = null!, chkContinuous = null!, chkDeleteWatched = null!, chkSideBRev = null!,
+        chkBatchSub = null!, chkBatchProcess = null!, chkBatchAutoSave = null!, chkBypass = null!, chkAutoCrop = null!, chkPerspective = null!,
+        chkDeskew = null!, chkTrim = null!, chkLight = null!, chkGutter = null!, chkAskWhere = null!;
+    private ComboBox cbBatch = null!, cbBatchSplit = null!, cbBatchFormat = null!, cbPageMode = null!, cbColor = null!;
+    private NumericUpDown nudTrimMax = null!, nudMargin = null!, nudMinArea = null!, nudBlank = null!, nudQuality = null!;
+    private TextBox txtWatch = null!, txtOut = null!, txtPrefix = null!;
+    private Border bookBadge = null!, monitorBadge = null!;
+    private ScrollViewer toolbarScroll = null!, editScroll = null!;
+    private ContentControl previewHost = null!;
+    private ListBox thumbs = null!;
+    private ProgressBar progress = null!;
+
+    private void InitializeComponent()
+    {
+        BuildLayout();
+        var scope = NameScope.GetNameScope(this)!;
+        foreach (var f in typeof(MainWindow).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+            if (scope.Find(f.Name) is { } c && f.FieldType.IsInstanceOfType(c)) f.SetValue(this, c);
+    }
+
     /// <summary>
     /// Builds the whole window tree in code. Every control that handlers look up by name goes
     /// through Named, so it is registered in one NameScope that is attached to the window at the
@@ -563,7 +596,14 @@ public partial class MainWindow : Window
         ScrollViewer.SetVerticalScrollBarVisibility(thumbs, ScrollBarVisibility.Visible);
         // Every item is built from the same template, which is passed a null argument; the data
         // context supplies the page.
-        thumbs.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_1(null!));
+        thumbs.ItemTemplate = new FuncDataTemplate<object>((_, _) => new StackPanel
+        {
+            Children =
+            {
+                new Image { Width = ElbeBex.Processing.ProcessedPage.ThumbW, Height = ElbeBex.Processing.ProcessedPage.ThumbH, [!Image.SourceProperty] = new Binding(nameof(PageItem.Thumb)) },
+                new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, [!TextBlock.TextProperty] = new Binding(nameof(PageItem.Label)) }
+            }
+        });
         thumbsGrid.Children.Add(thumbs);
 
         // Status bar

@@ -34,7 +34,7 @@ public partial class MainWindow
         if (sideA.Count != sideB.Count && !silencioso &&
             !await Dialogs.Confirm(this, "Quantidades diferentes",
                 $"Lado A: {sideA.Count} página(s); lado B: {sideB.Count}. Intercalar mesmo assim? (excedentes vão para o final)",
-                yesLabel: "Sim", noLabel: "Não"))
+                "Sim", "Não"))
             return;
 
         PushUndo();
@@ -99,12 +99,11 @@ public partial class MainWindow
                     }, ct);
                     result.Add(first);
                     result.Add(second);
-                    // The source page is disposed as soon as its halves exist. If the loop is
-                    // cancelled later, _pages still holds the pages already disposed while the
-                    // undo snapshot still refers to them.
-                    src.Dispose();
                     SetProgress(i + 1, n);
                 }
+                // The source pages are released only once every half exists, so a cancel leaves
+                // _pages whole.
+                foreach (var p in _pages) p.Dispose();
                 _pages.Clear();
                 _pages.AddRange(result);
                 RefreshThumbs();
@@ -227,25 +226,15 @@ public partial class MainWindow
     {
         await RunBusy(async ct =>
         {
-            var loaded = await Task.Run(() =>
-            {
-                var list = new List<ProcessedPage>();
-                int i = 0;
-                foreach (var bp in book.Pages)
-                {
-                    ct.ThrowIfCancellationRequested();
-                    list.Add(ProcessedPage.FromFile(BookStore.Resolve(book, bp), i++, bp));
-                }
-                return list;
-            }, ct);
+            var loaded = await Task.Run(() => BookStore.LoadPages(book), ct);
             // The book and pages are swapped only after every file has loaded. A failure or
             // cancellation while loading leaves the current book untouched.
             _book = book;
-            _dirty = false;
             ClearPages(); // fecha o livro anterior
             _pages.AddRange(loaded);
             ClearUndo();
             RefreshThumbs();
+            _dirty = false;
             UpdateBookUi();
             SetProgress(-1);
             Log($"Aberto: {book.Title} — {loaded.Count} página(s).");
@@ -292,7 +281,7 @@ public partial class MainWindow
         {
             var ans = await Dialogs.YesNoCancel(this, "Fechar livro",
                 "Gravar as alterações em " + _book.Title + " antes de fechar?",
-                yesLabel: "Sim", noLabel: "Não");
+                "Sim", "Não");
             if (ans == Answer.Cancel) return false;
             // A failed save counts as cancelling, so the book stays open with its changes.
             if (ans == Answer.Yes && !await SaveBookAsync()) return false;
@@ -387,7 +376,7 @@ public partial class MainWindow
             SetProgress(-1);
             Log($"Sincronização de {book.Title} falhou: {ex.Message}", error: true);
             if (force)
-                await Dialogs.Info(this, "Falha ao sincronizar", ex.Message, error: true);
+                await Dialogs.Info(this, "Falha ao sincronizar", ex.Message, isError: true);
         }
     }
 

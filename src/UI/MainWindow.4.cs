@@ -151,9 +151,8 @@ public partial class MainWindow : Avalonia.Controls.Window
     }
 
     /// <summary>Grava as páginas no livro e, se possível, agenda o envio.</summary>
-    private async Task SaveBookAsync(Book book, List<ProcessedPage> snapshot, CancellationToken ct)
+    private async Task PersistBookAsync(Book book, List<ProcessedPage> snapshot, IProgress<(int, int)> ps, CancellationToken ct)
     {
-        var ps = new Progress<(int, int)>(p => SetProgress(p.Item1, p.Item2));
         Log($"Gravando {snapshot.Count} página(s) em {book.Title}...", false);
         await Task.Run(() => BookStore.SavePages(book, snapshot, ps), ct);
         // The book is marked clean only after SavePages returns; if it throws, unsaved changes are

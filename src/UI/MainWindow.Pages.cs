@@ -241,7 +241,7 @@ public partial class MainWindow
             $"Aplicar a TODAS as {_pages.Count} páginas?\n\nNão = apenas as {idx.Count} selecionadas.", "Todas", "Selecionadas");
         var conf = await Dialogs.AskNumber(this, "Nato-digital",
             "Confiança mínima do OCR para digitar a palavra (%):",
-            50, 99, _settings.DigitizeMinConfidence, "Abaixo disso, o recorte original da palavra é colado — o documento nunca exibe texto inventado.");
+            50, 99, (int)_settings.DigitizeMinConfidence, "Abaixo disso, o recorte original da palavra é colado — o documento nunca exibe texto inventado.");
         if (conf == null) return;
         var keep = await Dialogs.Confirm(this, "Nato-digital",
             "Colar assinaturas, carimbos e anotações à mão recortados do original?",
@@ -275,31 +275,7 @@ public partial class MainWindow
         PushUndo();
         // The current page is noted before the loop so the view can return to it afterwards.
         var cur = SelectedIndex;
-        var done = 0;
-        var typed = 0;
-        var kept = 0;
-        await RunBusy(async ct =>
-        {
-            foreach (var i in targets)
-            {
-                ct.ThrowIfCancellationRequested();
-                var pg = _pages[i];
-                var st = await Task.Run(() =>
-                {
-                    using var img = pg.GetImage();
-                    // i + 1 is passed as the 1-based page number.
-                    return Digitize.Process(img, opts, i + 1, ct);
-                }, ct);
-                pg.SetImage(st.Image);
-                // Lines minus kept crops gives the lines that were re-typed.
-                typed += st.Lines - st.Kept;
-                kept += st.Kept;
-                SetProgress(++done, targets.Count);
-            }
-            RefreshThumbs(cur);
-            SetProgress(-1, 0);
-            Log($"Nato-digital: {done} página(s) processada(s) — {typed} linha(s) digitada(s), {kept} recorte(s) do original.", false);
-        });
+        await RunBusy(ct => DigitizeAsync(targets, useGemini, opts, cur, ct));
     }
 
     /// <summary>Full-page "improve text" control: lift faint ink, deepen the letters, edge

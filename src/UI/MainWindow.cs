@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using SysPath = System.IO.Path;
 using Avalonia.Layout;
@@ -20,6 +21,7 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using ElbeBex.Library;
 using ElbeBex.Processing;
+using ElbeBex.Scanning;
 
 namespace ElbeBex.UI
 {
@@ -182,6 +184,162 @@ namespace ElbeBex.UI
             chkAskWhere.IsChecked = s.AskWhereToSave;
             _loadingUi = false;
             UpdateProcessingControls();
+        }
+
+        /// <summary>Liga cada controle à ação que já existe para ele.</summary>
+        private void Wire()
+        {
+            // While the folder is watched, the Scan button is the one that stops the watch loop.
+            btnScan.Click += async (_, _) => { if (_monitoring) _cts?.Cancel(); else await ScanAsync(); };
+            btnCancel.Click += (_, _) => _cts?.Cancel();
+            btnImport.Click += async (_, _) =>
+            {
+                var files = await Dialogs.PickFiles(this, "Importar imagens ou PDF");
+                if (files.Count > 0) await ImportFilesAsync(files);
+            };
+            btnOpenFolder.Click += async (_, _) => await OpenFolderAsync();
+            btnOpenPdf.Click += async (_, _) => await OpenPdfAsync();
+            btnReprocess.Click += async (_, _) => await ReprocessAsync();
+            btnBatchStart.Click += async (_, _) => await BatchSplitAsync();
+            btnSaveJpg.Click += async (_, _) => await SavePagesAsync(OutputFormat.Jpeg, chkAskWhere.IsChecked == true);
+            btnSavePdf.Click += async (_, _) => await SavePagesAsync(OutputFormat.Pdf, chkAskWhere.IsChecked == true);
+            btnClear.Click += (_, _) => { ClearPages(); ClearUndo(); };
+            btnLibrary.Click += async (_, _) => await OpenLibraryAsync();
+            btnSync.Click += async (_, _) =>
+            {
+                var w = new SyncWindow(_settings);
+                await w.ShowDialog(this);
+                if (w.SyncAllRequested) await SyncAllBooksAsync();
+            };
+            btnLicense.Click += async (_, _) => await AbrirLicencaAsync(null);
+            btnSaveBook.Click += async (_, _) => await SaveBookAsync();
+            btnCloseBook.Click += async (_, _) => await CloseBookAsync();
+            btnWatch.Click += async (_, _) => { if (await Dialogs.PickFolder(this, "Pasta monitorada", txtWatch.Text) is { } f) txtWatch.Text = f; };
+            btnOut.Click += async (_, _) => { if (await Dialogs.PickFolder(this, "Pasta de saída", txtOut.Text) is { } f) txtOut.Text = f; };
+            btnWatchTest.Click += async (_, _) =>
+            {
+                UiToSettings();
+                await Dialogs.Info(this, "Pasta monitorada", FolderWatchScanSource.Diagnose(_settings));
+            };
+            btnSideA.Click += (_, _) => SetSide("A");
+            btnSideB.Click += (_, _) => SetSide("B");
+            btnSideOff.Click += (_, _) => SetSide("");
+            btnInterleave.Click += async (_, _) => await InterleaveSidesAsync();
+            btnUndo.Click += (_, _) => Undo();
+            btnRedo.Click += (_, _) => Redo();
+            btnCrop.Click += (_, _) => StartCrop();
+            btnCropApply.Click += (_, _) => ApplyCrop();
+            btnCropApplySel.Click += async (_, _) => await ApplyCropToManyAsync(true);
+            btnCropCancel.Click += (_, _) => SetCropMode(CropKind.None);
+            btnCropStraight.Click += (_, _) => preview.StraightenEdges();
+            preview.SelectionChanged += (_, _) => btnCropApply.IsEnabled = btnCropApplySel.IsEnabled = preview.HasSelection;
+            btnZoomIn.Click += (_, _) => preview.ZoomStep(true);
+            btnZoomOut.Click += (_, _) => preview.ZoomStep(false);
+            btnZoomFit.Click += (_, _) => preview.ZoomFit();
+            btnZoom100.Click += (_, _) => preview.ZoomTo(1);
+            preview.ZoomChanged += (_, _) => lblZoom.Text = preview.Zoom > 0 ? $"{preview.Zoom * 100:0}%" : "ajustado";
+            btnSplitV.Click += (_, _) => SplitSelected(true);
+            btnSplitH.Click += (_, _) => SplitSelected(false);
+            btnRotL.Click += (_, _) => RotateSelected(false);
+            btnRotR.Click += (_, _) => RotateSelected(true);
+            btnUp.Click += (_, _) => MoveSelected(-1);
+            btnDown.Click += (_, _) => MoveSelected(1);
+            btnDuplicate.Click += (_, _) => DuplicateSelected();
+            btnDelete.Click += (_, _) => DeleteSelected();
+            btnBlank.Click += async (_, _) => await RemoveBlankPagesAsync();
+            btnTrimContent.Click += async (_, _) => await TrimToContentAsync();
+            btnDewarp.Click += async (_, _) => await DewarpAsync();
+            btnEnhance.Click += async (_, _) => await EnhanceTextAsync();
+            btnDigitize.Click += async (_, _) => await DigitizeAsync();
+            chkBypass.IsCheckedChanged += (_, _) => UpdateProcessingControls();
+            thumbs.SelectionChanged += (_, _) => { ShowSelected(); UpdateEditButtons(); };
+
+            MenuItem Item(string header, Action act, string? keys = null)
+            {
+                var m = new MenuItem { Header = header, InputGesture = keys != null ? KeyGesture.Parse(keys) : null };
+                m.Click += (_, _) => act();
+                return m;
+            }
+            thumbs.ContextMenu = new ContextMenu
+            {
+                ItemsSource = new[]
+                {
+                    Item("Duplicar", DuplicateSelected, "Ctrl+D"),
+                    Item("Exportar (JPG ou PDF)...", async () => await ExportSelectedAsync()),
+                    Item("Mover para a página nº...", async () => await MoveSelectedToPromptAsync()),
+                    Item("Excluir", DeleteSelected, "Delete")
+                }
+            };
+            // ⌘ on the Mac, Ctrl elsewhere, as the buttons' tips say. Keys a text box uses arrive
+            // here already handled, so they never reach the pages.
+            KeyDown += (_, e) =>
+            {
+                var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
+                if (ctrl && e.Key == Key.Z) Undo();
+                else if (ctrl && e.Key == Key.D) DuplicateSelected();
+                else if (e.Key == Key.Delete && btnDelete.IsEnabled) DeleteSelected();
+            };
+        }
+
+        // ---------------------------------------------------------------- Páginas
+
+        private List<int> SelectedIndices => thumbs.Selection.SelectedIndexes.OrderBy(x => x).ToList();
+
+        private void AppendPage(ProcessedPage pg)
+        {
+            // An empty side means big-book mode is off, so the page keeps the side it already had.
+            if (_activeSide != "") pg.Side = _activeSide;
+            _dirty = true;
+            _pages.Add(pg);
+            _items.Add(new PageItem(pg, PageLabel(_pages.Count - 1)) { Index = _pages.Count - 1 });
+            lblCount.Text = _pages.Count == 1 ? "1 página" : $"{_pages.Count} páginas";
+            UpdateSideLabel();
+            if (_book != null) UpdateBookUi();
+        }
+
+        /// <summary>"Página N" and, in big-book mode, the side mark counted on that side, e.g. "Página 3  [A2]".</summary>
+        private string PageLabel(int i)
+        {
+            var p = _pages[i];
+            return p.Side == "" ? $"Página {i + 1}" : $"Página {i + 1}  [{p.Side}{_pages.Take(i + 1).Count(q => q.Side == p.Side)}]";
+        }
+
+        private void SelectPage(int index)
+        {
+            if (index < 0 || index >= _pages.Count) return;
+            thumbs.SelectedIndex = index;
+            thumbs.ScrollIntoView(index);
+            UpdateEditButtons();
+        }
+
+        /// <summary>Redesenha miniaturas, contagem e páginas sem reprocessar nada.</summary>
+        private void RefreshThumbs(int select = -1)
+        {
+            // Any redraw marks the book as changed, since it follows reorders, deletions and edits.
+            _dirty = true;
+            _items.Clear();
+            for (int i = 0; i < _pages.Count; i++) _items.Add(new PageItem(_pages[i], PageLabel(i)) { Index = i });
+            lblCount.Text = _pages.Count == 1 ? "1 página" : $"{_pages.Count} páginas";
+            UpdateSideLabel();
+            if (_book != null) UpdateBookUi();
+            // Rebuilding the list drops the selection; selecting again shows the page through SelectionChanged.
+            if (select >= 0 && select < _pages.Count) SelectPage(select);
+            else { ShowSelected(); UpdateEditButtons(); }
+        }
+
+        /// <summary>Mostra a página selecionada na pré-visualização.</summary>
+        private void ShowSelected()
+        {
+            var idx = SelectedIndex;
+            // The canvas disposes the bitmap it held when it is given another.
+            if (idx >= 0 && idx < _pages.Count)
+            {
+                using var ms = new MemoryStream(_pages[idx].EncodedData);
+                preview.Image = new Bitmap(ms);
+            }
+            else preview.Image = null!;
+            // A crop in progress belongs to the previous page, so changing the selection leaves crop mode.
+            if (preview.CropMode) SetCropMode(CropKind.None);
         }
     }
 }

@@ -10,6 +10,8 @@ public sealed class PageItem
     public ProcessedPage Page { get; }
     public Bitmap? Thumb { get; }
     public string Label { get; }
+    /// <summary>Position of the page in the window's page list.</summary>
+    public int Index { get; init; }
 
     public PageItem(ProcessedPage p, string label)
     {

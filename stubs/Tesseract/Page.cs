@@ -1,0 +1,25 @@
+// Stand-in for the Tesseract .NET wrapper: the page an engine was given, read by Debian's libtesseract.
+namespace Tesseract;
+
+public sealed class Page : IDisposable
+{
+    readonly IntPtr _api;
+
+    internal Page(IntPtr api) => _api = api;
+
+    /// <summary>Recognises the page and walks its results.</summary>
+    public ResultIterator GetIterator()
+    {
+        if (Native.TessBaseAPIRecognize(_api, IntPtr.Zero) != 0) throw new InvalidOperationException("Falha no reconhecimento.");
+        return new ResultIterator(Native.TessBaseAPIGetIterator(_api));
+    }
+
+    /// <summary>Orientation of the text in degrees (0/90/180/270) and its confidence, from the osd data.</summary>
+    public void DetectBestOrientation(out int orientation, out float confidence)
+    {
+        if (Native.TessBaseAPIDetectOrientationScript(_api, out orientation, out confidence, out _, out _) == 0)
+            throw new InvalidOperationException("Orientação não detectada.");
+    }
+
+    public void Dispose() => Native.TessBaseAPIClear(_api);
+}
