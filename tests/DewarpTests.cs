@@ -20,7 +20,7 @@ public class DewarpTests
 
     /// <summary>Folha branca com linhas de texto justificadas, curvada por um remapeamento (a linha desce
     /// <paramref name="bow"/> px no meio) e girada de <paramref name="tilt"/> rad.</summary>
-    internal static Mat Page(double bow = 0, double tilt = 0, int w = 650, int h = 850)
+    internal static Mat Page(double bow = 0, double tilt = 0, int w = 1300, int h = 1700)
     {
         var flat = new Mat(h, w, MatType.CV_8UC3, Scalar.All(255));
         var rnd = new Random(7);
@@ -63,15 +63,16 @@ public class DewarpTests
         return ink;
     }
 
-    /// <summary>Quanto as linhas de texto sobem e descem: mediana, entre as linhas, da distância entre o
-    /// centro de tinta mais alto e o mais baixo ao longo da linha (faixas de 50 px).</summary>
-    static double Bow(Mat img)
+    /// <summary>Quanto as linhas de texto sobem e descem (mediana, entre as linhas, da distância entre o
+    /// centro de tinta mais alto e o mais baixo ao longo da linha, em faixas de 50 px) e quanto o início
+    /// delas varia de uma linha para outra.</summary>
+    static (double bow, int lefts) Lines(Mat img)
     {
         using var ink = Ink(img);
         using var bar = new Mat(); using var lab = new Mat(); using var st = new Mat(); using var ce = new Mat();
         using (var k = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(45, 3))) Cv2.MorphologyEx(ink, bar, MorphTypes.Close, k);
         int n = Cv2.ConnectedComponentsWithStats(bar, lab, st, ce);
-        var bows = new List<double>();
+        var bows = new List<double>(); var lefts = new List<int>();
         for (int i = 1; i < n; i++)
         {
             int x0 = st.At<int>(i, 0), y0 = st.At<int>(i, 1), w = st.At<int>(i, 2), h = st.At<int>(i, 3);
@@ -85,11 +86,13 @@ public class DewarpTests
                         if (lab.At<int>(y, x) == i && ink.At<byte>(y, x) != 0) { s += y; c++; }
                 if (c > 20) cs.Add(s / c);
             }
-            if (cs.Count >= 4) bows.Add(cs.Max() - cs.Min());
+            if (cs.Count >= 4) { bows.Add(cs.Max() - cs.Min()); lefts.Add(x0); }
         }
         Assert.True(bows.Count >= 5, "linhas de texto medidas: " + bows.Count);
-        return bows.Order().ElementAt(bows.Count / 2);
+        return (bows.Order().ElementAt(bows.Count / 2), lefts.Max() - lefts.Min());
     }
+
+    static double Bow(Mat img) => Lines(img).bow;
 
     // ---- a janela principal ----
 
@@ -111,8 +114,8 @@ public class DewarpTests
     {
         var d = await Dialog(w);
         bool Ready() => d.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.EndsWith(" s)") == true);
-        for (int i = 0; i < 1200 && !Ready(); i++) await Task.Delay(50);
-        Assert.True(Ready());
+        for (int i = 0; i < 3600 && !Ready(); i++) await Task.Delay(50);
+        Assert.True(Ready(), string.Join(" | ", d.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)));
         return d;
     }
 
@@ -123,7 +126,7 @@ public class DewarpTests
     [AvaloniaFact]
     public async Task FlattenStraightensACurvedPageAndUndoBringsItBack()
     {
-        using var curved = Page(bow: 18);
+        using var curved = Page(bow: 30);
         double before = Bow(curved);
         var w = await OpenWith(curved.Clone());
         var original = Pages(w)[0].EncodedData;
@@ -150,8 +153,8 @@ public class DewarpTests
         await Preview(w);
         await Press(w, "Aplicar nesta página");
         var p = Pages(w)[0];
-        Assert.InRange(p.Width, 630, 670);
-        Assert.InRange(p.Height, 830, 870);
+        Assert.InRange(p.Width, 1270, 1330);
+        Assert.InRange(p.Height, 1670, 1730);
         using var img = p.GetImage();
         using var ink = Ink(img);
         foreach (var edge in new[] { new Rect(0, 0, img.Width, 3), new Rect(0, img.Height - 3, img.Width, 3), new Rect(0, 0, 3, img.Height), new Rect(img.Width - 3, 0, 3, img.Height) })
@@ -201,7 +204,7 @@ public class DewarpTests
     public void TheCheckMeasuresTheBaselinesAndAFlatPageIsLeftAlone()
     {
         using var flat = Page();
-        using var curved = Page(bow: 18);
+        using var curved = Page(bow: 30);
         var cf = Dewarper.Check(flat); cf.Image!.Dispose();
         var cc = Dewarper.Check(curved); cc.Image!.Dispose();
         Assert.True(cf.CheckedLines >= 5 && cf.LineDeviation <= Dewarper.MaxLineDeviation);
@@ -218,16 +221,10 @@ public class DewarpTests
         using var tilted = Page(tilt: 0.03);
         var r = Dewarper.Flatten(tilted);
         Assert.Equal(Dewarper.Outcome.Ok, r.Status);
-        Assert.True(Bow(r.Image!) < Bow(tilted) / 3);
-        // a primeira letra de cada linha: o x dela quase não muda de cima a baixo
-        using var ink = Ink(r.Image!);
-        var lefts = Enumerable.Range(0, ink.Rows).Select(y => Enumerable.Range(0, ink.Cols / 3).FirstOrDefault(x => ink.At<byte>(y, x) != 0, -1))
-            .Where(x => x >= 0).ToList();
-        Assert.True(lefts.Count > 200);
-        Assert.InRange(Percentile(lefts, 0.9) - Percentile(lefts, 0.1), 0, 8);
+        var (before, after) = (Lines(tilted), Lines(r.Image!));
+        Assert.True(after.bow < before.bow / 3);
+        Assert.True(before.lefts > 30 && after.lefts <= 6, $"início das linhas: {before.lefts} → {after.lefts} px");
     }
-
-    static int Percentile(List<int> v, double q) => v.Order().ElementAt((int)(q * (v.Count - 1)));
 
     [Fact]
     public void EachTextSettingMovesThePageItsOwnWay()

@@ -45,10 +45,10 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
     internal static void TempUserConfig() =>
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("elbebex-config-").FullName);
 
-    Settings Logged()
+    async Task<Settings> Logged()
     {
         var s = new Settings { SyncUrl = srv.Url, SyncApiKey = SyncServerFixture.Key, Projects = [new Project { Cns = SyncServerFixture.Cns }] };
-        s.SyncToken = new SyncClient(s).LoginAsync(SyncServerFixture.User, SyncServerFixture.Password, SyncServerFixture.Code, default).Result.Token;
+        s.SyncToken = (await new SyncClient(s).LoginAsync(SyncServerFixture.User, SyncServerFixture.Password, SyncServerFixture.Code, default)).Token;
         return s;
     }
 
@@ -110,7 +110,7 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
     [AvaloniaFact]
     public async Task LogoutClearsTheTokenHereAndOnTheServer()
     {
-        var s = Logged();
+        var s = await Logged();
         var token = s.SyncToken;
 
         await Click(Btn(new SyncWindow(s), "Sair"), () => !s.IsLoggedIn);
@@ -123,7 +123,7 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
     [Fact]
     public async Task SavedBookIsOnTheServerWithAllItsPages()
     {
-        var client = new SyncClient(Logged());
+        var client = new SyncClient(await Logged());
         var b = SavedBook(3);
 
         Assert.Equal((3, 3), await client.SyncBookAsync(b, null, null));
@@ -139,7 +139,7 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
     [Fact]
     public async Task ServerBookNotHereDownloadsWithItsPages()
     {
-        var client = new SyncClient(Logged());
+        var client = new SyncClient(await Logged());
         var sent = SavedBook(2);
         await client.SyncBookAsync(sent, null, null);
         BookStore.Delete(sent);
@@ -157,7 +157,7 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
     [Fact]
     public async Task DeleteRemovesTheBookOnTheServer()
     {
-        var client = new SyncClient(Logged());
+        var client = new SyncClient(await Logged());
         var b = SavedBook(1);
         await client.SyncBookAsync(b, null, null);
 
@@ -172,7 +172,7 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
     [Fact]
     public async Task WrongApiKeyAndBookOutsideTheProjectsAreRefused()
     {
-        var s = Logged();
+        var s = await Logged();
         var outside = SavedBook(1, "999999");
         await Assert.ThrowsAsync<InvalidOperationException>(() => new SyncClient(s).SyncBookAsync(outside, null, null));
         Assert.False(Directory.Exists(Path.Combine(srv.Data, "livros", "999999")));
@@ -187,7 +187,7 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
     [Fact]
     public async Task CorruptedPageDownloadIsRejected()
     {
-        var client = new SyncClient(Logged());
+        var client = new SyncClient(await Logged());
         var b = SavedBook(1);
         await client.SyncBookAsync(b, null, null);
         var hash = Sha(b, b.Pages[0]);

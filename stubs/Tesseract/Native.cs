@@ -17,9 +17,18 @@ internal static class Native
 
     [ModuleInitializer]
     internal static void Init() => NativeLibrary.SetDllImportResolver(typeof(Native).Assembly, (name, _, _) =>
-        name is Tess or Lept ? (_lib != IntPtr.Zero ? _lib : _lib = dlmopen(-1 /* LM_ID_NEWLM */, Tess, 2 /* RTLD_NOW */)) : IntPtr.Zero);
+        name is Tess or Lept ? (_lib != IntPtr.Zero ? _lib : _lib = Load()) : IntPtr.Zero);
+
+    static IntPtr Load()
+    {
+        // libtesseract's OpenMP threads spin while they wait: on a busy machine a page then takes minutes.
+        // One thread reads it in well under a second (unless OMP_THREAD_LIMIT is already set).
+        setenv("OMP_THREAD_LIMIT", "1", 0);
+        return dlmopen(-1 /* LM_ID_NEWLM */, Tess, 2 /* RTLD_NOW */);
+    }
 
     [DllImport("libc.so.6")] static extern IntPtr dlmopen(long lmid, string file, int mode);
+    [DllImport("libc.so.6")] static extern int setenv(string name, string value, int overwrite);
 
     [DllImport(Tess)] public static extern IntPtr TessBaseAPICreate();
     [DllImport(Tess)] public static extern void TessBaseAPIDelete(IntPtr api);
