@@ -139,13 +139,13 @@ public class LibraryTests
         Assert.Contains(BookStore.ListAll(), x => x.Id == b.Id);
     }
 
-    static List<TextBox> Boxes(BookEditWindow w)
+    internal static List<TextBox> Boxes(BookEditWindow w)
     {
         w.Show();
         return w.GetVisualDescendants().OfType<TextBox>().Where(t => t.FindAncestorOfType<ComboBox>() == null).ToList();
     }
 
-    static void Click(BookEditWindow w, string text) =>
+    internal static void Click(BookEditWindow w, string text) =>
         w.GetVisualDescendants().OfType<Button>().First(b => (b.Content as string) == text)
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 }

@@ -66,9 +66,6 @@ public class MainWindowTests
         Assert.False(Get<Button>(w, "btnCancel").IsEnabled);
     }
 
-    static Task Call(MainWindow w, string method, params object?[] args) =>
-        (Task)typeof(MainWindow).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, args)!;
-
     static T Field<T>(MainWindow w, string name) =>
         (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(w)!;
 
@@ -97,9 +94,7 @@ public class MainWindowTests
     }
 
     /// <summary>Só a folha, endireitada: nada do fundo escuro sobra nos cantos, e o tamanho é o da folha desenhada.</summary>
-    static void AssertCroppedPage(Mat page) => AssertCroppedPage(page, 760);
-
-    static void AssertCroppedPage(Mat page, int width)
+    static void AssertCroppedPage(Mat page, int width = 760)
     {
         Assert.InRange(page.Width, 0.85 * width, 1.05 * width);
         Assert.InRange(page.Height, 0.85 * 1000, 1.05 * 1000);
@@ -138,9 +133,8 @@ public class MainWindowTests
         Assert.All(items, i => Assert.NotNull(i.Thumb));
         Assert.Equal("2 páginas", Get<TextBlock>(w, "lblCount").Text);
         Assert.All(items, i => AssertCroppedPage(i.Page.GetImage()));
-        await Task.Delay(300);
+        await Task.Delay(300); // o andamento que os trabalhadores mandaram chega antes do fim, não depois
         Assert.Equal("", Get<TextBlock>(w, "lblPercent").Text);
-        w.CaptureRenderedFrame()?.Save("/tmp/mainA_import.png");
     }
 
     [AvaloniaFact]

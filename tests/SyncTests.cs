@@ -53,7 +53,7 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
     }
 
     // Livro gravado como a janela principal grava: páginas em BookStore.
-    static Book SavedBook(int pages, string cns = SyncServerFixture.Cns)
+    internal static Book SavedBook(int pages, string cns = SyncServerFixture.Cns)
     {
         var b = new Book { Type = BookType.Casamento, Number = Random.Shared.Next(1, 100000), Sheets = 2, Year = 1990, Cns = cns };
         BookStore.SavePages(b, Enumerable.Range(0, pages).Select(i =>
@@ -64,16 +64,16 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
         return b;
     }
 
-    static string Sha(Book b, BookPage p) =>
+    internal static string Sha(Book b, BookPage p) =>
         Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(BookStore.FolderOf(b), p.File)))).ToLowerInvariant();
 
-    static Button Btn(Avalonia.Controls.Window w, string text)
+    internal static Button Btn(Avalonia.Controls.Window w, string text)
     {
         w.Show();
         return w.GetVisualDescendants().OfType<Button>().First(b => (b.Content as string) == text);
     }
 
-    static async Task Click(Button b, Func<bool> done)
+    internal static async Task Click(Button b, Func<bool> done)
     {
         b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         for (int i = 0; i < 500 && !done(); i++) await Task.Delay(20);

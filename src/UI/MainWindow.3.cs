@@ -219,7 +219,7 @@ public partial class MainWindow
             return;
         }
         if (!await CloseBookAsync()) return;
-        await LoadBookAsync(w.SelectedBook);
+        await RunBusy(ct => OpenBookAsync(w.SelectedBook, ct));
     }
 
     private async Task LoadBookAsync(Book book)
