@@ -447,7 +447,7 @@ public class EditTests
     public async Task CancellingTheBatchSplitLeavesThePagesWhole()
     {
         var dir = NewDir();
-        var w = await OpenWith(Enumerable.Range(1, 8).Select(i => Sheet(dir, i + ".png", 1200, 1600)).ToArray());
+        var w = await OpenWith(Enumerable.Range(1, 12).Select(i => Sheet(dir, i + ".png", 1200, 1600)).ToArray());
         var before = Pages(w).Select(p => p.EncodedData).ToList();
         Get<ComboBox>(w, "cbBatchSplit").SelectedIndex = (int)SplitMode.Vertical;
         Get<CheckBox>(w, "chkBatchAutoSave").IsChecked = false;

@@ -14,16 +14,6 @@ namespace ElbeBex.Tests;
 /// <summary>Biblioteca (issue 8): BookStore e BookEditWindow, numa pasta de dados temporária.</summary>
 public class LibraryTests
 {
-    /// <summary>BookStore e a licença ficam em LocalApplicationData, que no Linux vem de XDG_DATA_HOME:
-    /// apontado uma vez, para o processo todo, a uma pasta temporária, nenhum teste toca os dados do usuário.</summary>
-    [ModuleInitializer]
-    internal static void TempUserData()
-    {
-        var d = Directory.CreateTempSubdirectory("elbebex-data-").FullName;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", d);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(d, true);
-    }
-
     static Book NewBook(int number)
     {
         // Como LibraryWindow faz com um livro novo de BookEditWindow.

@@ -23,11 +23,6 @@ namespace ElbeBex.Tests;
 [Collection("settings.json")]
 public class MainWindowTests
 {
-    /// <summary>Settings mora em ApplicationData (XDG_CONFIG_HOME no Linux): uma pasta temporária.</summary>
-    [ModuleInitializer]
-    internal static void TempUserConfig() =>
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("elbebex-config-").FullName);
-
     /// <summary>Uma folha clara com linhas de texto, levemente girada, sobre fundo escuro.</summary>
     static string Photo(string dir, string name, double angle, int width = 760)
     {

@@ -40,11 +40,6 @@ public sealed class SyncServerFixture : IDisposable
 /// <summary>Sincronização (issue 9): SyncWindow e SyncClient contra o servidor substituto.</summary>
 public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
 {
-    /// <summary>Settings.Save grava em ApplicationData, que no Linux vem de XDG_CONFIG_HOME: uma pasta temporária.</summary>
-    [ModuleInitializer]
-    internal static void TempUserConfig() =>
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("elbebex-config-").FullName);
-
     async Task<Settings> Logged()
     {
         var s = new Settings { SyncUrl = srv.Url, SyncApiKey = SyncServerFixture.Key, Projects = [new Project { Cns = SyncServerFixture.Cns }] };
