@@ -187,7 +187,7 @@ public sealed class DewarpPagesWindow : Avalonia.Controls.Window
                     // writing to controls of a closed window.
                     if (_closed) return;
                     bar.Value = Math.Clamp(p, 0, 100); status.Text = s + "...";
-                }), ct), ct);
+                }, Avalonia.Threading.DispatcherPriority.Normal), ct), ct);
         // Stored so the Closed handler can chain disposal of the source after this run, even if it
         // is still in progress.
         _running = run;
