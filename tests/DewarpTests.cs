@@ -100,11 +100,7 @@ public class DewarpTests
     {
         var dir = NewDir();
         var files = pages.Select((p, i) => { var f = Path.Combine(dir, $"{i + 1}.png"); Cv2.ImWrite(f, p); p.Dispose(); return f; }).ToArray();
-        var w = Open();
-        Get<CheckBox>(w, "chkBypass").IsChecked = true;
-        Pickers.Answers.Enqueue(files);
-        Click(w, "btnImport");
-        await Idle(w);
+        var w = await EditTests.OpenWith(files);
         Get<ListBox>(w, "thumbs").Selection.Select(0);
         return w;
     }

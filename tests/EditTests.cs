@@ -49,7 +49,7 @@ public class EditTests
     }
 
     /// <summary>A janela com estas folhas importadas como vieram (sem tratamento).</summary>
-    static async Task<MainWindow> OpenWith(params string[] files)
+    internal static async Task<MainWindow> OpenWith(params string[] files)
     {
         var w = Open();
         Get<CheckBox>(w, "chkBypass").IsChecked = true;

@@ -15,6 +15,7 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Xunit;
+using static ElbeBex.Tests.EditTests;
 using Window = Avalonia.Controls.Window;
 
 namespace ElbeBex.Tests;
@@ -41,31 +42,6 @@ public class MainWindowTests
 
     static string NewDir() => Directory.CreateTempSubdirectory("elbebex-main-").FullName;
 
-    /// <summary>A janela, direto, com as configurações de fábrica.</summary>
-    static MainWindow Open()
-    {
-        new Settings { UpdateAutoCheck = false, UpdateBaseUrl = "http://127.0.0.1:9/", SyncUrl = "http://127.0.0.1:9" }.Save();
-        var w = new MainWindow();
-        w.Show();
-        return w;
-    }
-
-    static T Get<T>(Window w, string name) where T : Control => w.FindControl<T>(name)!;
-
-    static void Click(Window w, string name) => Get<Button>(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    /// <summary>Espera o trabalho em segundo plano da janela acabar (o botão Cancelar volta a apagar-se).</summary>
-    static async Task Idle(Window w)
-    {
-        for (int i = 0; i < 1200 && Get<Button>(w, "btnCancel").IsEnabled; i++) await Task.Delay(50);
-        Assert.False(Get<Button>(w, "btnCancel").IsEnabled);
-    }
-
-    static T Field<T>(MainWindow w, string name) =>
-        (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(w)!;
-
-    static string Status(Window w) => Get<TextBlock>(w, "lblStatus").Text ?? "";
-
     static List<PageItem> Items(Window w) => Get<ListBox>(w, "thumbs").Items.Cast<PageItem>().ToList();
 
     static async Task<MainWindow> OpenWithPhotos(int n)
@@ -77,15 +53,6 @@ public class MainWindowTests
         await Idle(w);
         Assert.Equal(n, Items(w).Count);
         return w;
-    }
-
-    /// <summary>Clica num botão do diálogo que a janela abriu por último.</summary>
-    static async Task Press(Window w, string label)
-    {
-        for (int i = 0; i < 200 && w.OwnedWindows.Count == 0; i++) await Task.Delay(20);
-        w.OwnedWindows[^1].GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == label)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Task.Delay(50);
     }
 
     /// <summary>Só a folha, endireitada: nada do fundo escuro sobra nos cantos, e o tamanho é o da folha desenhada.</summary>
