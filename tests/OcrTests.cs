@@ -1,14 +1,18 @@
 using System.Net;
 using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using ElbeBex.Processing;
 using ElbeBex.Services;
 using OpenCvSharp;
 using Xunit;
+using static ElbeBex.Tests.EditTests;
 
 namespace ElbeBex.Tests;
 
 /// <summary>Nato-digital (issue 7): Digitize e OcrOrientation pelo Tesseract (dados "por"/"osd" em Assets/tessdata),
 /// e o caminho do Gemini com uma resposta escrita aqui.</summary>
+[Collection("settings.json")]
 public class OcrTests
 {
     static readonly string[] Texto =
@@ -31,19 +35,26 @@ public class OcrTests
 
     // ---------------------------------------------------------------- Tesseract
 
-    [Fact]
-    public void PrintedPageComesBackTyped()
+    [AvaloniaFact]
+    public async Task NatoDigitalFromTheMainWindowTypesThePrintedPages()
     {
-        using var page = PrintedPage();
+        var dir = NewDir();
+        var files = new[] { "1.png", "2.png", "3.png" }.Select(f => Path.Combine(dir, f)).ToArray();
+        using (var page = PrintedPage()) { Cv2.ImWrite(files[0], page); Cv2.ImWrite(files[1], page); }
+        using (var blank = new Mat(1400, 1100, MatType.CV_8UC3, Scalar.White)) Cv2.ImWrite(files[2], blank);
+        var w = await OpenWith(files);
+        using var before = Pages(w)[0].GetImage();
 
-        var r = Digitize.Build(page, Opts(80));
+        Click(w, "btnDigitize");   // disponibilidade na thread da janela, páginas lidas em Task.Run
+        if (Get<ListBox>(w, "thumbs").Selection.Count < 3) await Press(w, "Todas");
+        await Press(w, "Mover");  // confiança mínima: 80 %
+        await Press(w, "Sim");
+        await Idle(w);
 
-        Assert.True(r.OcrAvailable);
-        Assert.Equal(Texto, r.PlainText.Split('\n'));
-        Assert.Equal(r.Words.Count, r.Typed);
-        Assert.Equal(0, r.Pasted);
-        Assert.Equal(page.Size(), r.Image!.Size());
-        Assert.True(Cv2.CountNonZero(r.Image.CvtColor(ColorConversionCodes.BGR2GRAY).LessThan(128)) > 0);
+        Assert.Equal("Nato-digital em 3 página(s): 44 palavra(s) digitada(s), 0 mantida(s) como imagem. Confira o resultado.", Status(w));
+        using var after = Pages(w)[0].GetImage();
+        Assert.Equal(before.Size(), after.Size());
+        Assert.True(Cv2.Norm(before, after, NormTypes.INF) > 0);   // o texto foi trocado pelo digitado
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 // Stand-in for the Tesseract .NET wrapper: the calls into Debian's libtesseract C API (tesseract/capi.h)
 // and leptonica (libtesseract5, liblept5).
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 
 namespace Tesseract;
@@ -13,7 +15,38 @@ internal static class Native
     // libtesseract goes into a link namespace of its own (dlmopen): OpenCvSharp's native library carries its
     // own libpng and binds the system libpng to it, which crashes libtesseract and leptonica in the shared one.
     // Leptonica comes in as libtesseract's dependency, so one handle serves both.
+    // The libc of that namespace sets up its per-thread state only on the thread that loaded it, and a call from
+    // any other thread crashes: so every call runs, through Run, on one thread of its own.
     static IntPtr _lib;
+    static readonly BlockingCollection<Action> Calls = new();
+    static readonly Thread Worker = StartWorker();
+
+    static Thread StartWorker()
+    {
+        var t = new Thread(() => { foreach (var call in Calls.GetConsumingEnumerable()) call(); }) { IsBackground = true, Name = "Tesseract" };
+        t.Start();
+        return t;
+    }
+
+    /// <summary>Runs <paramref name="f"/> on the library's thread and waits for it, whichever thread calls.</summary>
+    internal static T Run<T>(Func<T> f)
+    {
+        if (Thread.CurrentThread == Worker) return f();
+        T result = default!;
+        ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        Calls.Add(() =>
+        {
+            try { result = f(); }
+            catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        error?.Throw();
+        return result;
+    }
+
+    internal static void Run(Action a) => Run(() => { a(); return 0; });
 
     [ModuleInitializer]
     internal static void Init() => NativeLibrary.SetDllImportResolver(typeof(Native).Assembly, (name, _, _) =>

@@ -10,16 +10,19 @@ public sealed class Page : IDisposable
     /// <summary>Recognises the page and walks its results.</summary>
     public ResultIterator GetIterator()
     {
-        if (Native.TessBaseAPIRecognize(_api, IntPtr.Zero) != 0) throw new InvalidOperationException("Falha no reconhecimento.");
-        return new ResultIterator(Native.TessBaseAPIGetIterator(_api));
+        if (Native.Run(() => Native.TessBaseAPIRecognize(_api, IntPtr.Zero)) != 0) throw new InvalidOperationException("Falha no reconhecimento.");
+        return new ResultIterator(Native.Run(() => Native.TessBaseAPIGetIterator(_api)));
     }
 
     /// <summary>Orientation of the text in degrees (0/90/180/270) and its confidence, from the osd data.</summary>
     public void DetectBestOrientation(out int orientation, out float confidence)
     {
-        if (Native.TessBaseAPIDetectOrientationScript(_api, out orientation, out confidence, out _, out _) == 0)
+        int found;
+        (found, orientation, confidence) = Native.Run(() =>
+            (Native.TessBaseAPIDetectOrientationScript(_api, out int o, out float c, out _, out _), o, c));
+        if (found == 0)
             throw new InvalidOperationException("Orientação não detectada.");
     }
 
-    public void Dispose() => Native.TessBaseAPIClear(_api);
+    public void Dispose() => Native.Run(() => Native.TessBaseAPIClear(_api));
 }

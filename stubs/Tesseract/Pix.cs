@@ -10,13 +10,13 @@ public sealed class Pix : IDisposable
     /// <summary>Decodes an encoded picture (PNG, JPEG, TIFF...).</summary>
     public static Pix LoadFromMemory(byte[] bytes)
     {
-        var h = Native.pixReadMem(bytes, (UIntPtr)bytes.Length);
+        var h = Native.Run(() => Native.pixReadMem(bytes, (UIntPtr)bytes.Length));
         if (h == IntPtr.Zero) throw new InvalidOperationException("Imagem ilegível para o OCR.");
         return new Pix(h);
     }
 
     public void Dispose()
     {
-        if (Handle != IntPtr.Zero) Native.pixDestroy(ref Handle);
+        if (Handle != IntPtr.Zero) Native.Run(() => Native.pixDestroy(ref Handle));
     }
 }

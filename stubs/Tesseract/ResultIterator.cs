@@ -11,36 +11,38 @@ public sealed class ResultIterator : IDisposable
 
     public void Begin()
     {
-        if (_it != IntPtr.Zero) Native.TessPageIteratorBegin(Native.TessResultIteratorGetPageIterator(_it));
+        if (_it != IntPtr.Zero) Native.Run(() => Native.TessPageIteratorBegin(Native.TessResultIteratorGetPageIterator(_it)));
     }
 
     public string? GetText(PageIteratorLevel level)
     {
         if (_it == IntPtr.Zero) return null;
-        var p = Native.TessResultIteratorGetUTF8Text(_it, (int)level);
-        if (p == IntPtr.Zero) return null;
-        try { return Marshal.PtrToStringUTF8(p); }
-        finally { Native.TessDeleteText(p); }
+        return Native.Run(() =>
+        {
+            var p = Native.TessResultIteratorGetUTF8Text(_it, (int)level);
+            if (p == IntPtr.Zero) return null;
+            try { return Marshal.PtrToStringUTF8(p); }
+            finally { Native.TessDeleteText(p); }
+        });
     }
 
     public bool TryGetBoundingBox(PageIteratorLevel level, out Rect bounds)
     {
-        bounds = default;
-        if (_it == IntPtr.Zero ||
+        var box = _it == IntPtr.Zero ? null : Native.Run(() =>
             Native.TessPageIteratorBoundingBox(Native.TessResultIteratorGetPageIterator(_it), (int)level,
-                out int l, out int t, out int r, out int b) == 0) return false;
-        bounds = new Rect(l, t, r - l, b - t);
-        return true;
+                out int l, out int t, out int r, out int b) == 0 ? (Rect?)null : new Rect(l, t, r - l, b - t));
+        bounds = box ?? default;
+        return box != null;
     }
 
     /// <summary>0–100.</summary>
-    public float GetConfidence(PageIteratorLevel level) => _it == IntPtr.Zero ? 0 : Native.TessResultIteratorConfidence(_it, (int)level);
+    public float GetConfidence(PageIteratorLevel level) => _it == IntPtr.Zero ? 0 : Native.Run(() => Native.TessResultIteratorConfidence(_it, (int)level));
 
-    public bool Next(PageIteratorLevel level) => _it != IntPtr.Zero && Native.TessResultIteratorNext(_it, (int)level) != 0;
+    public bool Next(PageIteratorLevel level) => _it != IntPtr.Zero && Native.Run(() => Native.TessResultIteratorNext(_it, (int)level) != 0);
 
     public void Dispose()
     {
-        if (_it != IntPtr.Zero) Native.TessResultIteratorDelete(_it);
+        if (_it != IntPtr.Zero) Native.Run(() => Native.TessResultIteratorDelete(_it));
         _it = IntPtr.Zero;
     }
 }
