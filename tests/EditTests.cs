@@ -385,6 +385,7 @@ public class EditTests
         Assert.True(Px(Pages(w)[2], 70, 70) < 60);
         var files = Directory.GetFiles(output, "*.jpg").Order().ToList();
         Assert.Equal([150, 150, 170, 170], files.Select(f => { using var m = Cv2.ImRead(f); return m.Width; }));
+        Assert.Equal($"Salvos 4 arquivos em {output}", Status(w));
 
         Click(w, "btnUndo"); // um passo desfaz o lote inteiro
         Assert.Equal([300, 340], Pages(w).Select(p => p.Width));

@@ -209,6 +209,8 @@ public class MainWindowTests
         var files = Directory.GetFiles(output, "*.jpg").Order().ToList();
         Assert.Equal(2, files.Count);
         Assert.Equal(Items(w).Select(i => (i.Page.Width, i.Page.Height)), files.Select(f => { using var m = Cv2.ImRead(f); return (m.Width, m.Height); }));
+        await Task.Delay(300); // nenhum andamento chega depois da linha final
+        Assert.Equal($"Salvos 2 arquivos em {output}", Status(w));
     }
 
     [AvaloniaFact]
@@ -223,6 +225,25 @@ public class MainWindowTests
 
         Assert.Equal(2, PdfReader.Open(target, PdfDocumentOpenMode.Import).PageCount);
         Assert.Equal(Path.GetDirectoryName(target), Get<TextBox>(w, "txtOut").Text);
+        await Task.Delay(300);
+        Assert.Equal($"Salvo livro.pdf em {Path.GetDirectoryName(target)}", Status(w));
+    }
+
+    [AvaloniaFact]
+    public async Task ImportingAFileThatIsNotAnImageEndsInTheProgramsMessage()
+    {
+        var text = Path.Combine(NewDir(), "nota.txt");
+        File.WriteAllText(text, "não é imagem");
+        var w = Open();
+        for (int i = 0; i < 20; i++) // a leitura acaba logo: a linha do trabalhador não pode chegar depois da final
+        {
+            Pickers.Answers.Enqueue([text]);
+            Click(w, "btnImport");
+            await Idle(w);
+            await Task.Delay(20);
+            Assert.Equal("Nenhuma imagem válida.", Status(w));
+        }
+        Assert.Empty(Items(w));
     }
 
     [AvaloniaFact]

@@ -180,6 +180,7 @@ public class WatchTests
         Assert.Empty(Pages(w));
         var files = Directory.GetFiles(output, "*.jpg");
         Assert.Equal(2, files.Length);
+        Assert.Equal($"Salvos 2 arquivos em {output}", Status(w));
         Assert.All(files, f => { using var m = Cv2.ImRead(f); AssertSheet(m.Width, m.Height); });
     }
 

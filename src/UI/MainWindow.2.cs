@@ -438,6 +438,9 @@ namespace ElbeBex.UI
                 if (n % 5 == 0 || n == files.Count) Log($"Lidos {n} de {files.Count}...");
                 await Task.CompletedTask;
             });
+            // The loop may be over before this thread has shown the workers' posted lines: yielding lets them land
+            // first, so they don't overwrite the lines that follow.
+            await Task.Yield();
 
             int total = 0;
             for (int i = 0; i < files.Count; i++)
@@ -579,18 +582,9 @@ namespace ElbeBex.UI
         {
             string folder, baseName;
             List<ProcessedPage> snapshot;
-            IProgress<(int done, int total)> progressSave;
-            // Report posts to the UI thread itself, so progress from the writer thread is shown
-            // safely.
-            void Report((int done, int total) x) =>
-                Dispatcher.UIThread.Post(() => { SetProgress(x.done, x.total); Log($"Gravando {x.done} de {x.total}..."); });
             // Work is a local function that reads snapshot, folder and baseName, which are
             // assigned further down before Work is called.
-            async Task Work(CancellationToken ct)
-            {
-                await Task.Run(() => OutputWriter.Save(snapshot, _settings, folder, baseName, format, progressSave, ct), ct);
-                if (ask) Log($"{_pages.Count} página(s) salvas em {folder}.");
-            }
+            Task Work(CancellationToken ct) => SaveOutputAsync(snapshot, folder, baseName, format, ct);
 
             if (_pages.Count == 0) { Log("Nada para salvar.", true); return; }
             UiToSettings();
@@ -624,7 +618,6 @@ namespace ElbeBex.UI
             // The writer works on a copy, so changes to the page list during the save do not
             // affect the file being written.
             snapshot = _pages.ToList();
-            progressSave = new Progress<(int done, int total)>(Report);
             try
             {
                 // When called from inside an operation that is already running, RunBusy would
