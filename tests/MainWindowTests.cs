@@ -175,8 +175,24 @@ public class MainWindowTests
         var dir = NewDir();
         var pdf = Pdf(dir, Photo(dir, "a.jpg", 3), Photo(dir, "b.jpg", -4));
         var w = Open();
+        Get<ComboBox>(w, "cbColor").SelectedIndex = (int)ColorMode.Grayscale;
         Click(w, "btnOpenPdf");
         Pickers.Answers.Enqueue([pdf]);
+        await Press(w, "Livro único");
+        await Idle(w);
+
+        Assert.Equal(2, Items(w).Count);
+        Assert.All(Items(w), i => AssertCroppedPage(i.Page.GetImage()));
+
+        // Um PDF salvo pelo programa em tons de cinza volta com suas páginas, tratadas.
+        var output = NewDir();
+        Get<TextBox>(w, "txtOut").Text = output;
+        Get<CheckBox>(w, "chkAskWhere").IsChecked = false;
+        Click(w, "btnSavePdf");
+        await Idle(w);
+        Click(w, "btnClear");
+        Click(w, "btnOpenPdf");
+        Pickers.Answers.Enqueue([Directory.GetFiles(output, "*.pdf").Single()]);
         await Press(w, "Livro único");
         await Idle(w);
 

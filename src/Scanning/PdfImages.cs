@@ -126,7 +126,7 @@ public static class PdfImages
             // newly allocated continuous Mat.
             Marshal.Copy(raw, 0, mat.Data, w * h * comp);
             if (comp == 3) Cv2.CvtColor(mat, mat, ColorConversionCodes.RGB2BGR);
-            else if (comp == 4) { var t = new Mat(); Cv2.CvtColor(mat, t, ColorConversionCodes.BGRA2BGR); mat.Dispose(); mat = t; }
+            else { var t = new Mat(); Cv2.CvtColor(mat, t, comp == 1 ? ColorConversionCodes.GRAY2BGR : ColorConversionCodes.BGRA2BGR); mat.Dispose(); mat = t; }
             return new PdfPageImage { Image = mat, PageIndex = pageIndex };
         }
         return null;
