@@ -142,10 +142,13 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
         // Como LibraryWindow baixa um livro que só está no servidor.
         var rb = (await client.ListRemoteBooksAsync(SyncServerFixture.Cns)).Single(r => r.Uuid == sent.Id);
         var (detail, pages) = await client.GetRemoteBookAsync(rb.Cns, rb.Uuid);
-        await BookStore.ImportFromRemoteAsync(detail, pages, (hash, ct) => client.DownloadPageAsync(rb.Cns, rb.Uuid, hash, ct), null);
+        BookStore.CurrentUser = "Bia"; // quem baixa não vira autor do livro de outro
+        try { await BookStore.ImportFromRemoteAsync(detail, pages, (hash, ct) => client.DownloadPageAsync(rb.Cns, rb.Uuid, hash, ct), null); }
+        finally { BookStore.CurrentUser = ""; }
 
         var b = BookStore.ListAll().Single(x => x.Id == sent.Id);
         Assert.Equal((sent.Number, sent.Cns), (b.Number, b.Cns));
+        Assert.Equal((detail.ScannedBy, detail.EditedBy), (b.ScannedBy, b.EditedBy));
         Assert.Equal(pages.Select(p => (p.Hash, p.Side)), b.Pages.Select(p => (Sha(b, p), p.Side)));
     }
 
@@ -160,6 +163,50 @@ public class SyncTests(SyncServerFixture srv) : IClassFixture<SyncServerFixture>
 
         Assert.DoesNotContain(await client.ListRemoteBooksAsync(SyncServerFixture.Cns), r => r.Uuid == b.Id);
         Assert.False(Directory.Exists(Path.Combine(srv.Data, "livros", b.Cns, b.Id)));
+    }
+
+    [AvaloniaFact]
+    public async Task LibraryLeavesServerOnlyBooksAloneLocksDuringDownloadAndDeletesFromTheServersProject()
+    {
+        var s = await Logged();
+        s.SyncEnabled = true; s.Projects.Add(new Project { Cns = "222222" });
+        var client = new SyncClient(s);
+        var only = SavedBook(1); await client.SyncBookAsync(only, null, null); BookStore.Delete(only);
+        var moved = SavedBook(1); await client.SyncBookAsync(moved, null, null);
+        moved.Cns = "222222"; BookStore.SaveMeta(moved); // mudou de projeto sem passar pela API
+        var w = new LibraryWindow(s, "");
+        var (open, upload) = (Btn(w, "Abrir"), Btn(w, "Enviar à API"));
+        var grid = w.GetVisualDescendants().OfType<DataGrid>().Single();
+        object? Row(Book b) => ((System.Collections.IEnumerable)grid.ItemsSource).Cast<object>()
+            .FirstOrDefault(r => ((Book)r.GetType().GetProperty("B")!.GetValue(r)!).Id == b.Id);
+        for (int i = 0; i < 250 && Row(only) == null; i++) await Task.Delay(20);
+
+        // Só no servidor: editar e mover pedem que se baixe antes, e nada muda aqui nem lá.
+        foreach (var text in new[] { "Editar", "Mover para projeto..." })
+        {
+            grid.SelectedItem = Row(only);
+            Btn(w, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await EditTests.Press(w, "OK");
+        }
+        Assert.DoesNotContain(BookStore.ListAll(), b => b.Id == only.Id);
+        Assert.Contains(await client.ListRemoteBooksAsync(SyncServerFixture.Cns), r => r.Uuid == only.Id);
+
+        // Baixando: outra linha não religa o envio, e o toque duplo não abre um livro.
+        grid.SelectedItem = Row(only);
+        Btn(w, "Baixar da API").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        grid.SelectedItem = Row(moved);
+        Assert.False(upload.IsEnabled);
+        grid.RaiseEvent(new Avalonia.Input.TappedEventArgs(Avalonia.Input.InputElement.DoubleTappedEvent, null!));
+        Assert.Null(w.SelectedBook);
+        for (int i = 0; i < 250 && !open.IsEnabled; i++) await Task.Delay(20);
+
+        // Excluir da API apaga a cópia do projeto em que está no servidor.
+        grid.SelectedItem = Row(moved);
+        Btn(w, "Excluir da API").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await EditTests.Press(w, "Sim, excluir");
+        var dir = Path.Combine(srv.Data, "livros", SyncServerFixture.Cns, moved.Id);
+        for (int i = 0; i < 250 && Directory.Exists(dir); i++) await Task.Delay(20);
+        Assert.False(Directory.Exists(dir));
     }
 
     // --- recusas em que os trabalhos se apoiam ---

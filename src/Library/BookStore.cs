@@ -203,7 +203,9 @@ public static class BookStore
             if (!File.Exists(caminho))
             {
                 var bytes = await download(p.Hash, ct);
-                await File.WriteAllBytesAsync(caminho, bytes, ct);
+                // Grava ao lado e só então dá o nome do hash: um arquivo pela metade não passa por página baixada.
+                await File.WriteAllBytesAsync(caminho + ".tmp", bytes, ct);
+                File.Move(caminho + ".tmp", caminho, overwrite: true);
             }
             novaLista.Add(new BookPage { File = nome, Side = p.Side, Note = p.Note, Uid = p.Uid, ScannedBy = p.ScannedBy });
             progress?.Report((++done, pages.Count));
@@ -211,7 +213,7 @@ public static class BookStore
 
         b.Pages = novaLista;
         b.SyncedAt = DateTime.Now;
-        SaveMeta(b);
+        SaveSynced(b);
         b.UpdatedAt = b.SyncedAt.Value;
         File.WriteAllText(MetaPath(b), JsonSerializer.Serialize(b, Json));
 

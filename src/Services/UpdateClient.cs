@@ -68,8 +68,9 @@ public sealed class UpdateClient
                     "mac" => @"ElbeBex-mac-x64-(\d+\.\d+\.\d+)\.tar\.gz",
                     _ => @"ElbeBex-linux-x64-(\d+\.\d+\.\d+)\.tar\.gz"
                 };
-                var m = Regex.Match(indice, achado);
-                if (m.Success) publicada = m.Groups[1].Value;
+                // A pasta pode listar várias versões: fica a maior.
+                foreach (Match m in Regex.Matches(indice, achado))
+                    if (publicada == null || Maior(m.Groups[1].Value, publicada)) publicada = m.Groups[1].Value;
             }
             catch (Exception) when (!ct.IsCancellationRequested) { }
         }

@@ -147,7 +147,7 @@ public sealed class BookListView : Control
     /// Moves one card pitch per wheel notch of 120. Integer division drops partial deltas from
     /// high-resolution wheels.
     /// </summary>
-    protected override void OnMouseWheel(MouseEventArgs e) { base.OnMouseWheel(e); _bar.Value -= (e.Delta / 120) * (RowH + Gap); }
+    protected override void OnMouseWheel(MouseEventArgs e) { base.OnMouseWheel(e); _bar.Value -= (e.Delta / 120) * (RowH + Gap); OnMouseMove(e); }
 
     /// <summary>
     /// Without this, the arrow, paging and Enter keys would be used for dialog navigation and never

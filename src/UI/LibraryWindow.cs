@@ -139,10 +139,12 @@ public sealed class LibraryWindow : Window
             if (win.Saved) { BookStore.SaveMeta(win.Book); SelectedBook = win.Book; Close(); }
         };
         bOpen.Click += async (_, _) => await Open(Sel());
-        grid.DoubleTapped += async (_, _) => await Open(Sel());
+        // Open is off while a download or upload runs; the double tap respects it.
+        grid.DoubleTapped += async (_, _) => { if (bOpen.IsEnabled) await Open(Sel()); };
         bEdit.Click += async (_, _) =>
         {
             var b = Sel(); if (b == null) return;
+            if (b.RemoteOnly) { await Dialogs.Info(this, "Biblioteca", "Este livro está só no servidor. Clique em 'Baixar da API' para trazê-lo para este computador antes de editar."); return; }
             var oldCns = b.Cns;
             var win = new BookEditWindow(b, _s);
             await win.ShowDialog(this);
@@ -170,6 +172,7 @@ public sealed class LibraryWindow : Window
         bMove.Click += async (_, _) =>
         {
             var b = Sel(); if (b == null) return;
+            if (b.RemoteOnly) { await Dialogs.Info(this, "Biblioteca", "Este livro está só no servidor. Clique em 'Baixar da API' para trazê-lo para este computador antes de mover."); return; }
             var names = new List<string> { "— Sem projeto" }; var cnss = new List<string> { "" };
             foreach (var p in _s.Projects.OrderBy(p => p.Name)) { names.Add($"CNS {p.Cns} — {p.Name}"); cnss.Add(p.Cns); }
             // A book whose project is not registered here gets IndexOf -1, so the chooser starts
@@ -297,7 +300,7 @@ public sealed class LibraryWindow : Window
             if (!await Dialogs.Confirm(this, "Excluir da API", $"Excluir {b.Title} DO SERVIDOR (API)? A cópia local (se houver) é mantida. Esta ação não pode ser desfeita.", "Sim, excluir")) return;
             try
             {
-                await new SyncClient(_s).DeleteBookAsync(b.Cns, b.Id);
+                await new SyncClient(_s).DeleteBookAsync(_remote[b.Id].Cns, b.Id);
                 // The local row stays; on refresh it loses its server mark. A remote-only book
                 // removed here disappears from the list entirely.
                 _remote.Remove(b.Id);
@@ -331,9 +334,10 @@ public sealed class LibraryWindow : Window
         // Queried on Opened rather than in the constructor so the window is shown before the
         // network wait.
         Opened += async (_, _) => await RefreshRemote();
-        // Upload needs a local copy; remote-only rows and no selection disable it. The other
-        // buttons check the selection in their handlers.
-        grid.SelectionChanged += (_, _) => { var sel = Sel(); bUpload.IsEnabled = sel != null && !sel.RemoteOnly; };
+        // Upload needs a local copy; remote-only rows and no selection disable it, and so does a
+        // running download or upload (Open is off then). The other buttons check the selection in
+        // their handlers.
+        grid.SelectionChanged += (_, _) => { var sel = Sel(); bUpload.IsEnabled = sel != null && !sel.RemoteOnly && bOpen.IsEnabled; };
         bUpload.IsEnabled = false;
         bClose.Click += (_, _) => Close();
     }
