@@ -142,7 +142,7 @@ public sealed class FolderWatchScanSource : IScanSource, IDisposable
                     try { size = new FileInfo(f).Length; }
                     catch { continue; }
                     // A zero-length file is left in waiting without recording a size, so it is
-                    // rechecked until the writer adds data.
+                    // rechecked until the writer adds data; meanwhile it does not hold the run open.
                     if (size <= 0) continue;
                     if (!sizes.TryGetValue(f, out var last) || last != size)
                     {
@@ -174,10 +174,10 @@ public sealed class FolderWatchScanSource : IScanSource, IDisposable
                     log.Report($"Novo arquivo: {Path.GetFileName(f)}");
                 }
 
-                // The run ends only after at least one file arrived, nothing is still settling and
+                // The run ends only after at least one file arrived, no file with data is still settling and
                 // the idle time has passed; the 0.3 s floor keeps a zero or negative setting from
                 // ending the run in the same pass.
-                if (lastNew != null && waiting.Count == 0 &&
+                if (lastNew != null && !waiting.Any(sizes.ContainsKey) &&
                     (DateTime.UtcNow - lastNew.Value).TotalSeconds >= Math.Max(0.3, settings.WatchIdleSeconds))
                     break;
 

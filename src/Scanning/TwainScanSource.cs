@@ -159,12 +159,14 @@ public sealed class TwainScanSource : IScanSource, IDisposable
                 session.TransferReady -= onTransferReady;
                 session.DataTransferred -= onDataTransferred;
                 session.SourceDisabled -= onSourceDisabled;
-                try { if (source.IsOpen) source.Close(); } catch { }
+                // A cancel can come before the driver reports the source disabled; it is stepped down
+                // to open-but-disabled first, since an enabled source does not close.
+                try { if (!done.IsSet) session.ForceStepDown(4); if (source.IsOpen) source.Close(); } catch { }
             }
 
-            // Pages already received are discarded when any page failed, and the first stored
-            // error is not kept, only the last one.
-            if (failure != null) throw failure;
+            // Pages already received are released and discarded when any page failed, and the first
+            // stored error is not kept, only the last one.
+            if (failure != null) { foreach (var m in images) m.Dispose(); throw failure; }
             return images;
         }, ct);
 
