@@ -11,6 +11,7 @@ using ElbeBex.UI;
 using OpenCvSharp;
 using PdfSharp.Pdf.IO;
 using Xunit;
+using static Avalonia.VisualExtensions;
 using Window = Avalonia.Controls.Window;
 
 namespace ElbeBex.Tests;
@@ -336,6 +337,28 @@ public class EditTests
         Click(w, "btnZoomFit");
         Assert.Equal(0, preview.Zoom);
         Assert.NotEqual("80%", Get<TextBlock>(w, "lblZoom").Text);
+
+        // Duplo clique com o botão esquerdo volta ao ajuste, também com zoom (onde o esquerdo arrasta a página).
+        Click(w, "btnZoomIn");
+        var p = preview.TranslatePoint(new Avalonia.Point(preview.Bounds.Width / 2, preview.Bounds.Height / 2), w)!.Value;
+        for (int i = 0; i < 2; i++) { w.MouseDown(p, MouseButton.Left); w.MouseUp(p, MouseButton.Left); }
+        Assert.Equal(0, preview.Zoom);
+    }
+
+    [AvaloniaFact]
+    public async Task RectangleCropModeMarksTheDraggedArea()
+    {
+        var w = await OpenWith(Sheet(NewDir(), "1.png"));
+        var preview = Field<CropCanvas>(w, "preview");
+        Select(w, 0);
+        preview.SetCropMode(CropKind.Rect);
+        Assert.Equal(CropKind.Rect, preview.Kind);
+        w.CaptureRenderedFrame();
+        var a = preview.TranslatePoint(new Avalonia.Point(preview.Bounds.Width / 2, preview.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(a, MouseButton.Left);
+        w.MouseMove(a + new Avalonia.Point(60, 60));
+        w.MouseUp(a + new Avalonia.Point(60, 60), MouseButton.Left);
+        Assert.True(preview.Selection is { Width: > 10, Height: > 10 } && preview.HasSelection);
     }
 
     [AvaloniaFact]

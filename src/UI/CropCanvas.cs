@@ -160,13 +160,14 @@ namespace ElbeBex.UI
             Kind = kind;
             Cursor = kind == CropKind.None ? Cursor.Default : new Cursor(StandardCursorType.Cross);
             ClearSelection();
-            // A suggestion is used only with exactly four corners; otherwise both modes start with
-            // a rectangle inset by 4% per side, such as 40 px on a 1000 px wide page.
-            if (kind != CropKind.None && _image != null && suggestion != null && suggestion.Length == 4)
+            // Only quad mode is seeded (rectangle mode starts empty, for the user to drag): a
+            // suggestion is used only with exactly four corners; otherwise the quad starts as a
+            // rectangle inset by 4% per side, such as 40 px on a 1000 px wide page.
+            if (kind == CropKind.Quad && _image != null && suggestion != null && suggestion.Length == 4)
                 SetQuad(suggestion);
-            else if (kind != CropKind.None && _image != null)
+            else if (kind == CropKind.Quad && _image != null)
             {
-                // Default: inset rectangle for both modes.
+                // Default: inset rectangle.
                 double w = _image.PixelSize.Width, h = _image.PixelSize.Height;
                 double m = w * 0.04, mv = h * 0.04;
                 SetQuad(new[]
@@ -320,9 +321,10 @@ namespace ElbeBex.UI
             var p = e.GetPosition(this);
             var props = e.GetCurrentPoint(this).Properties;
 
-            // Pan: middle button, or left button drag outside crop mode, shifts the view (zoom in).
+            // Pan: middle button, or left button drag outside crop mode, shifts the view (zoom in);
+            // a left double click goes on to the fit toggle below.
             if (_image != null && _zoom > 0 &&
-                (props.IsMiddleButtonPressed || (props.IsLeftButtonPressed && !CropMode)))
+                (props.IsMiddleButtonPressed || (props.IsLeftButtonPressed && !CropMode && e.ClickCount < 2)))
             {
                 _panning = true; _panStart = p; _panOrigin = _pan;
                 e.Pointer.Capture(this);

@@ -166,16 +166,16 @@ public sealed class CropPreview : Control
         Cursor = kind == CropKind.None ? Cursors.Default : Cursors.Cross;
         ClearSelection();
 
-        // A suggestion is used only with exactly four points. A quad suggestion forces Kind to
-        // Quad, even when Rect was requested.
-        if (kind != CropKind.None && _image is not null && suggestion is { Length: 4 })
+        // Only quad mode is seeded; rectangle mode starts empty, with its banner, for the user to
+        // drag. A suggestion is used only with exactly four points.
+        if (kind == CropKind.Quad && _image is not null && suggestion is { Length: 4 })
         {
             SetQuad(suggestion);
             Invalidate();
             return;
         }
         // seleção inicial com margem de 4% de cada lado
-        if (kind != CropKind.None && _image is not null)
+        if (kind == CropKind.Quad && _image is not null)
         {
             float dx = _image.Width * 0.04f, dy = _image.Height * 0.04f;
             SetQuad(new[] { new PointF(dx, dy), new PointF(_image.Width - dx, dy),
