@@ -21,6 +21,8 @@ public sealed class GeminiSettingsForm : Form
         // The model list is normalised before the first Reload so the dialog starts from whatever
         // state EnsureGeminiModels guarantees.
         _s.EnsureGeminiModels();
+        // What the dialog found, put back unless it closes with Salvar.
+        var (enabled, key, models) = (s.GeminiEnabled, s.GeminiApiKey, s.GeminiModels.Select(m => new GeminiModel { Id = m.Id, Name = m.Name, IsDefault = m.IsDefault }).ToList());
         Text = "OCR com Gemini"; StartPosition = FormStartPosition.CenterParent;
         BackColor = Theme.Bg; Font = Theme.BaseFont;
         FormBorderStyle = FormBorderStyle.Sizable;
@@ -135,11 +137,12 @@ public sealed class GeminiSettingsForm : Form
 
         btnOk.Click += (_, _) =>
         {
-            // Only Salvar writes to disk; Cancel leaves edits to the shared Settings object in
-            // memory without saving them.
+            // Only Salvar writes to disk and keeps the edits; Cancel, or closing the window any
+            // other way, puts the shared Settings object back as it was on opening.
             Apply(); _s.Save(); DialogResult = DialogResult.OK; Close();
         };
         btnNo.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
+        FormClosed += (_, _) => { if (DialogResult != DialogResult.OK) (_s.GeminiEnabled, _s.GeminiApiKey, _s.GeminiModels) = (enabled, key, models); };
     }
 
     /// <summary>

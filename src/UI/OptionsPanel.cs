@@ -43,12 +43,20 @@ public sealed class OptionsPanel : Panel
         if (Width != _lastWidth) Arrange();
     }
 
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        base.OnVisibleChanged(e);
+        // Arrange skips a hidden panel, so it runs once the panel (or its form) is shown.
+        if (Visible) Arrange();
+    }
+
     /// <summary>Reorganiza os cards no tamanho atual do painel e ajusta as próprias dimensões.</summary>
     public void Arrange()
     {
         // Setting Height at the end resizes this panel and re-enters OnResize. The flag stops the
-        // nested pass, and a zero width (collapsed panel) is skipped.
-        if (_arranging || Width <= 0) return;
+        // nested pass, and a zero width (collapsed panel) is skipped, as is a hidden panel, whose
+        // cards would all read Visible = false.
+        if (_arranging || Width <= 0 || !Visible) return;
         _arranging = true;
         try
         {

@@ -48,8 +48,9 @@ public sealed class ScrollHost : Panel
     private void Ligar(Control c)
     {
         // Valor sob entrada (seletor/numérico/barra): deixa a roda trocar o valor, como já é padrão.
+        // A roda tratada não sobe aos controles pais, que rolariam de novo.
         if (c is not (ComboBox or NumericUpDown or TrackBar))
-            c.MouseWheel += (_, e) => Rolar(-Math.Sign(e.Delta) * 60);
+            c.MouseWheel += (_, e) => { Rolar(-Math.Sign(e.Delta) * 60); if (e is HandledMouseEventArgs h) h.Handled = true; };
         foreach (Control child in c.Controls)
             Ligar(child);
         // Controls added later also get the wheel handler, so scrolling works over content built
