@@ -213,6 +213,8 @@ public sealed class DigitizeForm : Form
         Button cancel = Theme.Outline("Cancelar", Theme.Neutral, 120, 38);
         apply.Click += (_, _) =>
         {
+            // A preview still running reads Options and the page; Apply and closing wait for it.
+            if (!btnPreview.Enabled) return;
             Collect();
             DialogResult = DialogResult.OK;
             Close();
@@ -236,6 +238,7 @@ public sealed class DigitizeForm : Form
         // The original page is encoded once for the left pane; the right pane stays empty until
         // the first preview.
         picBefore.Image = ToBitmap(_page);
+        FormClosing += (_, e) => e.Cancel |= !btnPreview.Enabled;
         // The preview bitmaps are owned by this form and freed when it closes; _page is only read
         // here and is not disposed.
         FormClosed += (_, _) =>
@@ -298,10 +301,12 @@ public sealed class DigitizeForm : Form
         Collect();
         btnPreview.Enabled = false;
         lblStats.Text = "Lendo a página com OCR...";
+        // The engine is read once, so a choice changed during the run does not relabel the result.
+        bool useGemini = UseGemini;
         try
         {
             Result r;
-            if (UseGemini)
+            if (useGemini)
             {
                 lblStats.Text = "Analisando a página com o Gemini (" + GeminiModelId + ")...";
                 GeminiClient gemini = new(_s);
@@ -331,7 +336,7 @@ public sealed class DigitizeForm : Form
             string preserved = $"{r.Signatures} assinatura(s), {r.Stamps} carimbo(s), {r.Images} imagem(ns), {r.Lines} linha(s) do formulário";
             // With Gemini, each entry in Words is a line of text rather than a word, hence the
             // different wording.
-            lblStats.Text = UseGemini
+            lblStats.Text = useGemini
                 ? $"Gemini: {r.Words.Count} linha(s) de texto; preservados {preserved}."
                 : r.OcrAvailable
                     ? $"{r.Words.Count} palavra(s); {r.Typed} digitada(s). Preservados {preserved}."

@@ -116,9 +116,9 @@ public sealed class EnhanceWindow : Avalonia.Controls.Window
         // The first "after" image is produced on open rather than in the constructor, leaving
         // imgAfter empty until then.
         Opened += (_, _) => Render();
-        // The sample is released on close; Render must not run afterwards, which stopping the
-        // timer ensures.
-        Closed += (_, _) => { _debounce.Stop(); _sample.Dispose(); };
+        // The sample and both preview bitmaps are released on close; Render must not run
+        // afterwards, which stopping the timer ensures.
+        Closed += (_, _) => { _debounce.Stop(); _sample.Dispose(); (before.Source as Bitmap)?.Dispose(); (imgAfter.Source as Bitmap)?.Dispose(); };
     }
 
     /// <summary>Slider com label à esquerda, valor à direita, e re-render debounced.</summary>

@@ -32,9 +32,9 @@ public sealed class VStack : Panel
             }
             y = c.Bottom + c.Margin.Bottom + Spacing;
         }
-        // Removes the trailing Spacing. With no visible children, the height is Padding.Top +
-        // Padding.Bottom - Spacing.
-        int h = y - Spacing + Padding.Bottom;
+        // Removes the trailing Spacing, added only after a visible child. With none, the height
+        // is Padding.Top + Padding.Bottom.
+        int h = (y > Padding.Top ? y - Spacing : y) + Padding.Bottom;
         if (Height != h) Height = h;
     }
 }
