@@ -40,6 +40,22 @@ public class EditTests
         return path;
     }
 
+    /// <summary>Um PDF com uma folha (<see cref="Sheet"/>, em JPG) por página, das larguras dadas.</summary>
+    internal static string Pdf(string dir, string name, params int[] widths)
+    {
+        using var doc = new PdfSharp.Pdf.PdfDocument();
+        foreach (var wd in widths)
+        {
+            var jpg = Sheet(dir, $"{name}{wd}.jpg", wd);
+            var page = doc.AddPage();
+            using var g = PdfSharp.Drawing.XGraphics.FromPdfPage(page);
+            g.DrawImage(PdfSharp.Drawing.XImage.FromFile(jpg), 0, 0, page.Width.Point, page.Height.Point);
+        }
+        var path = Path.Combine(dir, name + ".pdf");
+        doc.Save(path);
+        return path;
+    }
+
     internal static MainWindow Open()
     {
         new Settings { UpdateAutoCheck = false, UpdateBaseUrl = "http://127.0.0.1:9/", SyncUrl = "http://127.0.0.1:9" }.Save();
@@ -465,21 +481,7 @@ public class EditTests
     public async Task TwoPdfsOpenAsSideAAndSideBInterleaved()
     {
         var dir = NewDir();
-        string Pdf(string name, params int[] widths)
-        {
-            using var doc = new PdfSharp.Pdf.PdfDocument();
-            foreach (var wd in widths)
-            {
-                var jpg = Sheet(dir, $"{name}{wd}.jpg", wd);
-                var page = doc.AddPage();
-                using var g = PdfSharp.Drawing.XGraphics.FromPdfPage(page);
-                g.DrawImage(PdfSharp.Drawing.XImage.FromFile(jpg), 0, 0, page.Width.Point, page.Height.Point);
-            }
-            var path = Path.Combine(dir, name + ".pdf");
-            doc.Save(path);
-            return path;
-        }
-        var (a, b) = (Pdf("A", 300, 302), Pdf("B", 402, 400)); // B digitalizado da última folha para a primeira
+        var (a, b) = (Pdf(dir, "A", 300, 302), Pdf(dir, "B", 402, 400)); // B digitalizado da última folha para a primeira
         var w = Open();
         Get<CheckBox>(w, "chkBypass").IsChecked = true;
         Get<CheckBox>(w, "chkSideBRev").IsChecked = true;
@@ -491,6 +493,28 @@ public class EditTests
 
         Assert.Equal([300, 400, 302, 402], Pages(w).Select(p => p.Width));
         Assert.StartsWith("Livro montado: 2 anverso(s) e 2 verso(s) intercalados (lado B invertido)", Status(w));
+    }
+
+    [AvaloniaFact]
+    public async Task CancellingTheTwoPdfImportLeavesNoSideActive()
+    {
+        var dir = NewDir();
+        var (a, b) = (Pdf(dir, "A", 2000, 2002, 2004, 2006), Pdf(dir, "B", 2000, 2002, 2004, 2006));
+        var w = Open();
+        Get<CheckBox>(w, "chkBypass").IsChecked = false;
+        Click(w, "btnOpenPdf");
+        Pickers.Answers.Enqueue([a]);
+        Pickers.Answers.Enqueue([b]);
+        await Press(w, "Dois PDFs (A e B)");
+        Click(w, "btnCancel");
+        await Idle(w);
+        Assert.Equal("Cancelado.", Status(w));
+
+        Get<CheckBox>(w, "chkBypass").IsChecked = true;
+        Pickers.Answers.Enqueue([Sheet(dir, "1.png")]);
+        Click(w, "btnImport");
+        await Idle(w);
+        Assert.Equal("", Pages(w)[^1].Side);
     }
 
     [AvaloniaFact]

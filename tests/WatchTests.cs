@@ -199,6 +199,41 @@ public class WatchTests
     }
 
     [AvaloniaFact]
+    public async Task AFailedSaveAndClearKeepsThePagesInTheList()
+    {
+        var (folder, blocker) = (NewDir(), Path.Combine(NewDir(), "arquivo"));
+        File.WriteAllText(blocker, "não é pasta");
+        var w = Watching(folder, after: BatchAction.SaveJpegAndClear, output: Path.Combine(blocker, "saida"));
+        await Start(w, folder);
+        Drop(folder, "scan1.jpg");
+        await Press(w, "OK");
+        await Idle(w);
+
+        Assert.Single(Pages(w));
+        Assert.StartsWith("Erro ao salvar", Status(w));
+    }
+
+    [AvaloniaFact]
+    public async Task ReprocessKeepsTheSideEachScanWasTakenOn()
+    {
+        var (front, back) = (NewDir(), NewDir());
+        var w = Watching(front);
+        Click(w, "btnSideA");
+        await Start(w, front);
+        Drop(front, "frente.jpg");
+        await Idle(w);
+        Click(w, "btnSideB");
+        Get<TextBox>(w, "txtWatch").Text = back;
+        await Start(w, back);
+        Drop(back, "verso.jpg");
+        await Idle(w);
+
+        Click(w, "btnReprocess"); // com o lado B ainda ativo
+        await Idle(w);
+        Assert.Equal(["A", "B"], Pages(w).Select(p => p.Side));
+    }
+
+    [AvaloniaFact]
     public async Task WithABookOpenTheBatchIsSavedIntoIt()
     {
         var book = new Book { Type = BookType.Obito, Number = 91, Sheets = 1, Year = 1950 };

@@ -23,7 +23,9 @@ namespace ElbeBex.UI
         private async Task ReprocessAllAsync(CancellationToken ct)
         {
             // Existing pages are disposed and cleared before anything is rebuilt, so a
-            // cancellation partway through leaves only the pages reprocessed so far.
+            // cancellation partway through leaves only the pages reprocessed so far. A rebuilt page
+            // keeps the side (A/B) of the page its raw entry gave before.
+            var sides = _pages.Where(p => p.SourceIndex >= 0).DistinctBy(p => p.SourceIndex).ToDictionary(p => p.SourceIndex, p => p.Side);
             foreach (var p in _pages) p.Dispose();
             _pages.Clear(); RefreshThumbs(-1);
             // The settings are captured once so every page in this run uses the same values.
@@ -36,7 +38,7 @@ namespace ElbeBex.UI
                 Log($"Reprocessando {i + 1} de {_raw.Count}...", false);
                 // One raw page may yield several pages.
                 var made = await Task.Run(() => ReprocessSource(idx, eff, prog), ct);
-                foreach (var p in made) AppendPage(p);
+                foreach (var p in made) { p.Side = sides.GetValueOrDefault(p.SourceIndex, ""); AppendPage(p); }
             }
             // With no raw pages this selects -1.
             SelectPage(_pages.Count - 1);

@@ -177,13 +177,12 @@ namespace ElbeBex.UI
                             case BatchAction.SaveJpegAndClear:
                                 // outer: ct is passed because this runs inside RunBusy already; a
                                 // second RunBusy would return at once since _cts is set, and
-                                // nothing would be saved.
-                                await SavePagesAsync(OutputFormat.Jpeg, ask: false, outer: ct);
-                                ClearPages();
+                                // nothing would be saved. The list is cleared only once the pages
+                                // are written.
+                                if (await SavePagesAsync(OutputFormat.Jpeg, ask: false, outer: ct)) ClearPages();
                                 break;
                             case BatchAction.SavePdfAndClear:
-                                await SavePagesAsync(OutputFormat.Pdf, ask: false, outer: ct);
-                                ClearPages();
+                                if (await SavePagesAsync(OutputFormat.Pdf, ask: false, outer: ct)) ClearPages();
                                 break;
                             default:
                                 if (_book != null)
@@ -513,6 +512,10 @@ namespace ElbeBex.UI
                 await InterleaveSidesAsync(silencioso: true);
                 Log($"Livro montado: {na} anverso(s) e {nb} verso(s) intercalados{(reverso ? " (lado B invertido)" : "")}; {_pages.Count - antes} página(s) adicionadas.");
             });
+            // RunBusy ends a cancel or an error itself, so the side is cleared here as well: the
+            // pages that come later must not be marked A or B.
+            _activeSide = "";
+            UpdateSideLabel();
         }
 
         /// <summary>Carrega todas as imagens de uma pasta (imagens e PDF) e aplica o processamento.</summary>
@@ -553,6 +556,8 @@ namespace ElbeBex.UI
             {
                 var settings = _settings;
                 var progressLog = Progress();
+                // A rebuilt page keeps the side (A/B) of the page its raw entry gave before.
+                var sides = _pages.Where(p => p.SourceIndex >= 0).DistinctBy(p => p.SourceIndex).ToDictionary(p => p.SourceIndex, p => p.Side);
                 // Raw entries are reprocessed from their stored Mat, or reloaded from their file.
                 var result = new List<ProcessedPage>?[_raw.Count];
                 int done = 0;
@@ -568,7 +573,7 @@ namespace ElbeBex.UI
                 ClearPagesKeepUndo();
                 foreach (var r in result)
                     if (r != null)
-                        foreach (var p in r) AppendPage(p);
+                        foreach (var p in r) { p.Side = sides.GetValueOrDefault(p.SourceIndex, ""); AppendPage(p); }
                 SetProgress(-1, 0);
                 SelectPage(0);
                 Log($"{_pages.Count} página(s) reprocessadas a partir de {_raw.Count} imagens originais.");
@@ -577,8 +582,8 @@ namespace ElbeBex.UI
 
         // ---------------------------------------------------------------- Salvar
 
-        /// <summary>Grava as páginas na pasta de saída; com <paramref name="ask"/>, pergunta antes o destino.</summary>
-        private async Task SavePagesAsync(OutputFormat format, bool ask, CancellationToken? outer = null)
+        /// <summary>Grava as páginas na pasta de saída; com <paramref name="ask"/>, pergunta antes o destino; com <paramref name="outer"/>, falso se nada foi gravado.</summary>
+        private async Task<bool> SavePagesAsync(OutputFormat format, bool ask, CancellationToken? outer = null)
         {
             string folder, baseName;
             List<ProcessedPage> snapshot;
@@ -586,7 +591,7 @@ namespace ElbeBex.UI
             // assigned further down before Work is called.
             Task Work(CancellationToken ct) => SaveOutputAsync(snapshot, folder, baseName, format, ct);
 
-            if (_pages.Count == 0) { Log("Nada para salvar.", true); return; }
+            if (_pages.Count == 0) { Log("Nada para salvar.", true); return false; }
             UiToSettings();
             folder = _settings.OutputFolder;
             baseName = _book != null
@@ -597,7 +602,7 @@ namespace ElbeBex.UI
                 if (format == OutputFormat.Pdf)
                 {
                     var file = await Dialogs.SaveFile(this, "Salvar PDF", baseName + ".pdf", "pdf", folder);
-                    if (file == null) { Log("Salvamento cancelado."); return; }
+                    if (file == null) { Log("Salvamento cancelado."); return false; }
                     folder = Path.GetDirectoryName(file)!; baseName = Path.GetFileNameWithoutExtension(file)!;
                     var target = Path.Combine(folder, baseName + ".pdf");
                     // An existing PDF with the chosen name is deleted first, because the save
@@ -607,7 +612,7 @@ namespace ElbeBex.UI
                 else
                 {
                     var picked = await Dialogs.PickFolder(this, $"Pasta onde salvar as {_pages.Count} imagens", folder);
-                    if (picked == null) { Log("Salvamento cancelado."); return; }
+                    if (picked == null) { Log("Salvamento cancelado."); return false; }
                     folder = picked;
                 }
                 // "Salvar como" define o local padrão da exportação: a próxima gravação usa a mesma pasta.
@@ -626,6 +631,7 @@ namespace ElbeBex.UI
                     await Work(outer.Value);
                 else
                     await RunBusy(Work);
+                return true;
             }
             catch (OperationCanceledException)
             {
@@ -636,6 +642,7 @@ namespace ElbeBex.UI
                 Log("Erro ao salvar: " + ex.Message, true);
                 await Dialogs.Info(this, "Erro ao salvar", ex.Message, true);
             }
+            return false;
         }
 
         // ---------------------------------------------------------------- Recorte
@@ -732,7 +739,7 @@ namespace ElbeBex.UI
             // The same pixel coordinates are applied to every target, so pages of different sizes
             // get different relative crops.
             var targets = onlySelected ? SelectedIndices : Enumerable.Range(0, _pages.Count).ToList();
-            OpenCvSharp.Rect? rect = null;
+            OpenCvSharp.Rect? rect = preview.Selection;
             var mesh = preview.MeshSelection;
             if (rect == null && mesh == null) return;
             if (mesh != null && !PageDetector.IsPlausibleQuad(mesh.CornerPoints()))

@@ -287,8 +287,8 @@ namespace ElbeBex.UI
 
         private void AppendPage(ProcessedPage pg)
         {
-            // An empty side means big-book mode is off, so the page keeps the side it already had.
-            if (_activeSide != "") pg.Side = _activeSide;
+            // An empty side means big-book mode is off, and a page that already has a side keeps it.
+            if (_activeSide != "" && pg.Side == "") pg.Side = _activeSide;
             _dirty = true;
             _pages.Add(pg);
             _items.Add(new PageItem(pg, PageLabel(_pages.Count - 1)) { Index = _pages.Count - 1 });
