@@ -97,13 +97,12 @@ public sealed partial class MainForm : Form
                 // pós-lote
                 if (_settings.OnBatchDone == BatchAction.SaveJpegAndClear && !twain)
                 {
-                    await SavePagesAsync(OutputFormat.Jpeg, false, ct);
-                    ClearPages();
+                    // The list is cleared only once the pages are written.
+                    if (await SavePagesAsync(OutputFormat.Jpeg, false, ct)) ClearPages();
                 }
                 else if (_settings.OnBatchDone == BatchAction.SavePdfAndClear && !twain)
                 {
-                    await SavePagesAsync(OutputFormat.Pdf, false, ct);
-                    ClearPages();
+                    if (await SavePagesAsync(OutputFormat.Pdf, false, ct)) ClearPages();
                 }
                 else if (_book != null)
                 {
@@ -404,6 +403,9 @@ public sealed partial class MainForm : Form
             InterleaveSides(suppressLog: true);
             Log($"Livro montado: {na} anverso(s) e {nb} verso(s) intercalados{(reverso ? " (lado B invertido)" : "")}; {_pages.Count - antes} página(s) adicionadas.");
         });
+        // RunBusy ends a cancel or an error itself, so the side is cleared here as well: the pages
+        // that come later must not be marked A or B.
+        SetSideSilent("");
     }
 
     /// <summary>Pergunta ao abrir um PDF (única vs. dois lados). Retorna 0 (uma), 1 (A+B) ou -1 (cancelou).</summary>
@@ -570,10 +572,6 @@ public sealed partial class MainForm : Form
                     }, ct);
                     result.Add(left);
                     result.Add(right);
-                    // The source page is disposed as soon as it is split; if the loop is
-                    // cancelled, _pages still holds the pages already disposed, and the earlier
-                    // ones stay live only in result.
-                    src.Dispose();
                     SetProgress(i + 1, total);
                     if ((i + 1) % 5 == 0 || i + 1 == total)
                     {
@@ -581,8 +579,9 @@ public sealed partial class MainForm : Form
                     }
                 }
 
-                // _pages is replaced all at once only after every page has been split, so a
-                // cancelled run leaves the list's page count unchanged.
+                // _pages is replaced all at once only after every page has been split, and the
+                // source pages are released only then, so a cancelled run leaves _pages whole.
+                foreach (var p in _pages) p.Dispose();
                 _pages.Clear();
                 _pages.AddRange(result);
                 RefreshThumbs(index: 0);

@@ -24,11 +24,12 @@ public sealed partial class MainForm : Form
 {
     /// <summary>
     /// Saves the current pages as images or a PDF. With ask, the operator picks the target first,
-    /// and that choice becomes the new default output folder in the settings.
+    /// and that choice becomes the new default output folder in the settings. With outer, false
+    /// means nothing was written.
     /// </summary>
-    private async Task SavePagesAsync(OutputFormat format, bool ask, CancellationToken? outer = null)
+    private async Task<bool> SavePagesAsync(OutputFormat format, bool ask, CancellationToken? outer = null)
     {
-        if (_pages.Count == 0) { Log("Nada para salvar.", warn: true); return; }
+        if (_pages.Count == 0) { Log("Nada para salvar.", warn: true); return false; }
         UiToSettings();
         var folder = _settings.OutputFolder;
         // nome base: o do livro, ou um nome com a data/hora
@@ -50,7 +51,7 @@ public sealed partial class MainForm : Form
                 if (dlg.ShowDialog(this) != DialogResult.OK)
                 {
                     Log("Salvamento cancelado.");
-                    return;
+                    return false;
                 }
                 folder = Path.GetDirectoryName(dlg.FileName)!;
                 baseName = Path.GetFileNameWithoutExtension(dlg.FileName);
@@ -71,7 +72,7 @@ public sealed partial class MainForm : Form
                 if (dlg.ShowDialog(this) != DialogResult.OK)
                 {
                     Log("Salvamento cancelado.");
-                    return;
+                    return false;
                 }
                 folder = dlg.SelectedPath;
             }
@@ -90,6 +91,7 @@ public sealed partial class MainForm : Form
             // directly rather than starting a second RunBusy.
             if (outer != null) await SaveFinishAsync(outer.Value);
             else await RunBusy(SaveFinishAsync);
+            return true;
         }
         catch (OperationCanceledException) { Log("Salvamento cancelado."); }
         catch (Exception ex)
@@ -97,7 +99,7 @@ public sealed partial class MainForm : Form
             Log("Erro ao salvar: " + ex.Message, warn: true);
             MessageBox.Show(this, ex.Message, "Erro ao salvar", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
-        return;
+        return false;
 
         // Runs inside the busy operation. The count it logs is whatever ImageExporter reports, not
         // necessarily the number of pages.
@@ -604,7 +606,7 @@ public sealed partial class MainForm : Form
         if (!preview.HasSelection) return;
         var targets = onlySelected ? SelectedIndices : Enumerable.Range(0, _pages.Count).ToList();
         if (targets.Count == 0) return;
-        OpenCvSharp.Rect? rect = null;
+        OpenCvSharp.Rect? rect = preview.Selection is Rectangle r ? new OpenCvSharp.Rect(r.X, r.Y, r.Width, r.Height) : null;
         var mesh = preview.MeshSelection; // corte livre: o mesmo em todas as páginas
         if (rect == null && mesh == null) return;
         if (mesh != null && !PageDetector.IsPlausibleQuad(mesh.CornerPoints()))

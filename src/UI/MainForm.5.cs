@@ -181,8 +181,8 @@ public sealed partial class MainForm : Form
     // ---------------- Páginas ----------------
     private void AppendPage(ProcessedPage pg)
     {
-        // An empty side means big-book mode is off, so the page keeps the side it already had.
-        if (_activeSide != "") pg.Side = _activeSide;   // marca pelo lado ativo (livro grande frente/verso)
+        // An empty side means big-book mode is off, and a page that already has a side keeps it.
+        if (_activeSide != "" && pg.Side == "") pg.Side = _activeSide;   // marca pelo lado ativo (livro grande frente/verso)
         _dirty = true;                                  // página nova/alterada → livro de biblioteca aberto pede salvar
         _pages.Add(pg);
         var i = _pages.Count - 1;
@@ -352,7 +352,8 @@ public sealed partial class MainForm : Form
     private async Task DoReprocess(CancellationToken ct)
     {
         // Processed pages are rebuilt from _raw; the raw sources are kept and only the derived
-        // pages are disposed.
+        // pages are disposed. A rebuilt page keeps the side (A/B) of the page its raw entry gave.
+        var sides = _pages.Where(p => p.SourceIndex >= 0).DistinctBy(p => p.SourceIndex).ToDictionary(p => p.SourceIndex, p => p.Side);
         foreach (var old in _pages) old.Dispose();
         _pages.Clear();
         RefreshThumbs();
@@ -364,7 +365,7 @@ public sealed partial class MainForm : Form
             Log($"Reprocessando {idx + 1} de {_raw.Count}...");
             // One raw input can give several pages, so all the results are appended in order.
             var results = await Task.Run(() => new PageProcessor(s).Process(_raw[idx], prog), ct);
-            foreach (var pg in results) AppendPage(pg);
+            foreach (var pg in results) { pg.Side = sides.GetValueOrDefault(idx, ""); AppendPage(pg); }
         }
         SelectPage(_pages.Count - 1);
         Log($"Reprocessado: {_pages.Count} página(s).");

@@ -61,7 +61,13 @@ public sealed partial class MainForm : Form
             SetProgress(-1, 0);
             Log(files.Count == 1 ? $"Salvo {Path.GetFileName(files[0])} em {folder}" : $"Salvos {files.Count} arquivos em {folder}", false);
         };
-        _ = save(CancellationToken.None);
+        // A faulted save resets the progress and is reported, on the UI thread's context.
+        _ = save(CancellationToken.None).ContinueWith(t =>
+        {
+            SetProgress(-1, 0);
+            Log("Erro ao salvar: " + t.Exception!.GetBaseException().Message, true);
+            MessageBox.Show(this, t.Exception!.GetBaseException().Message, "Erro ao salvar", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     private void OpenBook(Book book)
@@ -88,7 +94,15 @@ public sealed partial class MainForm : Form
             UpdateBookUi();
             Log($"{book.Title} aberto: {_pages.Count} página(s) de {book.Sheets} folha(s). Digitalize, organize e clique em Salvar no livro.", false);
         };
-        _ = open(CancellationToken.None);
+        // A faulted load has already cleared the pages, so the previous book is left closed too
+        // (no later save can overwrite it with no pages), and the failure is reported.
+        _ = open(CancellationToken.None).ContinueWith(t =>
+        {
+            _book = null;
+            SetProgress(-1, 0);
+            UpdateBookUi();
+            Log("Falha ao abrir o livro: " + t.Exception!.GetBaseException().Message, true);
+        }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     // Gravar na biblioteca um livro recém-criado, ou o livro aberto.
@@ -112,13 +126,15 @@ public sealed partial class MainForm : Form
         // Pages are deep-copied so the background write sees a fixed set, even if the user keeps
         // editing or reordering pages while it runs.
         List<ProcessedPage> snapshot = _pages.Select(p => p.CloneDeep()).ToList();
+        // The book counts as saved from this snapshot on: an edit made while the write runs sets
+        // _dirty again and stays flagged, and a failed write flags it back below.
+        _dirty = false;
         PushUndo();
         var progressSave = new Progress<(int done, int total)>(p => SetProgress(p.done, p.total));
         Func<CancellationToken, Task> save = async ct =>
         {
             Log($"Gravando {snapshot.Count} página(s) em {book.Title}...", false);
             await Task.Run(() => BookStore.SavePages(book, snapshot, progressSave), ct);
-            _dirty = false;
             SetProgress(-1, 0);
             UpdateBookUi();
             Log($"{book.Title}: {snapshot.Count} página(s) gravadas na biblioteca.", false);
@@ -136,7 +152,7 @@ public sealed partial class MainForm : Form
         // Only a faulted save is logged here, and on the synchronization context captured at call
         // time, so this method must be called from the UI thread.
         _ = save(CancellationToken.None).ContinueWith(
-            t => Log("Falha ao gravar no livro: " + t.Exception!.GetBaseException().Message, true),
+            t => { _dirty = true; UpdateBookUi(); Log("Falha ao gravar no livro: " + t.Exception!.GetBaseException().Message, true); },
             CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     }
 }

@@ -471,12 +471,13 @@ public sealed partial class MainForm
     }
 
     /// <summary>
-    /// Splits each selected page into two halves in place. No undo step is pushed here.
+    /// Splits each selected page into two halves in place, after one undo step.
     /// </summary>
     private void SplitSelected(bool vertical)
     {
         var selectedNow = SelectedIndices;
         if (selectedNow.Count == 0) return;
+        PushUndo();
         int newCurrent = -1;
         // Working from the highest index down keeps the lower indices valid while each page turns
         // into two entries.
