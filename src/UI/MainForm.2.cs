@@ -556,6 +556,8 @@ public sealed partial class MainForm : Form
                 var result = new List<ProcessedPage>(total * 2);
                 for (var i = 0; i < total; i++)
                 {
+                    // A cancel releases the halves made so far, which never reach _pages.
+                    if (ct.IsCancellationRequested) foreach (var h in result) h.Dispose();
                     ct.ThrowIfCancellationRequested();
                     var src = _pages[i];
                     var (left, right) = await Task.Run(() =>

@@ -85,6 +85,8 @@ public partial class MainWindow
                 var result = new List<ProcessedPage>(n * 2);
                 for (int i = 0; i < n; i++)
                 {
+                    // A cancel releases the halves made so far, which never reach _pages.
+                    if (ct.IsCancellationRequested) foreach (var h in result) h.Dispose();
                     ct.ThrowIfCancellationRequested();
                     var src = _pages[i];
                     var (first, second) = await Task.Run(() =>
