@@ -22,11 +22,12 @@ public class OcrTests
     };
 
     /// <summary>Uma página impressa: texto preto em fonte grande sobre papel branco.</summary>
-    static Mat PrintedPage()
+    static Mat PrintedPage(params string[] texto)
     {
+        if (texto.Length == 0) texto = Texto;
         var page = new Mat(1400, 1100, MatType.CV_8UC3, Scalar.White);
-        for (int i = 0; i < Texto.Length; i++)
-            Cv2.PutText(page, Texto[i], new Point(80, 200 + i * 90), HersheyFonts.HersheyDuplex, 1.3, Scalar.Black, 2, LineTypes.AntiAlias);
+        for (int i = 0; i < texto.Length; i++)
+            Cv2.PutText(page, texto[i], new Point(80, 200 + i * 90), HersheyFonts.HersheyDuplex, 1.3, Scalar.Black, 2, LineTypes.AntiAlias);
         return page;
     }
 
@@ -108,6 +109,11 @@ public class OcrTests
         Assert.Equal("OCR", up.Source);
         Assert.Equal(OcrOrientation.ExtraRotation % 360, up.Rotation);
         Assert.Equal((270 + OcrOrientation.ExtraRotation) % 360, side.Rotation);   // girar 270° põe o texto em pé
+
+        // Três linhas curtas: o OSD as lê com confiança 0,2, abaixo do mínimo; a heurística decide.
+        using var few = PrintedPage("o registro foi lavrado", "no livro numero doze", "aos quinze dias do mes");
+        var low = OcrOrientation.Detect(few);
+        Assert.Equal(("heurística", OcrOrientation.ExtraRotation % 360), (low.Source, low.Rotation));
     }
 
     // ---------------------------------------------------------------- Gemini

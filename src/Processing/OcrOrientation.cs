@@ -49,7 +49,8 @@ public static class OcrOrientation
             using var img = Prepare(src);
             // OSD detecta "rotação de correção" (ito): girar por ela põe o texto em pé.
             var (it, conf) = lib ? OsdLib(img) : OsdCli(img);
-            if (it >= 0)
+            // Below MinConf the OSD answer is not trusted and the heuristic decides.
+            if (it >= 0 && conf >= MinConf)
             {
                 // The built-in engine's angle is turned into the opposite clockwise turn, while
                 // the command-line "Rotate" value is used as it is.
