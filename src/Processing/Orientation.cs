@@ -118,7 +118,7 @@ public static class Orientation
         Cv2.FindContours(run, out var comps, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
         var indexer = bin.GetGenericIndexer<byte>();
 
-        double yLinha = 0;   // massa vertical DENTRO de cada palavra: linha de texto pesa abaixo do centro
+        double yLinha = 0;   // massa vertical DENTRO de cada palavra: linha de texto pesa acima do centro
         int fragmentos = 0;
         var lefts = new List<double>();   // base da esquerda/direita entre linhas: travessão (dash)
         var rights = new List<double>();  // é centralizado nos DOIS lados; texto é flush em um
@@ -139,8 +139,9 @@ public static class Orientation
 
             double cy = rowSum / count;
             double center = r.Y + r.Height / 2.0;
-            // Positive when the ink sits below the box centre, which is read as upright. Dividing
-            // by the height keeps each fragment's term within about ±0.5.
+            // Positive when the ink sits above the box centre (ascenders, capitals and accents
+            // outweigh descenders), which is read as upright. Dividing by the height keeps each
+            // fragment's term within about ±0.5.
             yLinha += (center - cy) / r.Height;           // normalizado: número, travessão e tarja não dobram a conta
             lefts.Add(r.X); rights.Add(r.X + r.Width); fragmentos++;
         }
