@@ -295,24 +295,34 @@ public static partial class Dewarper
         using var mx = IdX(H, W);
         var my = IdY(H, W);
         var cur = im;
-        for (int it = 0; it < 4; it++)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            var rows = TrackLines(TextMask(cur, isGray: false), H, W, 110, 5);
-            // Too few tracked rows on the first pass means the curvature cannot be measured, so
-            // the page is skipped.
-            if (it == 0 && rows.Count < 3) { my.Dispose(); throw new Skip("pouco texto na página para medir a ondulação"); }
-            using var m = BuildMapY(SlopeField(rows, H, W, GS, it == 0 ? 70 : 45), GS, H, W, W / 2.0);
-            // Compose the new correction with the accumulated map so every pass resamples the
-            // original image once, never an already resampled copy.
-            var my2 = RemapLin(my, mx, m);
-            my.Dispose(); my = my2;
-            var cur2 = RemapImg(im, mx, my);
-            // The input image belongs to the caller and is never disposed here; only intermediate
-            // results are.
+            for (int it = 0; it < 4; it++)
+            {
+                ct.ThrowIfCancellationRequested();
+                var rows = TrackLines(TextMask(cur, isGray: false), H, W, 110, 5);
+                // Too few tracked rows on the first pass means the curvature cannot be measured, so
+                // the page is skipped.
+                if (it == 0 && rows.Count < 3) { my.Dispose(); throw new Skip("pouco texto na página para medir a ondulação"); }
+                using var m = BuildMapY(SlopeField(rows, H, W, GS, it == 0 ? 70 : 45), GS, H, W, W / 2.0);
+                // Compose the new correction with the accumulated map so every pass resamples the
+                // original image once, never an already resampled copy.
+                var my2 = RemapLin(my, mx, m);
+                my.Dispose(); my = my2;
+                var cur2 = RemapImg(im, mx, my);
+                // The input image belongs to the caller and is never disposed here; only intermediate
+                // results are.
+                if (!ReferenceEquals(cur, im)) cur.Dispose();
+                cur = cur2;
+                prog((it + 1) * 25);
+            }
+        }
+        catch
+        {
+            // A cancelled or failed pass releases the map and the image built so far.
+            my.Dispose();
             if (!ReferenceEquals(cur, im)) cur.Dispose();
-            cur = cur2;
-            prog((it + 1) * 25);
+            throw;
         }
         var res = JpegRoundtrip(cur);
         cur.Dispose();

@@ -18,30 +18,36 @@ namespace ElbeBex.Processing
             int H = im.Rows, W = im.Cols;
             using Mat xId = IdX(H, W);
             Mat cur = cur0;
-            for (int pass = 0; pass < 2; pass++)
+            try
             {
-                ct.ThrowIfCancellationRequested();
-                // traços dinâmicos (TrackLines) + tracinhos longos isolados (BarLines)
-                var tracks = TrackLines(TextMask(cur, false), H, W, 110, 5);
-                using (var g = Gray(cur)) tracks.AddRange(BarLines(g));
-                var slopes = SlopeField(tracks, H, W, GS, 40.0);
-                using var magY = BuildMapY(slopes, GS, H, W, W / 2.0);
-                // The new correction is composed onto the accumulated maps, then the image is
-                // resampled once from the original.
-                var mTY = RemapLin(totX, xId, magY);
-                var mTX = RemapLin(totY, xId, magY);
-                totX.Dispose(); totY.Dispose();
-                totX = mTY; totY = mTX;
-                var next = RemapImg(im, totX, totY);
-                // cur0 belongs to the caller; only images made inside this method are disposed.
-                if (!ReferenceEquals(cur, cur0)) cur.Dispose();
-                cur = next;
-                // Two passes, reported as 50 and 100.
-                prog(((pass + 1) * 50));
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    // traços dinâmicos (TrackLines) + tracinhos longos isolados (BarLines)
+                    var tracks = TrackLines(TextMask(cur, false), H, W, 110, 5);
+                    using (var g = Gray(cur)) tracks.AddRange(BarLines(g));
+                    var slopes = SlopeField(tracks, H, W, GS, 40.0);
+                    using var magY = BuildMapY(slopes, GS, H, W, W / 2.0);
+                    // The new correction is composed onto the accumulated maps, then the image is
+                    // resampled once from the original.
+                    var mTY = RemapLin(totX, xId, magY);
+                    var mTX = RemapLin(totY, xId, magY);
+                    totX.Dispose(); totY.Dispose();
+                    totX = mTY; totY = mTX;
+                    var next = RemapImg(im, totX, totY);
+                    // cur0 belongs to the caller; only images made inside this method are disposed.
+                    if (!ReferenceEquals(cur, cur0)) cur.Dispose();
+                    cur = next;
+                    // Two passes, reported as 50 and 100.
+                    prog(((pass + 1) * 50));
+                }
             }
-            // The final image is only used to trace the next pass; the result returned to the
-            // caller is the pair of maps.
-            if (!ReferenceEquals(cur, cur0)) cur.Dispose();
+            finally
+            {
+                // The last image is only used to trace the next pass, so it is released here, also
+                // when a pass is cancelled; the result returned to the caller is the pair of maps.
+                if (!ReferenceEquals(cur, cur0)) cur.Dispose();
+            }
         }
 
         private static List<(double, double)[]> TracePoints(byte[] m, int H, int W, double Lm)
@@ -289,14 +295,15 @@ namespace ElbeBex.Processing
                     int y1 = Math.Min(y0 + 1, nyC - 1); y0 = Math.Min(y0, nyC - 1);
                     double s = f[y0, x0] * (1 - dx) * (1 - dy) + f[y0, x1] * dx * (1 - dy)
                              + f[y1, x0] * (1 - dx) * dy + f[y1, x1] * dx * dy;
-                    // The running maximum keeps the source row non-decreasing down each column, so
-                    // the remap can never fold or reverse text order even where the fitted surface
-                    // bends faster than one pixel per row.
+                    // downCol is where source row y lands (y minus its bend). The running maximum
+                    // keeps it non-decreasing down each column, so the remap can never fold or
+                    // reverse text order even where the fitted surface bends faster than one pixel
+                    // per row.
                     prev = Math.Max(prev, y - s);              // ajuste de rastreamento (monotônico)
                     downCol[y] = prev;
                 }
-                // Interpolation at the same grid it was sampled on returns downCol unchanged in
-                // values, as a float column per output column.
+                // Interpolating with downCol as the abscissa inverts it: for each output row, the
+                // source row that lands there (y plus the bend), as a float column per output column.
                 var vs = Interp(yGrid, downCol, yGrid);
                 for (int y = 0; y < H; y++) vOut[y * nOutCols + jC] = (float)vs[y];
             }
