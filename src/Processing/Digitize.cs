@@ -151,7 +151,8 @@ public static class Digitize
                 });
             } while (it.Next(Tesseract.PageIteratorLevel.Word));
         }
-        catch { _libOk = false; }
+        // A library that fails mid-page is dropped; the page is read again by the fallback.
+        catch { _libOk = false; return ReadWords(page, lang); }
         return outp;
     }
 
@@ -463,7 +464,8 @@ public static class Digitize
         var tom = new Mat();
         // The bitmap goes through PNG encoding so OpenCV receives a plain BGR or grey Mat with the
         // alpha dropped.
-        using (var d = SKImage.FromBitmap(pagina).Encode(SKEncodedImageFormat.Png, 100))
+        using (var sk = SKImage.FromBitmap(pagina))
+        using (var d = sk.Encode(SKEncodedImageFormat.Png, 100))
         using (var dec = Cv2.ImDecode(d.ToArray(), o.Grayscale ? ImreadModes.Grayscale : ImreadModes.Color))
             dec.CopyTo(tom);
         pagina.Dispose();
@@ -586,7 +588,8 @@ public static class Digitize
             var ch = Cv2.Split(cr);
             // Saturation is averaged only over the inked pixels of the mask, so white paper around
             // a stamp does not dilute it.
-            sat = Cv2.Mean(ch[1], new Mat(mask, r)).Val0;
+            using var mr = new Mat(mask, r);
+            sat = Cv2.Mean(ch[1], mr).Val0;
             foreach (var m in ch) m.Dispose();
         }
 
@@ -769,7 +772,8 @@ public static class Digitize
         }
 
         var tom = new Mat();
-        using (var d = SKImage.FromBitmap(pagina).Encode(SKEncodedImageFormat.Png, 100))
+        using (var sk = SKImage.FromBitmap(pagina))
+        using (var d = sk.Encode(SKEncodedImageFormat.Png, 100))
         using (var dec = Cv2.ImDecode(d.ToArray(), o.Grayscale ? ImreadModes.Grayscale : ImreadModes.Color))
             dec.CopyTo(tom);
         pagina.Dispose();
