@@ -177,7 +177,7 @@ public static partial class Dewarper
                 int x = xs[k];
                 int yc = (int)yys[k];
                 var (lo, hi) = PySlice(yc - ExtHalf, yc + ExtHalf + 1, H);
-                int xaB = Math.Max(x - ExtHalf, 0), xbB = Math.Min(x + ExtHalf, W);
+                int xaB = Math.Max(x - ExtHalf, 0), xbB = Math.Min(x + ExtHalf + 1, W);
                 for (int yy = lo; yy < hi; yy++)
                 {
                     int row = yy * W;
@@ -303,23 +303,23 @@ public static partial class Dewarper
                 linhas = linhas.OrderBy(l => l.YMid).ToList();
             }
         }
-        // ── caminho direto: prolonga as extremidades de cada linha pela forma da linha incompleta mais próxima ──
+        // ── caminho direto: prolonga as extremidades de cada linha incompleta pela forma da linha completa mais próxima ──
         if (direct)
         {
-            // Lines traced at every column are complete. Incomplete lines serve as shape donors.
-            // When all lines are complete, nothing is extended.
-            var incomp = linhas.Where(l => !l.Ok.All(_ => _ == true)).ToList();
-            if (incomp.Count > 0)
+            // Lines traced at every column are complete and serve as shape donors. When no line
+            // is complete, nothing is extended.
+            var comp = linhas.Where(l => l.Ok.All(_ => _ == true)).ToList();
+            if (comp.Count > 0)
             {
                 foreach (var o in linhas.ToList())
                 {
-                    if (incomp.Contains(o))
+                    if (comp.Contains(o))
                     {
                         continue;
                     }
                     int a1 = FirstTrue(o.Ok), b1 = LastTrue(o.Ok);
                     int mm = (a1 + b1) / 2;
-                    var nn = incomp.OrderBy(n => Math.Abs(n.YMid - o.YMid)).First();
+                    var nn = comp.OrderBy(n => Math.Abs(n.YMid - o.YMid)).First();
                     var nv = (double[])o.Ys.Clone();
                     for (int i = 0; i < a1; i++)
                     {
