@@ -206,7 +206,7 @@ public static partial class Dewarper
             Shear          = py.Shear,
         };
         pr.Safe   = py.ScaleMin >= 0.50 && py.ScaleMax <= 1.70;
-        pr.Passed = pr.Safe && (py.LinesOk || (py.Flatness < 0 && py.Deviation <= MaxEdgeDifference))
+        pr.Passed = pr.Safe && (py.LinesOk || (py.Flatness < 0 && py.Deviation <= MaxLineDeviation))
             && py.ScaleMin >= 0.80 && py.ScaleMax <= 1.30
             && pr.EdgeDifference <= 20.0;
         pr.Image  = FromBgr(imP, page);

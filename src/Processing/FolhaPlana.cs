@@ -47,8 +47,13 @@ public static class FolhaPlana
             return py;
 
         // senão, tenta também o processamento interno e compara
-        P(50, "");
-        var inc = ProcessInternal(photo, (pct, s) => P(50 + pct / 2, s), ct);
+        Dewarper.Result inc;
+        try
+        {
+            P(50, "");
+            inc = ProcessInternal(photo, (pct, s) => P(50 + pct / 2, s), ct);
+        }
+        catch { py.Image.Dispose(); throw; }   // cancelado: a imagem do Python não é devolvida
         if (!inc.Applied)
         {
             inc.Image?.Dispose();

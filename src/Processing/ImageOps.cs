@@ -570,7 +570,8 @@ public static class ImageOps
         left += marginPx; top += marginPx; right -= marginPx; bottom -= marginPx;
         // If margins collapse the crop below 20 px, the image is returned whole.
         if (right - left < 20 || bottom - top < 20) return bgr.Clone();
-        return new Mat(bgr, new Rect(left, top, right - left + 1, bottom - top + 1)).Clone();
+        using var sub = new Mat(bgr, new Rect(left, top, right - left + 1, bottom - top + 1));
+        return sub.Clone();
     }
 
     public static Mat NormalizeLighting(Mat bgr)

@@ -50,7 +50,9 @@ public static class PageDetector
             double dot = (a.X - b.X) * (c.X - b.X) + (a.Y - b.Y) * (c.Y - b.Y);
             double n = Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y)) *
                        Math.Sqrt((c.X - b.X) * (c.X - b.X) + (c.Y - b.Y) * (c.Y - b.Y));
-            // The 1e-6 avoids dividing by zero for repeated points, and the clamp keeps rounding
+            // A repeated point leaves a side of zero length and no angle, so the quad is rejected.
+            if (n == 0) return false;
+            // The 1e-6 guards the division for very short sides, and the clamp keeps rounding
             // from pushing Acos outside [-1, 1].
             double ang = Math.Acos(Math.Clamp(dot / (n + 1e-6), -1, 1)) * 180 / Math.PI;
             // Every corner must lie within 30 degrees of a right angle.

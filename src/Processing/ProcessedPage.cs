@@ -16,8 +16,9 @@ public sealed class RawItem : IDisposable
     {
         if (Mat != null) return Mat.Clone();
         var mats = ElbeBex.Scanning.ImageLoader.Load(Path, pdfDpi);
-        for (int i = 0; i < mats.Count; i++) if (i != PageIndex) mats[i].Dispose();
-        return mats[Math.Min(PageIndex, mats.Count - 1)];
+        int k = Math.Min(PageIndex, mats.Count - 1);
+        for (int i = 0; i < mats.Count; i++) if (i != k) mats[i].Dispose();
+        return mats[k];
     }
     /// <summary>
     /// Only the in-memory Mat holds native memory. A file-backed item is reloaded on each call.

@@ -57,7 +57,7 @@ public static class ScanPipeline
                     if (cropped.Width > raw.Width * 1.2 || cropped.Height > raw.Height * 1.2)
                     {
                         cropped.Dispose();
-                        cropped = new Mat(raw, reg.Bounds).Clone();
+                        using (var sub = new Mat(raw, reg.Bounds)) cropped = sub.Clone();
                         crops.Add((cropped, "retângulo (warp rejeitado)"));
                         continue;
                     }
@@ -70,7 +70,7 @@ public static class ScanPipeline
                 }
                 else
                 {
-                    cropped = new Mat(raw, reg.Bounds).Clone();
+                    using (var sub = new Mat(raw, reg.Bounds)) cropped = sub.Clone();
                     crops.Add((cropped, "retângulo"));
                 }
             }
@@ -98,8 +98,8 @@ public static class ScanPipeline
                 // at the left edge.
                 int lw = Math.Max(1, gutter - margin);
                 int rx = Math.Min(inp.Width - 1, gutter + margin);
-                processedCrops.Add((new Mat(inp, new Rect(0, 0, lw, inp.Height)).Clone(), note + " | esquerda"));
-                processedCrops.Add((new Mat(inp, new Rect(rx, 0, inp.Width - rx, inp.Height)).Clone(), note + " | direita"));
+                using (var left = new Mat(inp, new Rect(0, 0, lw, inp.Height))) processedCrops.Add((left.Clone(), note + " | esquerda"));
+                using (var right = new Mat(inp, new Rect(rx, 0, inp.Width - rx, inp.Height))) processedCrops.Add((right.Clone(), note + " | direita"));
                 // The halves are clones, so the wide crop can be released here.
                 inp.Dispose();
             }
