@@ -303,7 +303,7 @@ public static partial class Dewarper
                 var rows = TrackLines(TextMask(cur, isGray: false), H, W, 110, 5);
                 // Too few tracked rows on the first pass means the curvature cannot be measured, so
                 // the page is skipped.
-                if (it == 0 && rows.Count < 3) { my.Dispose(); throw new Skip("pouco texto na página para medir a ondulação"); }
+                if (it == 0 && rows.Count < 3) throw new Skip("pouco texto na página para medir a ondulação");
                 using var m = BuildMapY(SlopeField(rows, H, W, GS, it == 0 ? 70 : 45), GS, H, W, W / 2.0);
                 // Compose the new correction with the accumulated map so every pass resamples the
                 // original image once, never an already resampled copy.
