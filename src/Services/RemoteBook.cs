@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using ElbeBex.Library;
-using LibType = ElbeBex.Library.BookType;
 
 namespace ElbeBex.Services;
 
@@ -9,7 +8,7 @@ public sealed class RemoteBook
 {
     public string Cns { get; init; } = "";
     public string Uuid { get; init; } = "";
-    public LibType Type { get; init; }
+    public BookType Type { get; init; }
     public int Number { get; init; }
     public int Sheets { get; init; }
     public int Year { get; init; }
@@ -38,7 +37,7 @@ public sealed class RemoteBook
         DateTime? Dt(string k) => DateTime.TryParse(n[k]?.ToString(), out var d) ? d : (DateTime?)null;
         // When "tipo" is missing or unknown, TryParse leaves t at the enum's default value instead
         // of throwing.
-        Enum.TryParse(n["tipo"]?.GetValue<string>() ?? "", out LibType t);
+        Enum.TryParse(n["tipo"]?.GetValue<string>() ?? "", out BookType t);
         return new RemoteBook
         {
             Cns = cns.Trim(),
