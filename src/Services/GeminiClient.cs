@@ -230,7 +230,7 @@ public sealed class GeminiClient
             foreach (var el in doc.RootElement.EnumerateArray())
             {
                 if (el.ValueKind != JsonValueKind.Object) continue;
-                string type = (Str(el, "type")).ToLowerInvariant();
+                string type = Str(el, "type").ToLowerInvariant();
                 string align = Str(el, "align").ToLowerInvariant();
                 bool bold = el.TryGetProperty("bold", out var bEl) && bEl.ValueKind == JsonValueKind.True;
                 // An unknown or missing "type" falls back to Texto, so such blocks still need text

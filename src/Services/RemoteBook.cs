@@ -34,7 +34,7 @@ public sealed class RemoteBook
     internal static RemoteBook From(JsonNode n, string cns)
     {
         // Unparseable or absent dates become null rather than DateTime.MinValue.
-        DateTime? Dt(string k) => DateTime.TryParse(n[k]?.ToString(), out var d) ? d : (DateTime?)null;
+        DateTime? Dt(string k) => DateTime.TryParse(n[k]?.ToString(), out var d) ? d : null;
         // When "tipo" is missing or unknown, TryParse leaves t at the enum's default value instead
         // of throwing.
         Enum.TryParse(n["tipo"]?.GetValue<string>() ?? "", out BookType t);
