@@ -210,9 +210,9 @@ public sealed class SyncClient
         }
 
         // Descobre o que já está no servidor (UUID do livro + todos os hashes).
-        var missing = new JsonArray();
+        var pageEntries = new JsonArray();
         foreach (var (p, _, hash) in pages)
-            missing.Add(new JsonObject
+            pageEntries.Add(new JsonObject
             {
                 ["arquivo"] = p.File,
                 ["hash"] = hash,
@@ -227,7 +227,7 @@ public sealed class SyncClient
             ["tipo"] = b.Type.ToString(), ["numero"] = b.Number,
             ["folhas"] = b.Sheets, ["ano"] = b.Year,
             ["concluido"] = b.Finished, ["frente_verso"] = b.Duplex,
-            ["paginas"] = missing,
+            ["paginas"] = pageEntries,
         };
         var consulta = await PostJsonAsync("sync/livro", meta, ct);
         // The server replies with the hashes it still lacks; matching is case-insensitive because
