@@ -215,9 +215,9 @@ public sealed class FolderWatchScanSource : IScanSource, IDisposable
         {
             try
             {
-                var page = ImageLoader.Load(f, settings.PdfImportDpi);
-                mats.AddRange(page);
-                log.Report($"Importado {Path.GetFileName(f)} ({page.Count} página(s)).");
+                var pages = ImageLoader.Load(f, settings.PdfImportDpi);
+                mats.AddRange(pages);
+                log.Report($"Importado {Path.GetFileName(f)} ({pages.Count} página(s)).");
                 // The file is deleted only after it loaded without an exception; a file that fails
                 // stays in the folder.
                 if (settings.DeleteWatchedFileAfterImport)
