@@ -77,7 +77,7 @@ public static class BookStore
     public static List<Book> ListAll()
     {
         if (!Directory.Exists(Root)) return [];
-        List<Book> out_ = [];
+        List<Book> books = [];
         foreach (var dir in Directory.GetDirectories(Root))
         {
             var f = Path.Combine(dir, "book.json");
@@ -85,11 +85,11 @@ public static class BookStore
             try
             {
                 var b = JsonSerializer.Deserialize<Book>(File.ReadAllText(f), Json);
-                if (b != null) out_.Add(b);
+                if (b != null) books.Add(b);
             }
             catch { }
         }
-        return out_.OrderByDescending(b => b.UpdatedAt).ToList();
+        return books.OrderByDescending(b => b.UpdatedAt).ToList();
     }
 
     /// <summary>Outro livro com o mesmo tipo, número e ano já salvo no app?</summary>
@@ -156,7 +156,7 @@ public static class BookStore
     public static List<ProcessedPage> LoadPages(Book b, IProgress<(int done, int total)>? progress = null)
     {
         var folder = FolderOf(b);
-        List<ProcessedPage> out_ = [];
+        List<ProcessedPage> result = [];
         var done = 0;
         foreach (var bp in b.Pages)
         {
@@ -169,10 +169,10 @@ public static class BookStore
             if (bp.Uid.Length > 0) p.Uid = bp.Uid;
             if (bp.ScannedBy.Length > 0) p.ScannedBy = bp.ScannedBy;
             else if (b.ScannedBy.Length > 0) p.ScannedBy = b.ScannedBy;
-            out_.Add(p);
+            result.Add(p);
             progress?.Report((++done, b.Pages.Count));
         }
-        return out_;
+        return result;
     }
 
     /// <summary>
