@@ -141,7 +141,7 @@ public class Settings
     /// <summary>Ao abrir, pergunta ao servidor se há versão nova.</summary>
     public bool UpdateAutoCheck { get; set; } = true;
 
-    public string UpdateBaseUrl { get; set; } = "https://updates.example/download/bookscan/";
+    public string UpdateBaseUrl { get; set; } = Services.UpdateClient.BaseUrlPadrao;
 
     // ── Licença ─────────────────────────────────────────────────────────────
     /// <summary>Chave da licença. Vazia = não licenciado.</summary>
