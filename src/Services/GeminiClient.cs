@@ -165,7 +165,7 @@ public sealed class GeminiClient
     }
 
     // --------------------------------------------------------------------------------
-    // 2. Análise por blocos para reconstrução fiel
+    // Análise por blocos para reconstrução fiel
     // --------------------------------------------------------------------------------
 
     /// <summary>Um bloco de conteúdo estruturado, com caixa própria e corpo identificados.</summary>
