@@ -62,14 +62,14 @@ public sealed class UpdateClient
             try
             {
                 var indice = await Http.GetStringAsync(Base.Replace("/bookscan/", "/"), ct);
-                var achado = Plataforma switch
+                var padrao = Plataforma switch
                 {
                     "windows" => @"ElbeBex-Setup-(\d+\.\d+\.\d+)\.exe",
                     "mac" => @"ElbeBex-mac-x64-(\d+\.\d+\.\d+)\.tar\.gz",
                     _ => @"ElbeBex-linux-x64-(\d+\.\d+\.\d+)\.tar\.gz"
                 };
                 // A pasta pode listar várias versões: fica a maior.
-                foreach (Match m in Regex.Matches(indice, achado))
+                foreach (Match m in Regex.Matches(indice, padrao))
                     if (publicada == null || Maior(m.Groups[1].Value, publicada)) publicada = m.Groups[1].Value;
             }
             catch (Exception) when (!ct.IsCancellationRequested) { }
