@@ -40,10 +40,10 @@ public static class PdfImages
             long bestArea = 0;
             try
             {
-                var res = page.Elements.GetDictionary("/Resources")?.Elements.GetDictionary("/XObject");
-                if (res != null)
+                var xobjects = page.Elements.GetDictionary("/Resources")?.Elements.GetDictionary("/XObject");
+                if (xobjects != null)
                 {
-                    foreach (var item in res.Elements.Values)
+                    foreach (var item in xobjects.Elements.Values)
                     {
                         if (item is not PdfSharp.Pdf.Advanced.PdfReference r ||
                             r.Value is not PdfDictionary xo)
