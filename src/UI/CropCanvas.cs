@@ -355,7 +355,7 @@ namespace ElbeBex.UI
                     var near = NearestOnOutline(p);
                     // Too far from the outline to add a point: a new drag replaces the whole shape
                     // with a rectangle drawn from this point.
-                    if (near.Item3 > AddDistance)
+                    if (near.dist > AddDistance)
                     {
                         // Outside the shape and its corners: start drawing a four-sided selection.
                         _rectStart = Clamp(p); _rectDragging = true;
@@ -365,7 +365,7 @@ namespace ElbeBex.UI
                     var np = ToImage(Clamp(p));
                     // The new point is put on the nearest edge at the sampled parameter and then
                     // dragged at once, so a click-and-drag both adds and moves it.
-                    i = _mesh.Insert(near.Item1, near.Item2, np);
+                    i = _mesh.Insert(near.edge, near.t, np);
                     SelectionChanged?.Invoke(this, EventArgs.Empty);
                 }
                 _dragIdx = i;
@@ -424,7 +424,7 @@ namespace ElbeBex.UI
                 else
                 {
                     bool overPoint = HitPoint(p) >= 0;
-                    bool nearLine = NearestOnOutline(p).Item3 <= AddDistance;
+                    bool nearLine = NearestOnOutline(p).dist <= AddDistance;
                     Cursor = overPoint ? new Cursor(StandardCursorType.Hand)
                            : nearLine ? new Cursor(StandardCursorType.Cross)
                            : Cursor.Default;
