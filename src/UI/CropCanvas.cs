@@ -274,7 +274,7 @@ namespace ElbeBex.UI
                 {
                     var p = ToScreen(_mesh.Points[i]);
                     bool corner = _mesh.IsCorner(i);
-                    double r = corner ? 8 : 6;
+                    double r = corner ? HandleR : 6;
                     g.DrawEllipse(corner ? AccentB : InfoB, WhitePen, p, r, r);
                 }
                 DrawTag(g, "Corte livre — arraste os pontos • clique na borda para adicionar • clique direito remove",
