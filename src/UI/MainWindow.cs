@@ -174,11 +174,11 @@ namespace ElbeBex.UI
             // TrimMaxPercent of 60 shows as 45 and a JpegQuality of 10 shows as 30. The clamp only
             // changes what the control shows, not the stored setting.
             nudTrimMax.Value = (decimal)Math.Clamp(s.TrimMaxPercent, 0, 45);
-            nudMargin.Value = (decimal)Math.Clamp(s.MarginPx, 0, 100);
+            nudMargin.Value = Math.Clamp(s.MarginPx, 0, 100);
             nudMinArea.Value = (decimal)Math.Clamp(s.MinPageAreaPercent, 1, 50);
             cbColor.SelectedIndex = (int)s.ColorMode;
             nudBlank.Value = (decimal)Math.Clamp(s.BlankThresholdPercent, 0.05, 5);
-            nudQuality.Value = (decimal)Math.Clamp(s.JpegQuality, 30, 100);
+            nudQuality.Value = Math.Clamp(s.JpegQuality, 30, 100);
             txtOut.Text = s.OutputFolder;
             txtPrefix.Text = s.FilePrefix;
             chkAskWhere.IsChecked = s.AskWhereToSave;
