@@ -34,8 +34,7 @@ public sealed class BookEditWindow : Window
 
         var cbType = new ComboBox
         {
-            ItemsSource = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Select(BookTypes.All, BookTypes.Label)),
+            ItemsSource = BookTypes.All.Select(BookTypes.Label).ToList(),
             SelectedIndex = System.Math.Max(0, System.Array.IndexOf(BookTypes.All, Book.Type))
         };
         var txtNumber = F.DigitsOnly(new TextBox { Text = existing?.Number.ToString() ?? "", MaxLength = 6 });
@@ -47,7 +46,7 @@ public sealed class BookEditWindow : Window
         // projetos cadastrados (um livro pertence a no máximo um projeto/cartório)
         var projCns = new List<string> { "" };                                           // CNS por item; "" = Nenhum
         var projItems = new List<string> { "— Sem projeto (fora de qualquer cartório)" };
-        foreach (var p in System.Linq.Enumerable.OrderBy(s.Projects, p => p.Name))
+        foreach (var p in s.Projects.OrderBy(p => p.Name))
         {
             projCns.Add(p.Cns);
             projItems.Add($"CNS {p.Cns} — {p.Name}");
