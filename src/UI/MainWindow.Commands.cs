@@ -26,18 +26,18 @@ namespace ElbeBex.UI
             // "one" only needs a current page and no running operation, so the single-page tools
             // also stay enabled while several pages are marked.
             var one = SelectedIndex >= 0 && _cts == null;
-            // Despite the name, "multi" is true only when exactly one thumbnail is marked; moving
-            // pages and the size readout need a single unambiguous page.
-            var multi = thumbs.Selection.SelectedIndexes.Count == 1 && _cts == null;
+            // Moving pages and the size readout need a single unambiguous page, so they wait for
+            // exactly one marked thumbnail.
+            var exactlyOne = thumbs.Selection.SelectedIndexes.Count == 1 && _cts == null;
             btnDuplicate.IsEnabled = btnDelete.IsEnabled = btnRotR.IsEnabled = btnRotL.IsEnabled =
                 btnSplitH.IsEnabled = btnSplitV.IsEnabled = btnTrimContent.IsEnabled = btnCrop.IsEnabled = one;
             btnDewarp.IsEnabled = btnEnhance.IsEnabled = btnDigitize.IsEnabled = one;
-            btnUp.IsEnabled = multi && SelectedIndex > 0;
-            btnDown.IsEnabled = multi && SelectedIndex < _pages.Count - 1;
+            btnUp.IsEnabled = exactlyOne && SelectedIndex > 0;
+            btnDown.IsEnabled = exactlyOne && SelectedIndex < _pages.Count - 1;
             btnBlank.IsEnabled = _pages.Count > 0 && _cts == null;
-            // Indexing _pages with SelectedIndex relies on "multi" being true, so the size text is
+            // Indexing _pages with SelectedIndex relies on "exactlyOne" being true, so the size text is
             // only built when exactly one page is selected.
-            lblPageInfo.Text = multi ? $"Página {SelectedIndex + 1} de {_pages.Count}  •  {_pages[SelectedIndex].Width} x {_pages[SelectedIndex].Height} px" :
+            lblPageInfo.Text = exactlyOne ? $"Página {SelectedIndex + 1} de {_pages.Count}  •  {_pages[SelectedIndex].Width} x {_pages[SelectedIndex].Height} px" :
                 thumbs.Selection.SelectedIndexes.Count > 1 ? $"{thumbs.Selection.SelectedIndexes.Count} páginas selecionadas" : "";
             UpdateUndoButtons();
         }
