@@ -327,8 +327,8 @@ namespace ElbeBex.UI
             });
             // If the loop was cancelled, ForEachAsync throws before this point, so no pages are
             // added even though the raw images were already stored.
-            foreach (var page in slots)
-                foreach (var pg in page) AppendPage(pg);
+            foreach (var pages in slots)
+                foreach (var pg in pages) AppendPage(pg);
 
             SetProgress(-1, 0);
             SelectPage(_pages.Count - 1);
