@@ -274,7 +274,7 @@ namespace ElbeBex.UI
                 {
                     var p = ToScreen(_mesh.Points[i]);
                     bool corner = _mesh.IsCorner(i);
-                    double r = corner ? 8 : 6;
+                    double r = corner ? HandleR : 6;
                     g.DrawEllipse(corner ? AccentB : InfoB, WhitePen, p, r, r);
                 }
                 DrawTag(g, "Corte livre — arraste os pontos • clique na borda para adicionar • clique direito remove",
@@ -355,7 +355,7 @@ namespace ElbeBex.UI
                     var near = NearestOnOutline(p);
                     // Too far from the outline to add a point: a new drag replaces the whole shape
                     // with a rectangle drawn from this point.
-                    if (near.Item3 > AddDistance)
+                    if (near.dist > AddDistance)
                     {
                         // Outside the shape and its corners: start drawing a four-sided selection.
                         _rectStart = Clamp(p); _rectDragging = true;
@@ -365,7 +365,7 @@ namespace ElbeBex.UI
                     var np = ToImage(Clamp(p));
                     // The new point is put on the nearest edge at the sampled parameter and then
                     // dragged at once, so a click-and-drag both adds and moves it.
-                    i = _mesh.Insert(near.Item1, near.Item2, np);
+                    i = _mesh.Insert(near.edge, near.t, np);
                     SelectionChanged?.Invoke(this, EventArgs.Empty);
                 }
                 _dragIdx = i;
@@ -424,7 +424,7 @@ namespace ElbeBex.UI
                 else
                 {
                     bool overPoint = HitPoint(p) >= 0;
-                    bool nearLine = NearestOnOutline(p).Item3 <= AddDistance;
+                    bool nearLine = NearestOnOutline(p).dist <= AddDistance;
                     Cursor = overPoint ? new Cursor(StandardCursorType.Hand)
                            : nearLine ? new Cursor(StandardCursorType.Cross)
                            : Cursor.Default;
