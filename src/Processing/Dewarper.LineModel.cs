@@ -529,7 +529,7 @@ public static partial class Dewarper
             if (sl.Count >= 4 && (slopeT.Count == 0 || !(t.T <= slopeT[^1] + 1)))
             {
                 slopeT.Add(t.T);
-                slopes.Add(Math.Clamp(Median(sl.ToArray()), -0.3, LinePlateau));
+                slopes.Add(Math.Clamp(Median(sl.ToArray()), -0.3, 0.3));
             }
         }
         if (slopeT.Count >= 2)

@@ -54,7 +54,7 @@ public static partial class Dewarper
             autoLeft = AutoLeftMargin(m, H, W);
             // On the direct path the side seed band is placed relative to the detected left
             // margin, not the fixed seeds.
-            semSizq = (int)(autoLeft + MaxEdgeDifference);
+            semSizq = (int)(autoLeft + 10);
             semSder = (int)(autoLeft + 130);
             x0 = (int)(autoLeft + 70);
         }

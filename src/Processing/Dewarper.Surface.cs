@@ -57,7 +57,7 @@ namespace ElbeBex.Processing
             int[] xs = xs_list.ToArray();
 
             var seeds = new List<(int r, int cCtr)>();
-            foreach (var (v0, v1, cCtr) in new[] { (Lm + MaxEdgeDifference, Lm + 130, Lm + 70), (0.42 * W, 0.61 * W, 0.5 * W), (0.75 * W, 0.92 * W, 0.83 * W) })
+            foreach (var (v0, v1, cCtr) in new[] { (Lm + 10, Lm + 130, Lm + 70), (0.42 * W, 0.61 * W, 0.5 * W), (0.75 * W, 0.92 * W, 0.83 * W) })
             {
                 int v0i = (int)v0, v1i = (int)v1;
                 int c0 = Math.Clamp(v0i, 0, W - 1), c1 = Math.Clamp(v1i, c0 + 1, W);
@@ -169,7 +169,7 @@ namespace ElbeBex.Processing
             int ixRef = Math.Clamp((int)Math.Round(refX / gx), 0, nx - 1);
             // These rows anchor the surface at the reference column, which keeps the per-line
             // offsets and the surface from trading a constant shift.
-            for (int iy = 0; iy < ny; iy++) { rIdx.Add(new[] { Id(ixRef, iy) }); rVal.Add(new[] { MaxEdgeDifference }); }
+            for (int iy = 0; iy < ny; iy++) { rIdx.Add(new[] { Id(ixRef, iy) }); rVal.Add(new[] { 10.0 }); }
             int nR = rIdx.Count;
 
             var wts = Enumerable.Repeat(1.0, nObs).ToArray();

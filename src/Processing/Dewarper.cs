@@ -349,7 +349,7 @@ public static partial class Dewarper
             Mat? fx = null, fy = null;
             try
             {
-                P(ExtHalf, "Planificando pela superfície da página");
+                P(20, "Planificando pela superfície da página");
                 double sc = DirectWidth / W;
                 using Mat p = new();
                 Cv2.Resize(im, p, new Size(DirectWidth, Math.Max(32, (int)Math.Round(H * sc))),
