@@ -186,8 +186,8 @@ public static partial class Dewarper
         double c1 = Percentile(cxs, 3), c2 = Percentile(cxs, 97);
         // v1 and v2 are grid column indices. With c1 = 100 and c2 = 1700: v1 = round(660/16) = 41
         // and v2 = round(1140/16) = 71.
-        int v1 = (int)Math.Round((c1 + 0.35 * (c2 - c1)) / 16.0);
-        int v2 = (int)Math.Round((c1 + 0.65 * (c2 - c1)) / 16.0);
+        int v1 = (int)Math.Round((c1 + 0.35 * (c2 - c1)) / GS);
+        int v2 = (int)Math.Round((c1 + 0.65 * (c2 - c1)) / GS);
         foreach (var t in lines)
         {
             // A line counts as long only if it has a value in every column of the central band. T
@@ -365,7 +365,7 @@ public static partial class Dewarper
             var downs = new List<double>();
             foreach (var c in t.C)
             {
-                int jj = (int)Math.Round(c.Cx / 16.0);
+                int jj = (int)Math.Round(c.Cx / GS);
                 if (jj >= 0 && jj < nG && !double.IsNaN(t.B[jj]))
                 {
                     ups.Add(t.B[jj] - c.Y);
@@ -374,7 +374,7 @@ public static partial class Dewarper
             }
             foreach (var c in below)
             {
-                int jj = (int)Math.Round(c.Cx / 16.0);
+                int jj = (int)Math.Round(c.Cx / GS);
                 if (jj >= 0 && jj < nG && !double.IsNaN(t.B[jj])
                     && !(c.Cx < t.X0 - hc) && !(c.Cx > t.X1 + hc)
                     && c.Y > t.B[jj] - 0.6 * hc && c.Y < t.B[jj] + 0.1 * hc && c.Bottom > t.B[jj])
@@ -387,7 +387,7 @@ public static partial class Dewarper
             double hat = 0;
             foreach (var c in t.C)
             {
-                int jj = (int)Math.Round(c.Cx / 16.0);
+                int jj = (int)Math.Round(c.Cx / GS);
                 if (jj < 0 || jj >= nG || double.IsNaN(t.B[jj])) continue;
                 foreach (var d in above)
                     if (Math.Abs(d.Cx - c.Cx) < 0.7 * hc && d.Bottom <= c.Y + LinePlateau * hc
@@ -523,7 +523,7 @@ public static partial class Dewarper
             var d = t.Dy;
             var sl = new List<double>();
             for (int j = 1; j < nG - 1; j++)
-                if (!double.IsNaN(t.B[j])) sl.Add((d[j + 1] - d[j - 1]) / 32.0);
+                if (!double.IsNaN(t.B[j])) sl.Add((d[j + 1] - d[j - 1]) / (2.0 * GS));
             // A T within 1 of the previous kept T is skipped, so the abscissas for Interp1 keep
             // strictly increasing.
             if (sl.Count >= 4 && (slopeT.Count == 0 || !(t.T <= slopeT[^1] + 1)))
@@ -651,7 +651,7 @@ public static partial class Dewarper
                     int o = y * W + x;
                     // Dividing by 16 turns pixel x into a grid column coordinate for fx, which has
                     // only nG columns.
-                    fy[o] = fi[o] / 16f;
+                    fy[o] = fi[o] / GS;
                     galt[o] = y;
                 }
             var gr = FromF(fy, H, W);

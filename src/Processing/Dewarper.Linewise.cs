@@ -40,7 +40,7 @@ public static partial class Dewarper
             gi.Dispose();
             throw new Skip("área de texto pequena demais");
         }
-        int semSizq = SeedLeft0, semSder = SeedLeft1, x0 = 400, semCizq = SeedCenter0, semCder = SeedCenter1; double semCentro = 1300;
+        int semSizq = SeedLeft0, semSder = SeedLeft1, x0 = 400, semCizq = SeedCenter0, semCder = SeedCenter1; double semCentro = RefX;
         if (direct)                                          // scans: margem = borda do livro; centro = meio do texto
         {
             semCentro = 0.5 * W;

@@ -132,7 +132,7 @@ public static partial class Dewarper
         }
 
         // 通过检查：LineDeviation + EdgeDifference
-        r.Passed = r.LineDeviation <= 6.0 && r.EdgeDifference <= MaxEdgeDifference;
+        r.Passed = r.LineDeviation <= MaxLineDeviation && r.EdgeDifference <= MaxEdgeDifference;
     }
 
     private static void MapStats(Mat fx, Mat fy, OpenCvSharp.Rect body, Result r, byte[] ink)

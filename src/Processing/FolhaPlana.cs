@@ -181,7 +181,7 @@ public static class FolhaPlana
         var d = Dewarper.Flatten(ready, true, (p, s) => P(5 + p * 85 / 100, s), ct);
         bool dewarpWins = d.Applied && d.MapX is not null
                           && (d.Status == Dewarper.Outcome.Ok
-                              || (d.Safe && d.LineDeviation <= 6
+                              || (d.Safe && d.LineDeviation <= Dewarper.MaxLineDeviation
                                   && d.EdgeDifference <= d.BeforeEdge + 2
                                   && d.ScaleYMin >= 0.6 && d.ScaleYMax <= 1.3));
         using var mapX = dewarpWins ? d.MapX! : IdMap(n, W, true);
@@ -874,7 +874,7 @@ public static class FolhaPlana
                 if (wback[li2[y, x]]) ri[y, x] = 255;
         using (var kD = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(15, 15)))
             Cv2.Dilate(ring, ring, kD);
-        outp.SetTo(new Scalar(255, 255, 255), ring);
+        outp.SetTo(White, ring);
         return outp;
     }
 
