@@ -80,16 +80,16 @@ public static partial class Dewarper
         // Progress as the engine's global percentage rather than per stage.
         void P(int p, string t) => progress?.Invoke(p, t);
 
-        using Mat im0b = ToBgr(page);
-        int W0 = im0b.Width, H0 = im0b.Height;
+        using Mat bgr = ToBgr(page);
+        int W0 = bgr.Width, H0 = bgr.Height;
         double s = RefWidth / W0;
         bool scaled = Math.Abs(s - 1) > 0.002;
         using Mat im = new();
         if (scaled)
-            Cv2.Resize(im0b, im, new Size(RefWidth, Math.Max(32, (int)Math.Round(H0 * s))), 0, 0,
+            Cv2.Resize(bgr, im, new Size(RefWidth, Math.Max(32, (int)Math.Round(H0 * s))), 0, 0,
                 s < 1 ? InterpolationFlags.Area : InterpolationFlags.Cubic);
         else
-            im0b.CopyTo(im);
+            bgr.CopyTo(im);
         int W = im.Width, H = im.Height;
 
         var res = new Result();
@@ -120,7 +120,7 @@ public static partial class Dewarper
         // full pipeline runs as well and whichever result is better is kept.
         if (!keepMaps)
         {
-            var pyRun = PythonEngine.Run(im0b, "aplanar", (w, t) => progress?.Invoke(w, t), ct,
+            var pyRun = PythonEngine.Run(bgr, "aplanar", (w, t) => progress?.Invoke(w, t), ct,
                 out string? flattenFail);
             if (pyRun != null)
             {
@@ -145,7 +145,7 @@ public static partial class Dewarper
             }
         }
 
-        var result = FlattenCore(im, im0b, page, keepMaps, scaled, s, W0, H0, res, P, ct);
+        var result = FlattenCore(im, bgr, page, keepMaps, scaled, s, W0, H0, res, P, ct);
         if (!keepMaps && PythonEngine.Enabled && result.Message.Length > 0)
             result.Message += " (motor interno — " + PythonEngine.Status + ")";
         return result;
@@ -157,22 +157,22 @@ public static partial class Dewarper
     /// </summary>
     private static Result FlattenInternal(Mat page, CancellationToken ct, Action<int, string> P)
     {
-        using Mat im0b = ToBgr(page);
-        int W0 = im0b.Width, H0 = im0b.Height;
+        using Mat bgr = ToBgr(page);
+        int W0 = bgr.Width, H0 = bgr.Height;
         double s = RefWidth / W0;
         bool scaled = Math.Abs(s - 1) > 0.002;
         using Mat im = new();
         if (scaled)
-            Cv2.Resize(im0b, im, new Size(RefWidth, Math.Max(32, (int)Math.Round(H0 * s))), 0, 0,
+            Cv2.Resize(bgr, im, new Size(RefWidth, Math.Max(32, (int)Math.Round(H0 * s))), 0, 0,
                 s < 1 ? InterpolationFlags.Area : InterpolationFlags.Cubic);
         else
-            im0b.CopyTo(im);
+            bgr.CopyTo(im);
         var res = new Result();
         var before = new Result();
         Validate(im, before);
         res.BeforeDeviation = before.LineDeviation;
         res.BeforeEdge      = before.EdgeDifference;
-        return FlattenCore(im, im0b, page, false, scaled, s, W0, H0, res, (w, t) => P(w, t), ct);
+        return FlattenCore(im, bgr, page, false, scaled, s, W0, H0, res, (w, t) => P(w, t), ct);
     }
 
     private static Result FromPython(PythonEngine.Output py, Mat page, Result res)
@@ -285,9 +285,9 @@ public static partial class Dewarper
                 // text body used for the checks.
                 int nDir = 0;
                 Rect bodD = default;
-                for (int vua = 0; vua < 3; vua++)
+                for (int pass = 0; pass < 3; pass++)
                 {
-                    P(12 + vua * 3, "Planificando linha a linha");
+                    P(12 + pass * 3, "Planificando linha a linha");
                     var (q, _, _, nD, rD) = Stage4(p, ref rx, ref ry, true);
                     q.Dispose();
                     nDir = nD;
@@ -479,19 +479,19 @@ public static partial class Dewarper
             // back to the original page's scale for the remap.
             if (scaled)
             {
-                using Mat fs = new();
-                using Mat ry = new();
-                Cv2.Resize(best.X, fs, new Size(W0, H0), 0, 0, InterpolationFlags.Linear);
-                Cv2.Resize(best.Y, ry, new Size(W0, H0), 0, 0, InterpolationFlags.Linear);
-                fs.ConvertTo(fs, MatType.CV_32FC1, 1.0 / f, 0.5 / f - 0.5);
-                ry.ConvertTo(ry, MatType.CV_32FC1, 1.0 / f, 0.5 / f - 0.5);
+                using Mat mapX = new();
+                using Mat mapY = new();
+                Cv2.Resize(best.X, mapX, new Size(W0, H0), 0, 0, InterpolationFlags.Linear);
+                Cv2.Resize(best.Y, mapY, new Size(W0, H0), 0, 0, InterpolationFlags.Linear);
+                mapX.ConvertTo(mapX, MatType.CV_32FC1, 1.0 / f, 0.5 / f - 0.5);
+                mapY.ConvertTo(mapY, MatType.CV_32FC1, 1.0 / f, 0.5 / f - 0.5);
                 using Mat outR = new();
-                Cv2.Remap(bgr, outR, fs, ry, InterpolationFlags.Cubic,
+                Cv2.Remap(bgr, outR, mapX, mapY, InterpolationFlags.Cubic,
                     BorderTypes.Constant, White);
                 int scanL = Math.Clamp((int)Math.Round(best.ScanR / f), 0, W0);
                 if (scanL < W0) outR[new Rect(scanL, 0, W0 - scanL, H0)].SetTo(White);
                 res.Image = FromBgr(outR, page);
-                if (keepMaps) { res.MapX = fs.Clone(); res.MapY = ry.Clone(); }
+                if (keepMaps) { res.MapX = mapX.Clone(); res.MapY = mapY.Clone(); }
             }
             else
             {
