@@ -70,9 +70,9 @@ public static partial class Dewarper
                 double gap = Math.Max(0, R.X - (L.X + L.W));
                 // Short components, such as punctuation or marks, only link when the gap is at
                 // most 1.5*hc.
-                bool taA = Math.Min(L.H, R.H) < 0.7 * hc;
+                bool isShort = Math.Min(L.H, R.H) < 0.7 * hc;
                 // componentes baixas só se ligam de perto
-                if (taA && gap > 1.5 * hc) continue;
+                if (isShort && gap > 1.5 * hc) continue;
                 double tol = LinePlateau * Math.Min(gap, 1.5 * hc);
                 // The vertical overlap must reach 40% of the smaller height. The tolerance grows
                 // with the gap, capped at 1.5*hc.
@@ -244,10 +244,10 @@ public static partial class Dewarper
         // 10b. linhas vizinhas com T próximo: uma fita gráfica funde-se com a linha de texto
         //      ao lado; duas linhas de texto juntam-se se quase não se sobrepõem, senão fica
         //      a que cobre mais colunas
-        var ms2 = new List<TLine>();
+        var merged = new List<TLine>();
         foreach (var t in lns)
         {
-            var prev = ms2.Count > 0 ? ms2[^1] : null;
+            var prev = merged.Count > 0 ? merged[^1] : null;
             // Exactly one of the pair is a graphic band, and their T values are within hc.
             if (prev != null && (t.Graphic || prev.Graphic) && !(t.Graphic && prev.Graphic)
                 && Math.Abs(t.T - prev.T) < hc)
@@ -289,7 +289,7 @@ public static partial class Dewarper
                 if (tl.Long && tl.Dy.Length == nG)
                     for (int j = 0; j < nG; j++)
                         if (!double.IsNaN(tl.B[j])) tl.Dy[j] = tl.B[j] - tl.T;
-                ms2[^1] = tl; continue;
+                merged[^1] = tl; continue;
             }
             if (prev != null && Math.Abs(t.T - prev.T) < 0.5 * hc)
             {
@@ -313,18 +313,18 @@ public static partial class Dewarper
                     prev.X0 = Math.Min(prev.X0, t.X0); prev.X1 = Math.Max(prev.X1, t.X1);
                 }
                 // sobrepõem-se de facto: fica a que cobre mais colunas
-                else if (t.Covered > prev.Covered) ms2[^1] = t;
+                else if (t.Covered > prev.Covered) merged[^1] = t;
             }
-            else ms2.Add(t);
+            else merged.Add(t);
         }
 
-        TraceMergedEnds(ms2, cs, nG, hc);
+        TraceMergedEnds(merged, cs, nG, hc);
 
         // 11. ancora as linhas curtas às vizinhas e calcula o desvio em todas as colunas
-        AnchorShortsToNeighbors(ms2, nG, hc);
+        AnchorShortsToNeighbors(merged, nG, hc);
 
-        ms2.Sort((p, q) => p.T.CompareTo(q.T));
-        foreach (var t in ms2.Where(t => t.B != null))
+        merged.Sort((p, q) => p.T.CompareTo(q.T));
+        foreach (var t in merged.Where(t => t.B != null))
         {
             t.Dy = new double[nG];
             int first = Array.FindIndex(t.B!, v => !double.IsNaN(v));
@@ -336,7 +336,7 @@ public static partial class Dewarper
         }
 
         // 11b. entre o primeiro e o último ponto medido, as lacunas são interpoladas
-        foreach (var t in ms2)
+        foreach (var t in merged)
         {
             int first = Array.FindIndex(t.B, v => !double.IsNaN(v));
             int last = Array.FindLastIndex(t.B, v => !double.IsNaN(v));
@@ -348,10 +348,10 @@ public static partial class Dewarper
         }
 
         // 11b'. para além dos extremos, o desvio acompanha as linhas vizinhas
-        FollowNeighborsBeyondEnds(ms2, nG, hc);
+        FollowNeighborsBeyondEnds(merged, nG, hc);
 
         // 11c. suavização do desvio ao longo de cada linha
-        foreach (var t in ms2) t.Dy = Gauss1d(t.Dy!, 1.5, true);
+        foreach (var t in merged) t.Dy = Gauss1d(t.Dy!, 1.5, true);
         ct.ThrowIfCancellationRequested();
 
         // 12. componentes candidatas a descendentes soltos e a marcas acima das letras
@@ -359,7 +359,7 @@ public static partial class Dewarper
         var above = all.Where(c => c.H < 0.9 * hc).ToList();
 
         // 13. alturas acima (Up, UpCore) e abaixo (Down) da linha de base de cada linha de texto
-        foreach (var t in ms2.Where(t => !t.Graphic))
+        foreach (var t in merged.Where(t => !t.Graphic))
         {
             var ups = new List<double>();
             var downs = new List<double>();
@@ -413,7 +413,7 @@ public static partial class Dewarper
         for (int j = 0; j < nG; j++)
         {
             var rows = new List<TLine>();
-            foreach (var t in ms2)
+            foreach (var t in merged)
             {
                 if (rows.Count > 0)
                 {
@@ -518,7 +518,7 @@ public static partial class Dewarper
         var Sy = new double[H];
         var slopeT = new List<double>();
         var slopes = new List<double>();
-        foreach (var t in ms2.Where(t => t.Long).OrderBy(t => t.T))
+        foreach (var t in merged.Where(t => t.Long).OrderBy(t => t.T))
         {
             var d = t.Dy;
             var sl = new List<double>();
@@ -548,13 +548,13 @@ public static partial class Dewarper
 
         // 16. margens esquerda e direita: se as linhas alinhadas mantêm a largura, cada fila
         //     da imagem é reposta entre as duas margens
-        int nL = ms2.Count;
+        int nL = merged.Count;
         double xRef = 0;
         var offs = new double[H];
         var scales = Enumerable.Repeat(1.0, H).ToArray();
-        foreach (var t in ms2.Where(t => t.C.Count > 0))
+        foreach (var t in merged.Where(t => t.C.Count > 0))
             (t.X0, t.X1) = Extent(t.C, hc);
-        var aligned = ms2.Where(t => t.Long).ToList();
+        var aligned = merged.Where(t => t.Long).ToList();
         var (laLo, laHi) = LeftAligned(aligned.Select(t => (t.X0, t.X1)).ToList(), W);
         var leftAl = aligned.Where(t => t.X0 >= laLo && t.X0 <= laHi).ToList();
         if (leftAl.Count >= 3)
@@ -594,9 +594,9 @@ public static partial class Dewarper
                         var ta = tsM.ToArray();
                         var la = lefts.ToArray();
                         var sa = scs.ToArray();
-                        var offL = ms2.Select(t => Interp1(t.T, ta, la)).ToArray();
-                        var scL = ms2.Select(t => Interp1(t.T, ta, sa)).ToArray();
-                        var (blo, bhi) = Bands(ms2);
+                        var offL = merged.Select(t => Interp1(t.T, ta, la)).ToArray();
+                        var scL = merged.Select(t => Interp1(t.T, ta, sa)).ToArray();
+                        var (blo, bhi) = Bands(merged);
                         int seg = 0;
                         for (int r = 0; r < H; r++)
                         {
@@ -643,35 +643,35 @@ public static partial class Dewarper
         // owns them.
         try
         {
-            var fy = new float[H * W];
-            var galt = new float[H * W];
+            var colInGrid = new float[H * W];
+            var rowIdx = new float[H * W];
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
                 {
                     int o = y * W + x;
                     // Dividing by 16 turns pixel x into a grid column coordinate for fx, which has
                     // only nG columns.
-                    fy[o] = fi[o] / GS;
-                    galt[o] = y;
+                    colInGrid[o] = fi[o] / GS;
+                    rowIdx[o] = y;
                 }
-            var gr = FromF(fy, H, W);
+            var colMap = FromF(colInGrid, H, W);
             try
             {
-                var gx = FromF(galt, H, W);
+                var rowMap = FromF(rowIdx, H, W);
                 try
                 {
-                    var grid = RemapLin(fx, gr, gx);
+                    var grid = RemapLin(fx, colMap, rowMap);
                     // The crop spans the 3rd to 97th percentile of the component centres in x, and
                     // from the smallest to the largest line T in y.
                     var crop = new Rect((int)Math.Clamp(c1, 0, W - 2),
-                        (int)Math.Clamp(ms2.Min(t => t.T), 0, H - 2), 1, 1);
+                        (int)Math.Clamp(merged.Min(t => t.T), 0, H - 2), 1, 1);
                     crop.Width = Math.Max(1, (int)Math.Min(W, c2) - crop.X);
-                    crop.Height = Math.Max(1, (int)Math.Min(H, ms2.Max(t => t.T)) - crop.Y);
-                    return (lin, grid, crop, ms2.Count);
+                    crop.Height = Math.Max(1, (int)Math.Min(H, merged.Max(t => t.T)) - crop.Y);
+                    return (lin, grid, crop, merged.Count);
                 }
-                finally { gx.Dispose(); }
+                finally { rowMap.Dispose(); }
             }
-            finally { gr.Dispose(); }
+            finally { colMap.Dispose(); }
         }
         finally { fx.Dispose(); }
     }
