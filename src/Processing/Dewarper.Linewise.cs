@@ -75,7 +75,7 @@ public static partial class Dewarper
 
         // segue a linha do pico coluna a coluna a partir de col; a previsão é a parábola dos pontos
         // já achados ou, com prior, o desenho da linha do consenso mais próxima. NaN onde falta tinta
-        double[] Solid1Full(int peak, int col, List<double[]>? prior)
+        double[] TracePeak(int peak, int col, List<double[]>? prior)
         {
             var ys = Enumerable.Repeat(double.NaN, xs.Count).ToArray();
             var samp = new List<int>(512);
@@ -104,17 +104,17 @@ public static partial class Dewarper
             return ys;
         }
         // caminho de referência: cada pico parte da coluna da sua faixa de sementes
-        double[] Solid1(int peak)
+        double[] TracePeakFromSeed(int peak)
         {
             double xc = t1.Contains(peak) ? x0 : semCentro;
-            return Solid1Full(peak, Enumerable.Range(0, xs.Count).MinBy(k => Math.Abs(xs[k] - xc)), null);
+            return TracePeak(peak, Enumerable.Range(0, xs.Count).MinBy(k => Math.Abs(xs[k] - xc)), null);
         }
 
         var linhas = new List<Line>();
         var tmpStripe = new double[W];
         // ── caminho direto: parábolas por pico a partir da coluna mais próxima da margem ──
-        var phD = new Dictionary<int, double[]>();
-        List<double[]>? pryD = null;
+        var traced = new Dictionary<int, double[]>();
+        List<double[]>? consensus = null;
         if (direct)
         {
             // Finds the sample column closest to x0. Every peak is traced outward from that
@@ -132,18 +132,18 @@ public static partial class Dewarper
             }
             foreach (int pc in picos)
             {
-                phD[pc] = Solid1Full(pc, imx, null);
+                traced[pc] = TracePeak(pc, imx, null);
             }
             // Only parabolas that stay inside the image height form the consensus used to re-trace
             // weak peaks.
-            pryD = phD.Values.Where(ys => InRange(ys, H)).ToList();      // parábolas inicias válidas
+            consensus = traced.Values.Where(ys => InRange(ys, H)).ToList();      // parábolas inicias válidas
             foreach (int pc in picos)
             {
                 // A peak traced at no more than 60% of the columns is re-solved using the valid
                 // parabolas as a shape prior.
-                if (phD[pc].Count(_ => !double.IsNaN(_)) <= 0.6 * xs.Count) // pico frágil → usa o consenso
+                if (traced[pc].Count(_ => !double.IsNaN(_)) <= 0.6 * xs.Count) // pico frágil → usa o consenso
                 {
-                    phD[pc] = Solid1Full(pc, imx, pryD);
+                    traced[pc] = TracePeak(pc, imx, consensus);
                 }
             }
         }
@@ -152,11 +152,11 @@ public static partial class Dewarper
             double[] ys;
             if (direct)
             {
-                ys = phD[pc];
+                ys = traced[pc];
             }
             else
             {
-                ys = Solid1(pc);
+                ys = TracePeakFromSeed(pc);
             }
 
             // A line needs at least 6 traced columns. Gaps are filled by interpolation and then
@@ -226,7 +226,7 @@ public static partial class Dewarper
         // ── 2) captura por COMPONENTES para linhas que os picos de cruzamento, pelo desenho, rejeitam ──
         int xsMin = xs[0], xsMax = xs[xs.Count - 1];
         using (var mbf = new Mat())
-        using (var bb = new Mat())
+        using (var labelsF = new Mat())
         using (var statsF = new Mat())
         using (var centF = new Mat())
         {
@@ -237,7 +237,7 @@ public static partial class Dewarper
             {
                 Cv2.MorphologyEx(mbf, mbf, MorphTypes.Close, kh);        // liga letras vizinhas em uma barra
             }
-            int ncT = Cv2.ConnectedComponentsWithStats(mbf, bb, statsF, centF, PixelConnectivity.Connectivity8);
+            int ncT = Cv2.ConnectedComponentsWithStats(mbf, labelsF, statsF, centF, PixelConnectivity.Connectivity8);
             var stF = GetInts(statsF);
             int[]? lblF = null;
             for (int c = 1; c < ncT; c++)
@@ -249,7 +249,7 @@ public static partial class Dewarper
                 {
                     continue;
                 }
-                lblF ??= GetInts(bb);
+                lblF ??= GetInts(labelsF);
 
                 var ysb = Enumerable.Repeat(double.NaN, xs.Count).ToArray();
                 for (int k = 0; k < xs.Count; k++)
@@ -397,9 +397,9 @@ public static partial class Dewarper
             }
             // Lines that are not justified borrow A and B from the two nearest justified lines,
             // weighted by 1/(|ΔYMid|+1).
-            var byy = Enumerable.Range(0, J.Count).OrderBy(a => Math.Abs(J[a].YMid - l.YMid)).Take(2).ToArray();
+            var nearest = Enumerable.Range(0, J.Count).OrderBy(a => Math.Abs(J[a].YMid - l.YMid)).Take(2).ToArray();
             double wsum = 0, asum = 0, bsum = 0;
-            foreach (int a in byy)
+            foreach (int a in nearest)
             {
                 double wt = 1 / (Math.Abs(J[a].YMid - l.YMid) + 1);
                 wsum += wt;
@@ -410,24 +410,24 @@ public static partial class Dewarper
             l.B = bsum / wsum;
         }
         int n = linhas.Count;
-        double[] wid = linhas.Select(l => l.YMid).ToArray();
-        double[][] xx2 = new double[n][], yy2 = new double[n][];
+        double[] yMids = linhas.Select(l => l.YMid).ToArray();
+        double[][] srcX = new double[n][], srcY = new double[n][];
         for (int i = 0; i < n; i++)
         {
-            xx2[i] = new double[W];
+            srcX[i] = new double[W];
             for (int cx = 0; cx < W; cx++)
             {
-                xx2[i][cx] = linhas[i].A + linhas[i].B * cx;
+                srcX[i][cx] = linhas[i].A + linhas[i].B * cx;
             }
-            yy2[i] = Interp(xx2[i], xsD, linhas[i].Ys);
+            srcY[i] = Interp(srcX[i], xsD, linhas[i].Ys);
         }
-        double[][] ss = yy2.Select(a => (double[])a.Clone()).ToArray();
+        double[][] srcY0 = srcY.Select(a => (double[])a.Clone()).ToArray();
         for (int i = 0; i < n; i++)
         {
             Line l = linhas[i];
             for (int cx = 0; cx < W; cx++)
             {
-                double X = xx2[i][cx];
+                double X = srcX[i][cx];
                 // Points within 40 px of the traced span keep their own curve. Outside it, y is
                 // taken from the nearest covered line on each side, as that line's offset from its
                 // YMid.
@@ -441,12 +441,12 @@ public static partial class Dewarper
                     int j = i + s;
                     while (j >= 0 && j < n)
                     {
-                        double X2 = xx2[j][cx];
+                        double X2 = srcX[j][cx];
                         if (X2 >= linhas[j].CovLo && X2 <= linhas[j].CovHi)
                         {
-                            double wt = 1 / (Math.Abs(wid[j] - wid[i]) + 1);
+                            double wt = 1 / (Math.Abs(yMids[j] - yMids[i]) + 1);
                             ws += wt;
-                            acc += wt * (ss[j][cx] - wid[j]);
+                            acc += wt * (srcY0[j][cx] - yMids[j]);
                             break;
                         }
                         j += s;
@@ -454,7 +454,7 @@ public static partial class Dewarper
                 }
                 if (ws > 0)
                 {
-                    yy2[i][cx] = wid[i] + acc / ws;
+                    srcY[i][cx] = yMids[i] + acc / ws;
                 }
             }
         }
@@ -471,15 +471,15 @@ public static partial class Dewarper
         }
         for (int k = 0; k + 1 < n; k++)
         {
-            double bD = wid[k + 1] - wid[k];
+            double bD = yMids[k + 1] - yMids[k];
             for (int s = 0; s < S; s++)
             {
                 int c = Math.Min(W - 1, s * 8);
-                double Yt = yy2[k][c], Yb = yy2[k + 1][c];
+                double Yt = srcY[k][c], Yb = srcY[k + 1][c];
                 // The inner 70% of the gap is searched for the row with the least dark ink, with a
                 // slight pull toward the centre. The blend is placed in that white gutter.
                 double y0 = Yt + 0.15 * bD, y1 = Yb - 0.15 * bD;
-                double X1 = xx2[k][c], X2 = xx2[k + 1][c];
+                double X1 = srcX[k][c], X2 = srcX[k + 1][c];
                 double mid = (Yt + Yb) / 2;
                 double best = double.MaxValue;
                 if (y1 > y0)
@@ -533,30 +533,30 @@ public static partial class Dewarper
         for (int y = 0; y < H; y++)
         {
             int row = y * W;
-            if (y <= wid[0])
+            if (y <= yMids[0])
             {
                 for (int cx = 0; cx < W; cx++)
                 {
-                    mapX[row + cx] = (float)xx2[0][cx];
-                    mapY[row + cx] = (float)(yy2[0][cx] + (y - wid[0]));
+                    mapX[row + cx] = (float)srcX[0][cx];
+                    mapY[row + cx] = (float)(srcY[0][cx] + (y - yMids[0]));
                 }
             }
-            else if (y >= wid[wid.Length - 1])
+            else if (y >= yMids[yMids.Length - 1])
             {
                 for (int cx = 0; cx < W; cx++)
                 {
-                    mapX[row + cx] = (float)xx2[xx2.Length - 1][cx];
-                    mapY[row + cx] = (float)(yy2[yy2.Length - 1][cx] + (y - wid[wid.Length - 1]));
+                    mapX[row + cx] = (float)srcX[srcX.Length - 1][cx];
+                    mapY[row + cx] = (float)(srcY[srcY.Length - 1][cx] + (y - yMids[yMids.Length - 1]));
                 }
             }
             else
             {
-                // Since y lies strictly between wid[0] and wid[^1], this k always satisfies wid[k]
-                // ≤ y < wid[k+1].
-                int k = Array.FindIndex(wid, w => w > y) - 1;
-                double aa = (y - wid[k]) / (wid[k + 1] - wid[k]);
-                double dT = y - wid[k], dB = y - wid[k + 1];
-                double bD = wid[k + 1] - wid[k];
+                // Since y lies strictly between yMids[0] and yMids[^1], this k always satisfies yMids[k]
+                // ≤ y < yMids[k+1].
+                int k = Array.FindIndex(yMids, w => w > y) - 1;
+                double aa = (y - yMids[k]) / (yMids[k + 1] - yMids[k]);
+                double dT = y - yMids[k], dB = y - yMids[k + 1];
+                double bD = yMids[k + 1] - yMids[k];
                 for (int x = 0; x < W; x++)
                 {
                     double fu = (double)x / 8;
@@ -566,7 +566,7 @@ public static partial class Dewarper
                     double lo = pu[k, s1] * (1 - fw) + pu[k, s2] * fw;
                     double hi = pl2[k, s1] * (1 - fw) + pl2[k, s2] * fw;
                     // garante uma altura mínima para a célula (evita dente de serra quando a margem inferior cruza a superior)
-                    double ht = yy2[k + 1][x] - yy2[k][x] - bD;
+                    double ht = srcY[k + 1][x] - srcY[k][x] - bD;
                     if (ht < 0)
                     {
                         double hmin = Math.Min(0.9, 1.5 * -ht / 0.8 / bD);
@@ -580,8 +580,8 @@ public static partial class Dewarper
                     double qq = Math.Clamp((aa - lo) / (hi - lo), 0.0, 1.0);
                     // Smoothstep gives a zero-slope blend at both ends of the band.
                     qq = qq * qq * (3 - 2 * qq);
-                    mapX[row + x] = (float)(xx2[k][x] * (1 - qq) + xx2[k + 1][x] * qq);
-                    double Yy = (yy2[k][x] + dT) * (1 - qq) + (yy2[k + 1][x] + dB) * qq;
+                    mapX[row + x] = (float)(srcX[k][x] * (1 - qq) + srcX[k + 1][x] * qq);
+                    double Yy = (srcY[k][x] + dT) * (1 - qq) + (srcY[k + 1][x] + dB) * qq;
                     // mapY is forced to rise by at least 0.2 per output row, so the map can never
                     // fold back on itself.
                     if (y > 0 && Yy < mapY[row - W + x] + 0.2)
@@ -594,22 +594,22 @@ public static partial class Dewarper
         }
         // Above the first line and below the last, mapX fades linearly to identity over 400 rows.
         // For example, 200 rows above the first line it is a 50/50 mix.
-        for (int y = 0; y < (int)wid[0]; y++)     // acima da 1ª linha: x volta aos poucos à identidade
+        for (int y = 0; y < (int)yMids[0]; y++)     // acima da 1ª linha: x volta aos poucos à identidade
         {
-            double qq = Math.Min(1, (wid[0] - y) / 400.0);
+            double qq = Math.Min(1, (yMids[0] - y) / 400.0);
             int row = y * W;
             for (int cx = 0; cx < W; cx++)
             {
                 mapX[row + cx] = (float)(mapX[row + cx] * (1 - qq) + cx * qq);
             }
         }
-        for (int y = (int)wid[wid.Length - 1] + 1; y < H; y++)
+        for (int y = (int)yMids[yMids.Length - 1] + 1; y < H; y++)
         {
             if (y < 0)
             {
                 continue;
             }
-            double qq = Math.Min(1, (y - wid[wid.Length - 1]) / 400.0);
+            double qq = Math.Min(1, (y - yMids[yMids.Length - 1]) / 400.0);
             int row = y * W;
             for (int cx = 0; cx < W; cx++)
             {
@@ -634,8 +634,8 @@ public static partial class Dewarper
         // Each side is clamped to at least 1 px inside the image.
         int cropX = Math.Clamp((int)jsEsq, 0, W - 1);
         int cropX2 = Math.Clamp((int)jsDer, cropX + 1, W);
-        int cropY = Math.Clamp((int)wid[0], 0, H - 1);
-        int cropY2 = Math.Clamp((int)wid[wid.Length - 1], cropY + 1, H);
+        int cropY = Math.Clamp((int)yMids[0], 0, H - 1);
+        int cropY2 = Math.Clamp((int)yMids[yMids.Length - 1], cropY + 1, H);
         return (outImg, EmpIzq, EmpDer, n, new OpenCvSharp.Rect(cropX, cropY, cropX2 - cropX, cropY2 - cropY));
     }
 
