@@ -30,10 +30,10 @@ namespace ElbeBex.Processing
                     using var magY = BuildMapY(slopes, GS, H, W, W / 2.0);
                     // The new correction is composed onto the accumulated maps, then the image is
                     // resampled once from the original.
-                    var mTY = RemapLin(totX, xId, magY);
-                    var mTX = RemapLin(totY, xId, magY);
+                    var newX = RemapLin(totX, xId, magY);
+                    var newY = RemapLin(totY, xId, magY);
                     totX.Dispose(); totY.Dispose();
-                    totX = mTY; totY = mTX;
+                    totX = newX; totY = newY;
                     var next = RemapImg(im, totX, totY);
                     // cur0 belongs to the caller; only images made inside this method are disposed.
                     if (!ReferenceEquals(cur, cur0)) cur.Dispose();
@@ -354,10 +354,10 @@ namespace ElbeBex.Processing
                     // Each pass composes its new map with the accumulated ones, so the image is
                     // always resampled once from the original, never from an already resampled
                     // copy.
-                    var mdS1 = RemapLin(totX, xIdS, magS);
-                    var mdS2 = RemapLin(totY, xIdS, magS);
+                    var newX = RemapLin(totX, xIdS, magS);
+                    var newY = RemapLin(totY, xIdS, magS);
                     totX.Dispose(); totY.Dispose();
-                    totX = mdS1; totY = mdS2;
+                    totX = newX; totY = newY;
                 }
                 return (totX, totY);
             }
