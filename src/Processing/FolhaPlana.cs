@@ -648,8 +648,8 @@ public static class FolhaPlana
         double sc = W / RefW;
         using var gr = new Mat();
         Cv2.CvtColor(page, gr, ColorConversionCodes.BGR2GRAY);
-        var bot = new byte[H * W];
-        Marshal.Copy(gr.Data, bot, 0, bot.Length);
+        var grayPx = new byte[H * W];
+        Marshal.Copy(gr.Data, grayPx, 0, grayPx.Length);
         var M = new byte[H * W];
 
         // letras: componentes com tamanho de letra
@@ -721,7 +721,7 @@ public static class FolhaPlana
             var dw = darkRaw.GetGenericIndexer<byte>();
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
-                    if (InSide(x) && bot[y * W + x] < 250) dw[y, x] = 1;
+                    if (InSide(x) && grayPx[y * W + x] < 250) dw[y, x] = 1;
             using (var vk = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(1, Math.Max(3, (int)(15 * sc)))))
                 Cv2.MorphologyEx(darkRaw, darkRaw, MorphTypes.Close, vk);
             using var dark = new Mat();
@@ -767,7 +767,7 @@ public static class FolhaPlana
                 int seen = 0;
                 for (int s = 0; s < nSeg; s++)
                     for (int x = s * seg; x < (s + 1) * seg; x++)
-                        if (bot[y * W + x] < 240) { seen++; break; }
+                        if (grayPx[y * W + x] < 240) { seen++; break; }
                 if (seen >= 0.35 * nSeg)
                     for (int k = -2; k <= 2; k++)
                         if (y + k >= 0 && y + k < H && InTopBot(y + k)) seeRow[y + k] = true;
@@ -783,7 +783,7 @@ public static class FolhaPlana
             var da = darkAll.GetGenericIndexer<byte>();
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
-                    if ((InSide(x) || InTopBot(y)) && bot[y * W + x] < 245) da[y, x] = 255;
+                    if ((InSide(x) || InTopBot(y)) && grayPx[y * W + x] < 245) da[y, x] = 255;
             using var lab = new Mat(); using var st = new Mat(); using var ce = new Mat();
             int cnt = Cv2.ConnectedComponentsWithStats(darkAll, lab, st, ce);
             var bad = new bool[cnt];
@@ -853,10 +853,10 @@ public static class FolhaPlana
         int outerRing = Math.Max(10, (int)(30 * W / RefW));
         for (int i = 1; i < cnt; i++)
         {
-            int ft = stats.At<int>(i, 0), y0 = stats.At<int>(i, 1);
+            int x0 = stats.At<int>(i, 0), y0 = stats.At<int>(i, 1);
             int w = stats.At<int>(i, 2), h = stats.At<int>(i, 3), area2 = stats.At<int>(i, 4);
-            bool onEdge = ft == 0 || y0 == 0 || ft + w >= W || y0 + h >= H;
-            bool nearEdge = ft <= outerRing || y0 <= outerRing || ft + w >= W - outerRing || y0 + h >= H - outerRing;
+            bool onEdge = x0 == 0 || y0 == 0 || x0 + w >= W || y0 + h >= H;
+            bool nearEdge = x0 <= outerRing || y0 <= outerRing || x0 + w >= W - outerRing || y0 + h >= H - outerRing;
             double mv = area[i] > 0 ? meanV[i] / area[i] : 255;
             double ms = area[i] > 0 ? meanS[i] / area[i] : 0;
             bool whiteRing = area2 > 1500 && onEdge && w < W * 0.5 && h < H * 0.5;

@@ -359,11 +359,11 @@ public static class ImageOps
         // Intensity blends original and adjusted tones in the LUT and scales the sharpen strength.
         // At 0 the tone curve leaves pixels unchanged.
         double k = Math.Clamp(o.Intensity, 0.0, 1.0);
-        using var gray0 = src.Channels() == 1
+        using var bgr = src.Channels() == 1
             ? new Mat().Apply(m => Cv2.CvtColor(src, m, ColorConversionCodes.GRAY2BGR))
             : src.Clone();
         using var g = new Mat();
-        Cv2.CvtColor(gray0, g, ColorConversionCodes.BGR2GRAY);
+        Cv2.CvtColor(bgr, g, ColorConversionCodes.BGR2GRAY);
 
         // 1) equaliza iluminação em escala de cinza: divide pelo fundo estimado.
         //    Flatten < 100 mistura o fundo estimado com seu valor médio antes da divisão,
@@ -378,7 +378,7 @@ public static class ImageOps
             Cv2.MorphologyEx(g, bg, MorphTypes.Close, kbg);
             // `| 1` forces an odd size, which GaussianBlur requires. A 600 px short side gives
             // 50|1 = 51, and the minimum is 31.
-            int bs = Math.Max(31, (Math.Min(gray0.Width, gray0.Height) / 12) | 1);
+            int bs = Math.Max(31, (Math.Min(bgr.Width, bgr.Height) / 12) | 1);
             Cv2.GaussianBlur(bg, bg, new Size(bs, bs), 0);
             bg.ConvertTo(fundo, MatType.CV_32FC1);
             // The floor of 1 keeps the division below from dividing by zero.
@@ -437,7 +437,7 @@ public static class ImageOps
                 return r;
             }
             using var hsv = new Mat();
-            Cv2.CvtColor(gray0, hsv, ColorConversionCodes.BGR2HSV);
+            Cv2.CvtColor(bgr, hsv, ColorConversionCodes.BGR2HSV);
             var ch = Cv2.Split(hsv); // H, S, V
             try
             {
