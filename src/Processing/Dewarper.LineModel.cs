@@ -182,7 +182,7 @@ public static partial class Dewarper
 
         // 7. faixa central do texto (35–65% entre os percentis 3 e 97 em x): as linhas que a
         //    cobrem por inteiro são longas e a sua altura média é o T de referência
-        double[] cxs = cs.Select(c => (double)c.Cx).OrderBy(v => v).ToArray();
+        double[] cxs = cs.Select(c => c.Cx).OrderBy(v => v).ToArray();
         double c1 = Percentile(cxs, 3), c2 = Percentile(cxs, 97);
         // v1 and v2 are grid column indices. With c1 = 100 and c2 = 1700: v1 = round(660/16) = 41
         // and v2 = round(1140/16) = 71.

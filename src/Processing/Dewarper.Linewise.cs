@@ -318,7 +318,6 @@ public static partial class Dewarper
                         continue;
                     }
                     int a1 = FirstTrue(o.Ok), b1 = LastTrue(o.Ok);
-                    int mm = (a1 + b1) / 2;
                     var nn = comp.OrderBy(n => Math.Abs(n.YMid - o.YMid)).First();
                     var nv = (double[])o.Ys.Clone();
                     for (int i = 0; i < a1; i++)
@@ -352,7 +351,7 @@ public static partial class Dewarper
             throw new Skip("poucas linhas de texto para planificar");
         }
         // ── 2.5) margens do texto a partir do envelope ALINHADO A ESQUERDA ──
-        var (limEsq, limDir) = LeftAligned(linhas.Select(l => ((double)l.X0, (double)l.X1)).ToList(), W);
+        var (limEsq, limDir) = LeftAligned(linhas.Select(l => (l.X0, l.X1)).ToList(), W);
         // The left-aligned window is widened by MaxEdgeDifference on both sides before lines are
         // tested against it.
         limDir += MaxEdgeDifference;
@@ -363,8 +362,8 @@ public static partial class Dewarper
             gi.Dispose();
             throw new Skip("margem esquerda do texto não encontrada");
         }
-        var jsEsq = Median(vL.Select(l => (double)l.X0).ToArray());
-        var jsDer = Percentile(vL.Select(l => (double)l.X1).ToArray(), 75);
+        var jsEsq = Median(vL.Select(l => l.X0).ToArray());
+        var jsDer = Percentile(vL.Select(l => l.X1).ToArray(), 75);
         foreach (var l in linhas)
         {
             // A "Just" line starts in the left-aligned window and reaches within 1.5% of W of the
@@ -617,9 +616,8 @@ public static partial class Dewarper
             }
         }
         gi.Dispose();                                        // totX/totY ainda apontam pro ORIGINAL aqui
-        var (mxDef, myDef) = (FromF(mapX, H, W), FromF(mapY, H, W));
-        using var mx = mxDef;
-        using var my = myDef;
+        using var mx = FromF(mapX, H, W);
+        using var my = FromF(mapY, H, W);
         // Composes the new grid into the cumulative maps, so the final image is sampled only once
         // from the original im.
         Mat Totnx = RemapLin(totX, mx, my), Totny = RemapLin(totY, mx, my);

@@ -39,7 +39,7 @@ namespace ElbeBex.Processing
                     if (!ReferenceEquals(cur, cur0)) cur.Dispose();
                     cur = next;
                     // Two passes, reported as 50 and 100.
-                    prog(((pass + 1) * 50));
+                    prog((pass + 1) * 50);
                 }
             }
             finally
@@ -348,7 +348,7 @@ namespace ElbeBex.Processing
                     // Later passes halve the smoothing weight, since they correct what remains
                     // after the first flattening.
                     double lamNow = pass == 0 ? lam : lam * 0.5;
-                    var (F, gx, gy) = FitSurface(pts, H, W, lamNow, (0.5 * W), 40, 80, 5);
+                    var (F, gx, gy) = FitSurface(pts, H, W, lamNow, 0.5 * W, 40, 80, 5);
                     using var magS = SurfaceMap(F, gx, gy, H, W, 8);
                     using var xIdS = IdX(H, W);
                     // Each pass composes its new map with the accumulated ones, so the image is

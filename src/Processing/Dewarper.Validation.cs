@@ -54,7 +54,7 @@ public static partial class Dewarper
         using var normalized = ToBgr(page);
         double scale = RefWidth / normalized.Width;
         using var outImg = new Mat();
-        Cv2.Resize(normalized, outImg, new Size((int)RefWidth, Math.Max(32, (int)Math.Round(normalized.Height * scale))),
+        Cv2.Resize(normalized, outImg, new Size(RefWidth, Math.Max(32, (int)Math.Round(normalized.Height * scale))),
             interpolation: scale < 1 ? InterpolationFlags.Area : InterpolationFlags.Cubic);
         var r = new Result { Image = new Mat() };
         Validate(outImg, r);
@@ -122,7 +122,7 @@ public static partial class Dewarper
         double la = LeftAlignedMax(ends, W) + MaxEdgeDifference;
 
         // 边缘差：右端文字行
-        var eds = ends.Where(e => e.r >= la && e.r <= W - 80).Select(e => (double)e.r).ToArray();
+        var eds = ends.Where(e => e.r >= la && e.r <= W - 80).Select(e => e.r).ToArray();
         r.EdgeDifference = 0;
         if (eds.Length > 0)
         {

@@ -90,7 +90,6 @@ public static partial class Dewarper
                 s < 1 ? InterpolationFlags.Area : InterpolationFlags.Cubic);
         else
             bgr.CopyTo(im);
-        int W = im.Width, H = im.Height;
 
         var res = new Result();
         var before = new Result();
@@ -172,7 +171,7 @@ public static partial class Dewarper
         Validate(im, before);
         res.BeforeDeviation = before.LineDeviation;
         res.BeforeEdge      = before.EdgeDifference;
-        return FlattenCore(im, bgr, page, false, scaled, s, W0, H0, res, (w, t) => P(w, t), ct);
+        return FlattenCore(im, bgr, page, false, scaled, s, W0, H0, res, P, ct);
     }
 
     private static Result FromPython(PythonEngine.Output py, Mat page, Result res)
