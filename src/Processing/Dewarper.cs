@@ -412,12 +412,12 @@ public static partial class Dewarper
             try
             {
                 P(15, "Etapa 1 de 4: campo de inclinação");
-                var (sx0, sy0) = Stage1(im, ct, p => P(15 + p * 35 / 100, "Etapa 1 de 4: campo de inclinação"));
+                var (mapY0, img0) = Stage1(im, ct, p => P(15 + p * 35 / 100, "Etapa 1 de 4: campo de inclinação"));
                 P(50, "Etapa 2 de 4: margens laterais");
                 Mat aux;
-                using (sy0)
-                using (sx0)
-                    (sx, sy, aux) = Stage2(im, sx0, sy0);
+                using (img0)
+                using (mapY0)
+                    (sx, sy, aux) = Stage2(im, mapY0, img0);
                 P(60, "Etapa 3 de 4: refino");
                 using (aux)
                     Stage3(im, ref sx, ref sy, aux, ct, p => P(60 + p * 22 / 100, "Etapa 3 de 4: refino"));
