@@ -289,7 +289,7 @@ public static partial class Dewarper
     /// vertical. Em quatro rodadas segue as linhas de texto da imagem já corrigida e acumula
     /// o mapa vertical (janela 70 na primeira rodada, 45 nas seguintes).
     /// </summary>
-    static (Mat mapY, Mat img) Stage1(Mat im, CancellationToken ct, Action<int> prog)
+    static (Mat mapY, Mat img) FlattenSlant(Mat im, CancellationToken ct, Action<int> prog)
     {
         int H = im.Rows, W = im.Cols;
         using var mx = IdX(H, W);
@@ -334,7 +334,7 @@ public static partial class Dewarper
     /// deslocamento horizontal. Fica em identidade se houver poucas linhas alinhadas à
     /// esquerda ou se a coluna de texto for estreita demais.
     /// </summary>
-    static (Mat mapX, Mat mapY, Mat img) Stage2(Mat im, Mat mapY, Mat cur)
+    static (Mat mapX, Mat mapY, Mat img) AlignMargins(Mat im, Mat mapY, Mat cur)
     {
         int H = im.Rows, W = im.Cols;
         var mk = TextMask(cur, isGray: false);

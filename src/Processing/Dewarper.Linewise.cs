@@ -10,7 +10,7 @@ public static partial class Dewarper
     /// <returns>(imagem planificada, x0 da borda esquerda, x1 da borda direita, nº de linhas de
     /// captura, caixa de corte). Joga <see cref="Skip"/> se o livro não tiver texto/margens.</returns>
     private static (Mat img, int x0, int x1, int nLinhas, OpenCvSharp.Rect corte)
-        Stage4(Mat im, ref Mat totX, ref Mat totY, bool direct = false)
+        FineTuneLines(Mat im, ref Mat totX, ref Mat totY, bool direct = false)
     {
         // Dewarps the page left by the earlier totX/totY maps. It finds text lines, fits a
         // per-line x affine map (A, B) and y curve, and builds a smooth remap grid. It then

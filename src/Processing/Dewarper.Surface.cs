@@ -7,13 +7,13 @@ using OpenCvSharp;
 namespace ElbeBex.Processing
 {
     /// <summary>
-    /// Estágios da superfície do Dewarper (Stage3, TracePoints, FitSurface, SurfaceMap,
+    /// Estágios da superfície do Dewarper (RefineByTracks, TracePoints, FitSurface, SurfaceMap,
     /// SurfacePasses, LinesConsistency).
     /// </summary>
     public static partial class Dewarper
     {
         /// <summary>Correção fina pós-varredura: linhas horizontais dos traços (ratio de declives) sobre o que já está planificado.</summary>
-        private static void Stage3(Mat im, ref Mat totX, ref Mat totY, Mat cur0, CancellationToken ct, Action<int> prog)
+        private static void RefineByTracks(Mat im, ref Mat totX, ref Mat totY, Mat cur0, CancellationToken ct, Action<int> prog)
         {
             int H = im.Rows, W = im.Cols;
             using Mat xId = IdX(H, W);

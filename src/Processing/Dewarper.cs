@@ -287,7 +287,7 @@ public static partial class Dewarper
                 for (int pass = 0; pass < 3; pass++)
                 {
                     P(12 + pass * 3, "Planificando linha a linha");
-                    var (q, _, _, nD, rD) = Stage4(p, ref rx, ref ry, true);
+                    var (q, _, _, nD, rD) = FineTuneLines(p, ref rx, ref ry, true);
                     q.Dispose();
                     nDir = nD;
                     bodD = rD;
@@ -355,7 +355,7 @@ public static partial class Dewarper
                     0, 0, InterpolationFlags.Area);
                 (fx, fy) = SurfacePasses(p, 3, 3.0, ct);
                 P(30, "Planificando linha a linha");
-                var (q, _, _, nE, rE) = Stage4(p, ref fx, ref fy, true);
+                var (q, _, _, nE, rE) = FineTuneLines(p, ref fx, ref fy, true);
                 q.Dispose();
                 Mat sxE = new(), syE = new();
                 Cv2.Resize(fx, sxE, new Size(W, H), 0, 0, InterpolationFlags.Linear);
@@ -412,18 +412,18 @@ public static partial class Dewarper
             try
             {
                 P(15, "Etapa 1 de 4: campo de inclinação");
-                var (mapY0, img0) = Stage1(im, ct, p => P(15 + p * 35 / 100, "Etapa 1 de 4: campo de inclinação"));
+                var (mapY0, img0) = FlattenSlant(im, ct, p => P(15 + p * 35 / 100, "Etapa 1 de 4: campo de inclinação"));
                 P(50, "Etapa 2 de 4: margens laterais");
                 Mat aux;
                 using (img0)
                 using (mapY0)
-                    (sx, sy, aux) = Stage2(im, mapY0, img0);
+                    (sx, sy, aux) = AlignMargins(im, mapY0, img0);
                 P(60, "Etapa 3 de 4: refino");
                 using (aux)
-                    Stage3(im, ref sx, ref sy, aux, ct, p => P(60 + p * 22 / 100, "Etapa 3 de 4: refino"));
+                    RefineByTracks(im, ref sx, ref sy, aux, ct, p => P(60 + p * 22 / 100, "Etapa 3 de 4: refino"));
 
                 P(84, "Etapa 4 de 4: ajuste fino linha a linha");
-                (outRef, _, _, int nRef, Rect rRef) = Stage4(im, ref sx, ref sy, false);
+                (outRef, _, _, int nRef, Rect rRef) = FineTuneLines(im, ref sx, ref sy, false);
                 outRef.Dispose();
                 var candR = Evaluate(im, sx, sy, rRef, nRef, "referência", res);
                 if (best == null || Better(candR.R, best.R))
