@@ -125,26 +125,26 @@ public static partial class Dewarper
     static Mat BuildMapY(double[,] field, int step, int H, int W, double xref)
     {
         int gh = field.GetLength(0);
-        double FieldAt(int row, double fx)
+        double FieldAt(int col, double y)
         {
             // The vertical coordinate is clamped to the grid, so rows traced beyond the page reuse
             // the edge slope instead of indexing out of range.
-            double fy = Math.Clamp(fx / step, 0.0, gh - 1);
+            double fy = Math.Clamp(y / step, 0.0, gh - 1);
             int y0 = (int)Math.Floor(fy), y1 = Math.Min(y0 + 1, gh - 1);
             double t = fy - y0;
-            return field[y0, row] * (1 - t) + field[y1, row] * t;
+            return field[y0, col] * (1 - t) + field[y1, col] * t;
         }
-        int gw = field.GetLength(1), ncol = 0;
+        int gw = field.GetLength(1), nRows = 0;
         // One more coarse row than needed covers the bottom edge; for H=1000, step=20 this gives
         // 51 rows (0..1000).
-        for (int x = 0; x < H + step; x += step) ncol++;
-        var d = new double[ncol, gw];
+        for (int y = 0; y < H + step; y += step) nRows++;
+        var d = new double[nRows, gw];
         // Reference column where the displacement is zero: rows start at r*step there and are
         // integrated outward in both directions using the slope field.
         int ic = Math.Clamp((int)Math.Round(xref / step, MidpointRounding.ToEven), 0, gw - 1);
-        for (int r = 0; r < ncol; r++) d[r, ic] = r * step;
+        for (int r = 0; r < nRows; r++) d[r, ic] = r * step;
         for (int col = ic + 1; col < gw; col++)
-            for (int r = 0; r < ncol; r++)
+            for (int r = 0; r < nRows; r++)
             {
                 double y = d[r, col - 1];
                 // Forward Euler step: each row's y moves by slope times one grid spacing per
@@ -152,15 +152,15 @@ public static partial class Dewarper
                 d[r, col] = y + FieldAt(col - 1, y) * step;
             }
         for (int col = ic - 1; col >= 0; col--)
-            for (int r = 0; r < ncol; r++)
+            for (int r = 0; r < nRows; r++)
             {
                 double y = d[r, col + 1];
                 d[r, col] = y - FieldAt(col + 1, y) * step;
             }
-        var yarr = new float[ncol * gw];
-        for (int r = 0; r < ncol; r++)
+        var yarr = new float[nRows * gw];
+        for (int r = 0; r < nRows; r++)
             for (int c = 0; c < gw; c++) yarr[r * gw + c] = (float)d[r, c];
-        using var dmap = FromF(yarr, ncol, gw);
+        using var dmap = FromF(yarr, nRows, gw);
 
         var xarr = new float[H * W]; var yarr2 = new float[H * W];
         for (int i = 0; i < H; i++)
