@@ -45,10 +45,10 @@ public static partial class Dewarper
         foreach (var (x, yt) in lines)
         {
             var q = Fit(x, yt, 2); if (q == null) continue;
-            double xr = x.Min(), xl = x.Max();
+            double xMin = x.Min(), xMax = x.Max();
             // Sample the fitted quadratic every 20 px along the line's extent, storing position
             // and local slope.
-            for (double xx = xr; xx < xl + 1; xx += 20) { xs.Add((xx, q.Val(xx))); sl.Add(q.Der(xx)); }
+            for (double xx = xMin; xx < xMax + 1; xx += 20) { xs.Add((xx, q.Val(xx))); sl.Add(q.Der(xx)); }
         }
         int gh = (H + step - 1) / step, gw = (W + step - 1) / step;
         var fld = new double[gh, gw];
@@ -174,7 +174,7 @@ public static partial class Dewarper
         return RemapLin(dmap, mx, my); // линейная — без колец на ступеньках
     }
 
-    static (int yb, int yt) ScanBorders(Mat img)
+    static (int left, int right) ScanBorders(Mat img)
     {
         int ht = img.Rows, wd = img.Cols;
         using var g = Gray(img);
@@ -212,8 +212,8 @@ public static partial class Dewarper
         if (left > 0) img[new Rect(0, 0, left, h)].SetTo(White);
     }
 
-    static double LeftAlignedMax(List<(double l, double r)> rows, int W) => LeftAligned(rows, W).bot;
-    static (double start, double bot) LeftAligned(List<(double l, double r)> rows, int W)
+    static double LeftAlignedMax(List<(double l, double r)> rows, int W) => LeftAligned(rows, W).end;
+    static (double start, double end) LeftAligned(List<(double l, double r)> rows, int W)
     {
         // Lines longer than 35 % of the width define the left margin; short lines are used only if
         // there are none.
