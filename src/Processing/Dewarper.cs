@@ -123,24 +123,24 @@ public static partial class Dewarper
                 out string? flattenFail);
             if (pyRun != null)
             {
-                Result fp = FromPython(pyRun, page, res);
-                if (fp.Status == Outcome.Ok)
+                Result pyResult = FromPython(pyRun, page, res);
+                if (pyResult.Status == Outcome.Ok)
                 {
                     P(100, "");
-                    return fp;
+                    return pyResult;
                 }
 
-                Result fp2 = FlattenInternal(page, ct, P);
-                if (fp2.Applied && fp2.Status != Outcome.Unsafe
-                    && (fp2.Status == Outcome.Ok || fp.Status == Outcome.Unsafe
-                        || fp2.LineDeviation + 3.0 <= fp.LineDeviation))
+                Result internalResult = FlattenInternal(page, ct, P);
+                if (internalResult.Applied && internalResult.Status != Outcome.Unsafe
+                    && (internalResult.Status == Outcome.Ok || pyResult.Status == Outcome.Unsafe
+                        || internalResult.LineDeviation + 3.0 <= pyResult.LineDeviation))
                 {
-                    fp.Image.Dispose();
-                    return fp2;
+                    pyResult.Image.Dispose();
+                    return internalResult;
                 }
 
-                fp2.Image?.Dispose();
-                return fp;
+                internalResult.Image?.Dispose();
+                return pyResult;
             }
         }
 
