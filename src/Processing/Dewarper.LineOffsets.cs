@@ -78,10 +78,10 @@ public static partial class Dewarper
         int horz = Math.Max(8, (int)(LinePlateau * hc));
         using (var wide = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(horz, 1)))
             Cv2.MorphologyEx(ink, ink, MorphTypes.Open, wide);
-        using var groph = ink.Clone();
+        using var opened = ink.Clone();
         using (var rc = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(3 * horz, 5)))
             Cv2.MorphologyEx(ink, ink, MorphTypes.Close, rc);
-        byte[] inkDat = GetBytes(groph);
+        byte[] inkDat = GetBytes(opened);
 
         using var labI = new Mat(); using var st = new Mat(); using var cen = new Mat();
         int nb = Cv2.ConnectedComponentsWithStats(ink, labI, st, cen, PixelConnectivity.Connectivity8, MatType.CV_32S);
@@ -373,7 +373,7 @@ public static partial class Dewarper
         var cya = lbA.Where((r, i) => okR(i)).Select(r => r.cy).ToArray();
         // A right end counts only when it lies within 45 pixels of the furthest right end among
         // its two neighbours on each side, which drops short final lines of paragraphs.
-        bool okR(int i) { double hc2 = double.MinValue; for (int k = Math.Max(i - 2, 0); k < Math.Min(i + 3, lbA.Length); k++) hc2 = Math.Max(hc2, lbA[k].x1); return lbA[i].x1 >= hc2 - 45; }
+        bool okR(int i) { double maxX1 = double.MinValue; for (int k = Math.Max(i - 2, 0); k < Math.Min(i + 3, lbA.Length); k++) maxX1 = Math.Max(maxX1, lbA[k].x1); return lbA[i].x1 >= maxX1 - 45; }
         double ox0 = Median(x0a), ox1b = Median(x1a);
         // Fewer than two right ends, or a column under 20% of the page width, leaves the
         // horizontal map as identity.

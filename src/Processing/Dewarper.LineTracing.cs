@@ -27,11 +27,11 @@ public static partial class Dewarper
 			// Example: hc = 10 and median residual 2 give Max(8, 5) = 8, then Min(15, 8) = 8. The
 			// threshold therefore always stays between 0.8 hc and 1.5 hc.
 			var thr = Math.Min(1.5 * hc, Math.Max(0.8 * hc, 2.5 * Median(kand.Select(L => Math.Abs(x(L) - pp.Val(L.T))).ToArray())));
-			var nx2 = cand.Where(L => Math.Abs(x(L) - pp.Val(L.T)) <= thr).ToList();
+			var inliers = cand.Where(L => Math.Abs(x(L) - pp.Val(L.T)) <= thr).ToList();
 			// Stop once a round keeps exactly the same samples, since refitting would give the
 			// same curve.
-			if (nx2.Count == kand.Count && nx2.All(kand.Contains)) break;
-			kand = nx2;
+			if (inliers.Count == kand.Count && inliers.All(kand.Contains)) break;
+			kand = inliers;
 		}
 		// Callers get a function that always returns NaN when no curve could be fitted or fewer
 		// than three samples remain.
