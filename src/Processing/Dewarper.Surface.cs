@@ -7,13 +7,13 @@ using OpenCvSharp;
 namespace ElbeBex.Processing
 {
     /// <summary>
-    /// Estágios da superfície do Dewarper (Stage3, TracePoints, FitSurface, SurfaceMap,
+    /// Estágios da superfície do Dewarper (RefineByTracks, TracePoints, FitSurface, SurfaceMap,
     /// SurfacePasses, LinesConsistency).
     /// </summary>
     public static partial class Dewarper
     {
         /// <summary>Correção fina pós-varredura: linhas horizontais dos traços (ratio de declives) sobre o que já está planificado.</summary>
-        private static void Stage3(Mat im, ref Mat totX, ref Mat totY, Mat cur0, CancellationToken ct, Action<int> prog)
+        private static void RefineByTracks(Mat im, ref Mat totX, ref Mat totY, Mat cur0, CancellationToken ct, Action<int> prog)
         {
             int H = im.Rows, W = im.Cols;
             using Mat xId = IdX(H, W);
@@ -30,16 +30,16 @@ namespace ElbeBex.Processing
                     using var magY = BuildMapY(slopes, GS, H, W, W / 2.0);
                     // The new correction is composed onto the accumulated maps, then the image is
                     // resampled once from the original.
-                    var mTY = RemapLin(totX, xId, magY);
-                    var mTX = RemapLin(totY, xId, magY);
+                    var newX = RemapLin(totX, xId, magY);
+                    var newY = RemapLin(totY, xId, magY);
                     totX.Dispose(); totY.Dispose();
-                    totX = mTY; totY = mTX;
+                    totX = newX; totY = newY;
                     var next = RemapImg(im, totX, totY);
                     // cur0 belongs to the caller; only images made inside this method are disposed.
                     if (!ReferenceEquals(cur, cur0)) cur.Dispose();
                     cur = next;
                     // Two passes, reported as 50 and 100.
-                    prog(((pass + 1) * 50));
+                    prog((pass + 1) * 50);
                 }
             }
             finally
@@ -57,7 +57,7 @@ namespace ElbeBex.Processing
             int[] xs = xs_list.ToArray();
 
             var seeds = new List<(int r, int cCtr)>();
-            foreach (var (v0, v1, cCtr) in new[] { (Lm + MaxEdgeDifference, Lm + 130, Lm + 70), (0.42 * W, 0.61 * W, 0.5 * W), (0.75 * W, 0.92 * W, 0.83 * W) })
+            foreach (var (v0, v1, cCtr) in new[] { (Lm + 10, Lm + 130, Lm + 70), (0.42 * W, 0.61 * W, 0.5 * W), (0.75 * W, 0.92 * W, 0.83 * W) })
             {
                 int v0i = (int)v0, v1i = (int)v1;
                 int c0 = Math.Clamp(v0i, 0, W - 1), c1 = Math.Clamp(v1i, c0 + 1, W);
@@ -169,7 +169,7 @@ namespace ElbeBex.Processing
             int ixRef = Math.Clamp((int)Math.Round(refX / gx), 0, nx - 1);
             // These rows anchor the surface at the reference column, which keeps the per-line
             // offsets and the surface from trading a constant shift.
-            for (int iy = 0; iy < ny; iy++) { rIdx.Add(new[] { Id(ixRef, iy) }); rVal.Add(new[] { MaxEdgeDifference }); }
+            for (int iy = 0; iy < ny; iy++) { rIdx.Add(new[] { Id(ixRef, iy) }); rVal.Add(new[] { 10.0 }); }
             int nR = rIdx.Count;
 
             var wts = Enumerable.Repeat(1.0, nObs).ToArray();
@@ -348,16 +348,16 @@ namespace ElbeBex.Processing
                     // Later passes halve the smoothing weight, since they correct what remains
                     // after the first flattening.
                     double lamNow = pass == 0 ? lam : lam * 0.5;
-                    var (F, gx, gy) = FitSurface(pts, H, W, lamNow, (0.5 * W), 40, 80, 5);
+                    var (F, gx, gy) = FitSurface(pts, H, W, lamNow, 0.5 * W, 40, 80, 5);
                     using var magS = SurfaceMap(F, gx, gy, H, W, 8);
                     using var xIdS = IdX(H, W);
                     // Each pass composes its new map with the accumulated ones, so the image is
                     // always resampled once from the original, never from an already resampled
                     // copy.
-                    var mdS1 = RemapLin(totX, xIdS, magS);
-                    var mdS2 = RemapLin(totY, xIdS, magS);
+                    var newX = RemapLin(totX, xIdS, magS);
+                    var newY = RemapLin(totY, xIdS, magS);
                     totX.Dispose(); totY.Dispose();
-                    totX = mdS1; totY = mdS2;
+                    totX = newX; totY = newY;
                 }
                 return (totX, totY);
             }

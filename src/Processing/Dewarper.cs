@@ -80,17 +80,16 @@ public static partial class Dewarper
         // Progress as the engine's global percentage rather than per stage.
         void P(int p, string t) => progress?.Invoke(p, t);
 
-        using Mat im0b = ToBgr(page);
-        int W0 = im0b.Width, H0 = im0b.Height;
+        using Mat bgr = ToBgr(page);
+        int W0 = bgr.Width, H0 = bgr.Height;
         double s = RefWidth / W0;
         bool scaled = Math.Abs(s - 1) > 0.002;
         using Mat im = new();
         if (scaled)
-            Cv2.Resize(im0b, im, new Size(RefWidth, Math.Max(32, (int)Math.Round(H0 * s))), 0, 0,
+            Cv2.Resize(bgr, im, new Size(RefWidth, Math.Max(32, (int)Math.Round(H0 * s))), 0, 0,
                 s < 1 ? InterpolationFlags.Area : InterpolationFlags.Cubic);
         else
-            im0b.CopyTo(im);
-        int W = im.Width, H = im.Height;
+            bgr.CopyTo(im);
 
         var res = new Result();
         var before = new Result();
@@ -120,32 +119,32 @@ public static partial class Dewarper
         // full pipeline runs as well and whichever result is better is kept.
         if (!keepMaps)
         {
-            var pyRun = PythonEngine.Run(im0b, "aplanar", (w, t) => progress?.Invoke(w, t), ct,
+            var pyRun = PythonEngine.Run(bgr, "aplanar", (w, t) => progress?.Invoke(w, t), ct,
                 out string? flattenFail);
             if (pyRun != null)
             {
-                Result fp = FromPython(pyRun, page, res);
-                if (fp.Status == Outcome.Ok)
+                Result pyResult = FromPython(pyRun, page, res);
+                if (pyResult.Status == Outcome.Ok)
                 {
                     P(100, "");
-                    return fp;
+                    return pyResult;
                 }
 
-                Result fp2 = FlattenInternal(page, ct, P);
-                if (fp2.Applied && fp2.Status != Outcome.Unsafe
-                    && (fp2.Status == Outcome.Ok || fp.Status == Outcome.Unsafe
-                        || fp2.LineDeviation + 3.0 <= fp.LineDeviation))
+                Result internalResult = FlattenInternal(page, ct, P);
+                if (internalResult.Applied && internalResult.Status != Outcome.Unsafe
+                    && (internalResult.Status == Outcome.Ok || pyResult.Status == Outcome.Unsafe
+                        || internalResult.LineDeviation + 3.0 <= pyResult.LineDeviation))
                 {
-                    fp.Image.Dispose();
-                    return fp2;
+                    pyResult.Image.Dispose();
+                    return internalResult;
                 }
 
-                fp2.Image?.Dispose();
-                return fp;
+                internalResult.Image?.Dispose();
+                return pyResult;
             }
         }
 
-        var result = FlattenCore(im, im0b, page, keepMaps, scaled, s, W0, H0, res, P, ct);
+        var result = FlattenCore(im, bgr, page, keepMaps, scaled, s, W0, H0, res, P, ct);
         if (!keepMaps && PythonEngine.Enabled && result.Message.Length > 0)
             result.Message += " (motor interno — " + PythonEngine.Status + ")";
         return result;
@@ -157,22 +156,22 @@ public static partial class Dewarper
     /// </summary>
     private static Result FlattenInternal(Mat page, CancellationToken ct, Action<int, string> P)
     {
-        using Mat im0b = ToBgr(page);
-        int W0 = im0b.Width, H0 = im0b.Height;
+        using Mat bgr = ToBgr(page);
+        int W0 = bgr.Width, H0 = bgr.Height;
         double s = RefWidth / W0;
         bool scaled = Math.Abs(s - 1) > 0.002;
         using Mat im = new();
         if (scaled)
-            Cv2.Resize(im0b, im, new Size(RefWidth, Math.Max(32, (int)Math.Round(H0 * s))), 0, 0,
+            Cv2.Resize(bgr, im, new Size(RefWidth, Math.Max(32, (int)Math.Round(H0 * s))), 0, 0,
                 s < 1 ? InterpolationFlags.Area : InterpolationFlags.Cubic);
         else
-            im0b.CopyTo(im);
+            bgr.CopyTo(im);
         var res = new Result();
         var before = new Result();
         Validate(im, before);
         res.BeforeDeviation = before.LineDeviation;
         res.BeforeEdge      = before.EdgeDifference;
-        return FlattenCore(im, im0b, page, false, scaled, s, W0, H0, res, (w, t) => P(w, t), ct);
+        return FlattenCore(im, bgr, page, false, scaled, s, W0, H0, res, P, ct);
     }
 
     private static Result FromPython(PythonEngine.Output py, Mat page, Result res)
@@ -285,10 +284,10 @@ public static partial class Dewarper
                 // text body used for the checks.
                 int nDir = 0;
                 Rect bodD = default;
-                for (int vua = 0; vua < 3; vua++)
+                for (int pass = 0; pass < 3; pass++)
                 {
-                    P(12 + vua * 3, "Planificando linha a linha");
-                    var (q, _, _, nD, rD) = Stage4(p, ref rx, ref ry, true);
+                    P(12 + pass * 3, "Planificando linha a linha");
+                    var (q, _, _, nD, rD) = FineTuneLines(p, ref rx, ref ry, true);
                     q.Dispose();
                     nDir = nD;
                     bodD = rD;
@@ -349,14 +348,14 @@ public static partial class Dewarper
             Mat? fx = null, fy = null;
             try
             {
-                P(ExtHalf, "Planificando pela superfície da página");
+                P(20, "Planificando pela superfície da página");
                 double sc = DirectWidth / W;
                 using Mat p = new();
                 Cv2.Resize(im, p, new Size(DirectWidth, Math.Max(32, (int)Math.Round(H * sc))),
                     0, 0, InterpolationFlags.Area);
                 (fx, fy) = SurfacePasses(p, 3, 3.0, ct);
                 P(30, "Planificando linha a linha");
-                var (q, _, _, nE, rE) = Stage4(p, ref fx, ref fy, true);
+                var (q, _, _, nE, rE) = FineTuneLines(p, ref fx, ref fy, true);
                 q.Dispose();
                 Mat sxE = new(), syE = new();
                 Cv2.Resize(fx, sxE, new Size(W, H), 0, 0, InterpolationFlags.Linear);
@@ -413,18 +412,18 @@ public static partial class Dewarper
             try
             {
                 P(15, "Etapa 1 de 4: campo de inclinação");
-                var (sx0, sy0) = Stage1(im, ct, p => P(15 + p * 35 / 100, "Etapa 1 de 4: campo de inclinação"));
+                var (mapY0, img0) = FlattenSlant(im, ct, p => P(15 + p * 35 / 100, "Etapa 1 de 4: campo de inclinação"));
                 P(50, "Etapa 2 de 4: margens laterais");
                 Mat aux;
-                using (sy0)
-                using (sx0)
-                    (sx, sy, aux) = Stage2(im, sx0, sy0);
+                using (img0)
+                using (mapY0)
+                    (sx, sy, aux) = AlignMargins(im, mapY0, img0);
                 P(60, "Etapa 3 de 4: refino");
                 using (aux)
-                    Stage3(im, ref sx, ref sy, aux, ct, p => P(60 + p * 22 / 100, "Etapa 3 de 4: refino"));
+                    RefineByTracks(im, ref sx, ref sy, aux, ct, p => P(60 + p * 22 / 100, "Etapa 3 de 4: refino"));
 
                 P(84, "Etapa 4 de 4: ajuste fino linha a linha");
-                (outRef, _, _, int nRef, Rect rRef) = Stage4(im, ref sx, ref sy, false);
+                (outRef, _, _, int nRef, Rect rRef) = FineTuneLines(im, ref sx, ref sy, false);
                 outRef.Dispose();
                 var candR = Evaluate(im, sx, sy, rRef, nRef, "referência", res);
                 if (best == null || Better(candR.R, best.R))
@@ -479,19 +478,19 @@ public static partial class Dewarper
             // back to the original page's scale for the remap.
             if (scaled)
             {
-                using Mat fs = new();
-                using Mat ry = new();
-                Cv2.Resize(best.X, fs, new Size(W0, H0), 0, 0, InterpolationFlags.Linear);
-                Cv2.Resize(best.Y, ry, new Size(W0, H0), 0, 0, InterpolationFlags.Linear);
-                fs.ConvertTo(fs, MatType.CV_32FC1, 1.0 / f, 0.5 / f - 0.5);
-                ry.ConvertTo(ry, MatType.CV_32FC1, 1.0 / f, 0.5 / f - 0.5);
+                using Mat mapX = new();
+                using Mat mapY = new();
+                Cv2.Resize(best.X, mapX, new Size(W0, H0), 0, 0, InterpolationFlags.Linear);
+                Cv2.Resize(best.Y, mapY, new Size(W0, H0), 0, 0, InterpolationFlags.Linear);
+                mapX.ConvertTo(mapX, MatType.CV_32FC1, 1.0 / f, 0.5 / f - 0.5);
+                mapY.ConvertTo(mapY, MatType.CV_32FC1, 1.0 / f, 0.5 / f - 0.5);
                 using Mat outR = new();
-                Cv2.Remap(bgr, outR, fs, ry, InterpolationFlags.Cubic,
+                Cv2.Remap(bgr, outR, mapX, mapY, InterpolationFlags.Cubic,
                     BorderTypes.Constant, White);
                 int scanL = Math.Clamp((int)Math.Round(best.ScanR / f), 0, W0);
                 if (scanL < W0) outR[new Rect(scanL, 0, W0 - scanL, H0)].SetTo(White);
                 res.Image = FromBgr(outR, page);
-                if (keepMaps) { res.MapX = fs.Clone(); res.MapY = ry.Clone(); }
+                if (keepMaps) { res.MapX = mapX.Clone(); res.MapY = mapY.Clone(); }
             }
             else
             {
