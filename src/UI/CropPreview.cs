@@ -243,11 +243,11 @@ public sealed class CropPreview : Control
 
         float scale = (float)EffectiveScale;
         float w = _image.Width * scale, h = _image.Height * scale;
-        // Página centralizada na janela — sem quina grudada na borda (#3).
+        // Página centralizada na janela — sem quina grudada na borda.
         _dest = new RectangleF((Width - w) / 2 + _pan.X, (Height - h) / 2 + _pan.Y, w, h);
 
         // A página pode sair além da janela (é isso que dá o espaço generoso em
-        // volta); sem este corte ela vaza por cima do painel de ferramentas (#6).
+        // volta); sem este corte ela vaza por cima do painel de ferramentas.
         g.SetClip(new Rectangle(0, 0, Width, Height));
 
         g.InterpolationMode = InterpolationMode.HighQualityBilinear;
@@ -366,7 +366,7 @@ public sealed class CropPreview : Control
         base.OnMouseDown(e);
         Focus();
 
-        // Arrastar a página (mão)/zoom: botão do meio ou esquerdo fora do modo de recorte (#19).
+        // Arrastar a página (mão)/zoom: botão do meio ou esquerdo fora do modo de recorte.
         if (_image is not null && _zoom > 0 &&
             (e.Button == MouseButtons.Middle || (e.Button == MouseButtons.Left && !CropMode)))
         {
