@@ -60,7 +60,7 @@ public sealed class SegmentedFilter : Control
             bool sel = i == _sel, hover = i == _hover;
             using (var path = Rounded.Path(rc, rc.Height / 2))
             {
-                using (var bg = new SolidBrush(sel ? Theme.Header : hover ? Color.FromArgb(226, 232, 240) : Color.White))
+                using (var bg = new SolidBrush(sel ? Theme.Header : hover ? Theme.Border : Color.White))
                     g.FillPath(bg, path);
                 if (!sel) { using var b = new Pen(LibPaint.SoftLine); g.DrawPath(b, path); }
             }
@@ -79,7 +79,7 @@ public sealed class SegmentedFilter : Control
                 TextRenderer.DrawText(g, label, Theme.BoldFont, new Rectangle(cx, rc.Y, lw, rc.Height), fg, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
                 var badge = new Rectangle(cx + lw + S(6), rc.Y + (rc.Height - S(18)) / 2, cw, S(18));
                 using (var bp = Rounded.Path(badge, badge.Height / 2))
-                using (var bb = new SolidBrush(sel ? Color.FromArgb(60, 255, 255, 255) : Color.FromArgb(241, 245, 249)))
+                using (var bb = new SolidBrush(sel ? Color.FromArgb(60, 255, 255, 255) : Theme.Bg))
                     g.FillPath(bb, bp);
                 TextRenderer.DrawText(g, count.ToString(), LibPaint.PillFont, badge, sel ? Color.White : Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
             }

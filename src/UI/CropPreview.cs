@@ -307,7 +307,7 @@ public sealed class CropPreview : Control
             {
                 PointF sc = ToScreen(_mesh.Points[i]);
                 bool corner = _mesh.IsCorner(i);
-                int r = corner ? 9 : 7;
+                int r = corner ? HandleR : 7;
                 g.FillEllipse(corner ? cornerBrush : midBrush, sc.X - r, sc.Y - r, r * 2, r * 2);
                 g.DrawEllipse(ring, sc.X - r, sc.Y - r, r * 2, r * 2);
             }

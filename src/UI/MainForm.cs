@@ -103,7 +103,7 @@ public sealed partial class MainForm : Form
         Text = "",
         Font = Theme.BoldFont,
         ForeColor = Color.White,
-        BackColor = Color.FromArgb(37, 99, 235),
+        BackColor = Theme.Primary,
         AutoSize = true,
         Visible = false,
         Padding = new Padding(10, 6, 10, 6)
@@ -115,7 +115,7 @@ public sealed partial class MainForm : Form
         Text = "  ●  MONITORANDO A PASTA — aguardando o botão Scan do SV600  ",
         Font = Theme.BoldFont,
         ForeColor = Color.White,
-        BackColor = Color.FromArgb(22, 163, 74),
+        BackColor = Theme.Success,
         AutoSize = true,
         Visible = false,
         Padding = new Padding(4, 6, 4, 6)

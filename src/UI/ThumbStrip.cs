@@ -696,7 +696,7 @@ public sealed class FatScrollBar : Control
             ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint
             | ControlStyles.ResizeRedraw,
             true);
-        BackColor = Color.FromArgb(241, 245, 249);
+        BackColor = Theme.Bg;
         Cursor = Cursors.Hand;
     }
 
@@ -723,7 +723,7 @@ public sealed class FatScrollBar : Control
         Graphics g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.Clear(BackColor);
-        using (var track = new SolidBrush(Color.FromArgb(226, 232, 240)))
+        using (var track = new SolidBrush(Theme.Border))
         {
             g.FillRectangle(track, Horizontal
                 ? new Rectangle(4, Height / 2 - 2, Width - 8, 4)
@@ -736,7 +736,7 @@ public sealed class FatScrollBar : Control
             return;
         }
 
-        using var brush = new SolidBrush(_drag ? Theme.Primary : _hover ? Color.FromArgb(71, 85, 105) : Color.FromArgb(148, 163, 184));
+        using var brush = new SolidBrush(_drag ? Theme.Primary : _hover ? Theme.Neutral : Color.FromArgb(148, 163, 184));
         using var path = new GraphicsPath();
         // The radius is capped at 8 and at half the thickness so the corner arcs never overlap.
         int r = Math.Max(1, Math.Min(8, Math.Min(t.Width, t.Height) / 2));
