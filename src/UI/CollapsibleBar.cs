@@ -174,9 +174,8 @@ public sealed partial class CollapsibleBar : Panel
             }
             _toggle.Location = new Point(Width - _toggle.Width - 6, 6);
             // Pede novo leiaute ao pai para acompanhar a nova altura da barra.
-            var pai = Parent;
             // The parent is told to lay out again so it follows the new bar height.
-            if (pai != null) pai.PerformLayout();
+            Parent?.PerformLayout();
         }
         finally { _arranging = false; }
     }

@@ -310,8 +310,7 @@ public sealed class DigitizeForm : Form
             {
                 lblStats.Text = "Analisando a página com o Gemini (" + GeminiModelId + ")...";
                 GeminiClient gemini = new(_s);
-                string mid = GeminiModelId;
-                List<GeminiClient.Block> blocks = await gemini.AnalyzeAsync(_page, mid);
+                List<GeminiClient.Block> blocks = await gemini.AnalyzeAsync(_page, GeminiModelId);
                 List<Block> conv = Convert(blocks, Options);
                 // The heavy page build runs on the thread pool to keep the form responsive; the
                 // awaits resume on the UI thread, so the controls below are touched from there.

@@ -357,14 +357,13 @@ public sealed partial class MainForm : Form
         foreach (var old in _pages) old.Dispose();
         _pages.Clear();
         RefreshThumbs();
-        var s = _settings;
         var prog = Progress();
         for (int idx = 0; idx < _raw.Count; idx++)
         {
             ct.ThrowIfCancellationRequested();
             Log($"Reprocessando {idx + 1} de {_raw.Count}...");
             // One raw input can give several pages, so all the results are appended in order.
-            var results = await Task.Run(() => new PageProcessor(s).Process(_raw[idx], prog), ct);
+            var results = await Task.Run(() => new PageProcessor(_settings).Process(_raw[idx], prog), ct);
             foreach (var pg in results) { pg.Side = sides.GetValueOrDefault(idx, ""); AppendPage(pg); }
         }
         SelectPage(_pages.Count - 1);
