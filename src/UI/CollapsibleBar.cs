@@ -94,13 +94,13 @@ public sealed partial class CollapsibleBar : Panel
         if (!restaurou || !IsHandleCreated) return;
         // Deferred so the form finishes its own restore layout before the bar and its ancestors
         // are laid out again.
-        BeginInvoke((Action)(() =>
+        BeginInvoke(() =>
         {
             Arrange();
             for (var parent = Parent; parent != null; parent = parent.Parent)
                 parent.PerformLayout();
             _janela?.Invalidate(true);
-        }));
+        });
     }
 
     /// <summary>A barra SEMPRE usa a largura disponível — não segue o preferido do conteúdo (senão o recolhido "encolhia").</summary>
