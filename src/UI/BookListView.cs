@@ -272,7 +272,7 @@ public sealed class BookListView : Control
 
         var tr = new Rectangle(tx, cy, Math.Max(S(40), right - tx), titleH);
         LibPaint.Text(g, b.Title, LibPaint.CardTitle, tr, b.RemoteOnly ? Theme.Neutral : LibPaint.Ink, false);
-        var sr2 = new Rectangle(tx, cy + titleH + S(5), tr.Width, subH);
-        LibPaint.Text(g, BookTypes.Name(b.Type) + "  •  " + r.Project, LibPaint.CardSub, sr2, Theme.Muted, false);
+        var subRect = new Rectangle(tx, cy + titleH + S(5), tr.Width, subH);
+        LibPaint.Text(g, BookTypes.Name(b.Type) + "  •  " + r.Project, LibPaint.CardSub, subRect, Theme.Muted, false);
     }
 }

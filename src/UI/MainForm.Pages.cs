@@ -66,19 +66,19 @@ public sealed partial class MainForm : Form
             {
                 if (pdf)
                 {
-                    var out0 = Path.Combine(folder, name + ".pdf");
+                    var pdfPath = Path.Combine(folder, name + ".pdf");
                     // An existing PDF with the target name is deleted first; the dialog's
                     // overwrite prompt has already covered that.
-                    if (File.Exists(out0)) File.Delete(out0);
+                    if (File.Exists(pdfPath)) File.Delete(pdfPath);
                     return OutputWriter.Save(pages, _settings, folder, name, OutputFormat.Pdf, null, ct);
                 }
                 // A single page goes straight to the chosen file name, while several pages go
                 // through OutputWriter.Save, which picks its own names from the base name.
                 if (pages.Count == 1)
                 {
-                    var out1 = Path.Combine(folder, name + ".jpg");
-                    OutputWriter.SaveSingleJpeg(pages[0], _settings, out1);
-                    return new List<string> { out1 };
+                    var jpgPath = Path.Combine(folder, name + ".jpg");
+                    OutputWriter.SaveSingleJpeg(pages[0], _settings, jpgPath);
+                    return new List<string> { jpgPath };
                 }
                 return OutputWriter.Save(pages, _settings, folder, name, OutputFormat.Jpeg, null, ct);
             }, ct);

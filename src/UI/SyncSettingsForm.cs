@@ -20,7 +20,7 @@ public sealed class SyncSettingsForm : Form
     private const int ColW = 400, Gap = 28, W = 892;
 
     private readonly Settings _s;
-    private readonly Font _f = new("Segoe UI", 10.5F);
+    private readonly Font _fieldFont = new("Segoe UI", 10.5F);
     private readonly CheckBox chkEnabled = new() { Text = "Enviar a biblioteca para o servidor automaticamente ao gravar um livro", AutoSize = false, Width = ColW, Height = 40 };
     private readonly TextBox txtUrl = new(), txtKey = new() { UseSystemPasswordChar = true };
     private readonly CheckBox chkShow = new() { Text = "Mostrar chave", AutoSize = true };
@@ -58,7 +58,7 @@ public sealed class SyncSettingsForm : Form
         foreach (var tb in new TextBox[] { txtUrl, txtKey, txtUser, txtPass, txtCode })
         {
             tb.Width = ColW;
-            tb.Font = _f;
+            tb.Font = _fieldFont;
             tb.BorderStyle = BorderStyle.FixedSingle;
         }
 
