@@ -316,8 +316,8 @@ public sealed partial class MainForm
                 Log(withWarnings
                         ? $"Aplicadas com aviso da conferência — confira: {Pages(warn)}."
                         : $"Não aplicadas: a conferência indicou aviso (linhas ou margens fora do ideal) — abra e aplique uma a uma se quiser: {Pages(warn)}.",
-                    manualReview: true);
-            if (unsafeP.Count > 0) Log($"Não aplicadas: a correção deformaria o texto: {Pages(unsafeP)}.", manualReview: true);
+                    warn: true);
+            if (unsafeP.Count > 0) Log($"Não aplicadas: a correção deformaria o texto: {Pages(unsafeP)}.", warn: true);
         });
     }
 

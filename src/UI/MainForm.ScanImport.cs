@@ -400,7 +400,7 @@ public sealed partial class MainForm : Form
             Log($"PDF A: {na} página(s); PDF B: {nb} página(s). Intercalando...");
             // Logging is suppressed here because the more detailed summary below replaces it.
             // antes is taken before both loads, so the count covers both PDFs.
-            InterleaveSides(suppressLog: true);
+            InterleaveSides(silencioso: true);
             Log($"Livro montado: {na} anverso(s) e {nb} verso(s) intercalados{(reverso ? " (lado B invertido)" : "")}; {_pages.Count - antes} página(s) adicionadas.");
         });
         // RunBusy ends a cancel or an error itself, so the side is cleared here as well: the pages
@@ -586,7 +586,7 @@ public sealed partial class MainForm : Form
                 foreach (var p in _pages) p.Dispose();
                 _pages.Clear();
                 _pages.AddRange(result);
-                RefreshThumbs(index: 0);
+                RefreshThumbs(select: 0);
                 SetProgress(-1, 0);
                 Log($"{total} imagem(ns) recortada(s) em {result.Count} páginas sequenciais" + (vertical ? " (esquerda, direita)." : " (superior, inferior)."));
             }
