@@ -136,7 +136,7 @@ public sealed class BookListView : Control
             else
             {
                 var r = _rows[i]; var b = r.B;
-                _tip.SetToolTip(this, $"{b.Title} — {BookTypes.Name(b.Type)}\n{r.Project}\n{r.PagesNow} de {b.ExpectedPages} páginas  •  {b.Sheets} folhas ({(b.Duplex ? "frente e verso" : "só frente")})\n{r.Situation.Item1}  •  {r.Sync.Item1}\n" +
+                _tip.SetToolTip(this, $"{b.Title} — {BookTypes.Name(b.Type)}\n{r.Project}\n{r.PagesNow} de {b.ExpectedPages} páginas  •  {b.Sheets} folhas ({(b.Duplex ? "frente e verso" : "só frente")})\n{r.Situation.Text}  •  {r.Sync.Text}\n" +
                     $"Digitalizado por: {(b.ScannedBy.Length > 0 ? b.ScannedBy : "—")}\n" +
                     $"Editado por: {(b.EditedBy.Length > 0 ? b.EditedBy + (b.EditedAt is { } t ? $" em {t:dd/MM/yyyy HH:mm}" : "") : "—")}");
             }
@@ -251,12 +251,12 @@ public sealed class BookListView : Control
             var sr = new Rectangle(right - statusW, rc.Y, statusW, rc.Height);
             int ph = S(22);
             int py = rc.Y + (rc.Height - (ph * 2 + S(6))) / 2;
-            var s1 = LibPaint.PillSize(g, r.Situation.Item1, ph);
-            var s2 = LibPaint.PillSize(g, r.Sync.Item1, ph);
+            var s1 = LibPaint.PillSize(g, r.Situation.Text, ph);
+            var s2 = LibPaint.PillSize(g, r.Sync.Text, ph);
             // Both pills are left-aligned in the column and capped at statusW, so long text is
             // clipped rather than pushing into other columns.
-            LibPaint.Pill(g, new Rectangle(right - statusW, py, Math.Min(statusW, s1.Width), ph), r.Situation.Item1, r.Situation.Item2);
-            LibPaint.Pill(g, new Rectangle(right - statusW, py + ph + S(6), Math.Min(statusW, s2.Width), ph), r.Sync.Item1, r.Sync.Item2);
+            LibPaint.Pill(g, new Rectangle(right - statusW, py, Math.Min(statusW, s1.Width), ph), r.Situation.Text, r.Situation.Fg);
+            LibPaint.Pill(g, new Rectangle(right - statusW, py + ph + S(6), Math.Min(statusW, s2.Width), ph), r.Sync.Text, r.Sync.Fg);
             right = sr.Left - gap;
         }
         if (showProgress)
