@@ -185,8 +185,7 @@ public sealed partial class MainForm : Form
         if (_activeSide != "" && pg.Side == "") pg.Side = _activeSide;   // marca pelo lado ativo (livro grande frente/verso)
         _dirty = true;                                  // página nova/alterada → livro de biblioteca aberto pede salvar
         _pages.Add(pg);
-        var i = _pages.Count - 1;
-        thumbs.Add(ThumbBitmap(pg), PageLabel(i), pg.Note);
+        thumbs.Add(ThumbBitmap(pg), PageLabel(_pages.Count - 1), pg.Note);
         lblCount.Text = _pages.Count == 1 ? "1 página" : $"{_pages.Count} páginas";
         UpdateSideLabel();
         if (_book != null) UpdateBookUi();

@@ -615,7 +615,6 @@ public sealed partial class MainForm : Form
 
     private async Task AddRawAndProcessAsync(List<Mat> raws, CancellationToken ct)
     {
-        var settings = _settings;
         var progressLog = Progress();
         // start is the index of the first new raw in _raw, so each page's source index (start+i)
         // points back to its raw for later reprocessing.
@@ -630,7 +629,7 @@ public sealed partial class MainForm : Form
         var opt = new ParallelOptions { CancellationToken = ct, MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount - 1) };
         await Parallel.ForEachAsync(Enumerable.Range(0, raws.Count), opt, async (i, _) =>
         {
-            slots[i] = ScanPipeline.Process(raws[i], start + i, settings, progressLog);
+            slots[i] = ScanPipeline.Process(raws[i], start + i, _settings, progressLog);
             var d = Interlocked.Increment(ref done);
             SetProgress(d, raws.Count);
             await Task.CompletedTask;

@@ -86,10 +86,9 @@ public sealed class NewBookForm : Form
             cbProject.Items.Add($"CNS {p.Cns} — {p.Name}{(p.City.Length > 0 ? $" ({p.City})" : "")}");
             _projectCns.Add(p.Cns);
         }
-        var pre = existing?.Cns ?? defaultCns;
         // A CNS not found among the projects, including a project since removed from settings,
         // gives -1 and falls back to "no project".
-        var preIdx = _projectCns.IndexOf(pre);
+        var preIdx = _projectCns.IndexOf(existing?.Cns ?? defaultCns);
         cbProject.SelectedIndex = preIdx >= 0 ? preIdx : 0;
         {
             var grp = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = new Padding(0, 0, 0, 12), Width = FieldW };
