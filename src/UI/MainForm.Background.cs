@@ -1,5 +1,4 @@
 using OpenCvSharp;
-using ElbeBex.Config;
 using ElbeBex.Library;
 using ElbeBex.Output;
 using ElbeBex.Processing;
