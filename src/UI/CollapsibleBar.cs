@@ -94,13 +94,13 @@ public sealed partial class CollapsibleBar : Panel
         if (!restaurou || !IsHandleCreated) return;
         // Deferred so the form finishes its own restore layout before the bar and its ancestors
         // are laid out again.
-        BeginInvoke((Action)(() =>
+        BeginInvoke(() =>
         {
             Arrange();
             for (var parent = Parent; parent != null; parent = parent.Parent)
                 parent.PerformLayout();
             _janela?.Invalidate(true);
-        }));
+        });
     }
 
     /// <summary>A barra SEMPRE usa a largura disponível — não segue o preferido do conteúdo (senão o recolhido "encolhia").</summary>
@@ -174,9 +174,8 @@ public sealed partial class CollapsibleBar : Panel
             }
             _toggle.Location = new Point(Width - _toggle.Width - 6, 6);
             // Pede novo leiaute ao pai para acompanhar a nova altura da barra.
-            var pai = Parent;
             // The parent is told to lay out again so it follows the new bar height.
-            if (pai != null) pai.PerformLayout();
+            Parent?.PerformLayout();
         }
         finally { _arranging = false; }
     }

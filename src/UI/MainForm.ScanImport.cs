@@ -400,7 +400,7 @@ public sealed partial class MainForm : Form
             Log($"PDF A: {na} página(s); PDF B: {nb} página(s). Intercalando...");
             // Logging is suppressed here because the more detailed summary below replaces it.
             // antes is taken before both loads, so the count covers both PDFs.
-            InterleaveSides(suppressLog: true);
+            InterleaveSides(silencioso: true);
             Log($"Livro montado: {na} anverso(s) e {nb} verso(s) intercalados{(reverso ? " (lado B invertido)" : "")}; {_pages.Count - antes} página(s) adicionadas.");
         });
         // RunBusy ends a cancel or an error itself, so the side is cleared here as well: the pages
@@ -586,7 +586,7 @@ public sealed partial class MainForm : Form
                 foreach (var p in _pages) p.Dispose();
                 _pages.Clear();
                 _pages.AddRange(result);
-                RefreshThumbs(index: 0);
+                RefreshThumbs(select: 0);
                 SetProgress(-1, 0);
                 Log($"{total} imagem(ns) recortada(s) em {result.Count} páginas sequenciais" + (vertical ? " (esquerda, direita)." : " (superior, inferior)."));
             }
@@ -615,7 +615,6 @@ public sealed partial class MainForm : Form
 
     private async Task AddRawAndProcessAsync(List<Mat> raws, CancellationToken ct)
     {
-        var settings = _settings;
         var progressLog = Progress();
         // start is the index of the first new raw in _raw, so each page's source index (start+i)
         // points back to its raw for later reprocessing.
@@ -630,7 +629,7 @@ public sealed partial class MainForm : Form
         var opt = new ParallelOptions { CancellationToken = ct, MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount - 1) };
         await Parallel.ForEachAsync(Enumerable.Range(0, raws.Count), opt, async (i, _) =>
         {
-            slots[i] = ScanPipeline.Process(raws[i], start + i, settings, progressLog);
+            slots[i] = ScanPipeline.Process(raws[i], start + i, _settings, progressLog);
             var d = Interlocked.Increment(ref done);
             SetProgress(d, raws.Count);
             await Task.CompletedTask;

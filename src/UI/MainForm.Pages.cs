@@ -66,19 +66,19 @@ public sealed partial class MainForm : Form
             {
                 if (pdf)
                 {
-                    var out0 = Path.Combine(folder, name + ".pdf");
+                    var pdfPath = Path.Combine(folder, name + ".pdf");
                     // An existing PDF with the target name is deleted first; the dialog's
                     // overwrite prompt has already covered that.
-                    if (File.Exists(out0)) File.Delete(out0);
+                    if (File.Exists(pdfPath)) File.Delete(pdfPath);
                     return OutputWriter.Save(pages, _settings, folder, name, OutputFormat.Pdf, null, ct);
                 }
                 // A single page goes straight to the chosen file name, while several pages go
                 // through OutputWriter.Save, which picks its own names from the base name.
                 if (pages.Count == 1)
                 {
-                    var out1 = Path.Combine(folder, name + ".jpg");
-                    OutputWriter.SaveSingleJpeg(pages[0], _settings, out1);
-                    return new List<string> { out1 };
+                    var jpgPath = Path.Combine(folder, name + ".jpg");
+                    OutputWriter.SaveSingleJpeg(pages[0], _settings, jpgPath);
+                    return new List<string> { jpgPath };
                 }
                 return OutputWriter.Save(pages, _settings, folder, name, OutputFormat.Jpeg, null, ct);
             }, ct);
@@ -185,8 +185,7 @@ public sealed partial class MainForm : Form
         if (_activeSide != "" && pg.Side == "") pg.Side = _activeSide;   // marca pelo lado ativo (livro grande frente/verso)
         _dirty = true;                                  // página nova/alterada → livro de biblioteca aberto pede salvar
         _pages.Add(pg);
-        var i = _pages.Count - 1;
-        thumbs.Add(ThumbBitmap(pg), PageLabel(i), pg.Note);
+        thumbs.Add(ThumbBitmap(pg), PageLabel(_pages.Count - 1), pg.Note);
         lblCount.Text = _pages.Count == 1 ? "1 página" : $"{_pages.Count} páginas";
         UpdateSideLabel();
         if (_book != null) UpdateBookUi();
@@ -357,14 +356,13 @@ public sealed partial class MainForm : Form
         foreach (var old in _pages) old.Dispose();
         _pages.Clear();
         RefreshThumbs();
-        var s = _settings;
         var prog = Progress();
         for (int idx = 0; idx < _raw.Count; idx++)
         {
             ct.ThrowIfCancellationRequested();
             Log($"Reprocessando {idx + 1} de {_raw.Count}...");
             // One raw input can give several pages, so all the results are appended in order.
-            var results = await Task.Run(() => new PageProcessor(s).Process(_raw[idx], prog), ct);
+            var results = await Task.Run(() => new PageProcessor(_settings).Process(_raw[idx], prog), ct);
             foreach (var pg in results) { pg.Side = sides.GetValueOrDefault(idx, ""); AppendPage(pg); }
         }
         SelectPage(_pages.Count - 1);
