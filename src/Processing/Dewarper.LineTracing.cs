@@ -10,8 +10,8 @@ public static partial class Dewarper
 	/// </summary>
 	private static (List<TLine> kand, Func<double, double> fr) MarginFit(List<TLine> cand, Func<TLine, double> x, double hc)
 	{
-		// Samples rejected in one round are tested again against the next curve, because line 27
-		// filters the full candidate list and not the current subset.
+		// Samples rejected in one round are tested again against the next curve, because the inlier
+		// filter runs over the full candidate list and not the current subset.
 		var kand = cand.ToList();
 		Poly fp = null;
 		// At most five refit rounds, and only while three or more samples remain.

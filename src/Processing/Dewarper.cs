@@ -52,7 +52,7 @@ public static partial class Dewarper
     /// </summary>
     public const double MaxEdgeDifference = 10.0;
 
-    private const int GS = 16;   // samples per width, for the measurement stack
+    private const int GS = 16;   // grid step in pixels: one measurement column every GS pixels
     private const int ExtHalf = 20;   // half-window for extrapolating the stretch ends
 
     // ------------------------------------------------------------------
