@@ -99,7 +99,7 @@ public static partial class Dewarper
     private sealed class CapFitState
     {
         public double Hc;
-        public System.Collections.Generic.List<(double Item1, double)> Ends;
+        public System.Collections.Generic.List<(double, double)> Ends;
         public double LaB;
         public double LaBLo;
         public double La;
@@ -118,7 +118,7 @@ public static partial class Dewarper
             return Ends[i].Item1 < LaB && Ends[i].Item1 >= LaBLo;
         }
 
-        internal bool IsEndBelow((double Item1, double) e)
+        internal bool IsEndBelow((double, double) e)
         {
             return e.Item1 < La;
         }
